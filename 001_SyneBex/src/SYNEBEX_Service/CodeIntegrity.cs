@@ -1,0 +1,89 @@
+using System;
+using System.IO;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+
+namespace SYNEBEX_Service
+{
+    internal static class CodeIntegrity
+    {
+        // "Disabled" turns the hash whitelist check off.
+        public static string CodeIntegrityVerification { get; set; } = "";
+
+        // Authenticode thumbprint of the certificate released binaries are signed with.
+        // Checked by CheckCodeSigning.
+        public const string Thumbprint = "E48A00FE6E9ED7AAAAA03C3C0E1C8657FF9C5B5A";
+
+        // SHA1 hashes of the released builds, separated by '#'. Checked by CheckCodeIntegrity.
+        private const string Hashes = "47D79537360C7901FB8E61B7BBDB98E61D9976A8#01A45AA7922CDDF9014747E6393DA5AEB11ACB95";
+
+        /// <summary>
+        /// The SHA1 of a whole file as an upper-case hex string (no dashes).
+        /// </summary>
+        public static string GetFileHash(string fileName)
+        {
+            using (SHA1 mySHA1 = SHA1.Create())
+            {
+                using (FileStream fStream = File.OpenRead(fileName))
+                {
+                    // BitConverter gives "AB-CD-..." so removing the dashes yields 40 hex
+                    // characters.
+                    return BitConverter.ToString(mySHA1.ComputeHash(fStream)).Replace("-", "").ToUpper();
+                }
+            }
+        }
+
+
+        /// <summary>
+        /// Returns TRUE when the file's hash matches one of the whitelisted <b>Hashes</b>,
+        /// or when code integrity verification is <b>Disabled</b>. Unless silent, a failure is shown to the user.
+        /// </summary>
+        public static bool CheckCodeIntegrity(string fileName, bool silent = true)
+        {
+            // Only the exact string "Disabled" turns the check off; comparison is case-sensitive.
+            if (CodeIntegrityVerification == "Disabled") return true;
+
+            bool result = false;
+
+            string hash = GetFileHash(fileName);
+
+            // Each '#'-separated entry is one accepted 40-character SHA1.
+            string[] hashesArray = Hashes.Split('#');
+            foreach (string lHash in hashesArray)
+                if (hash.Contains(lHash.ToUpper())) result = true;
+
+            if (!silent && !result)
+            {
+                // The message says the program will end, but ending it is left to the caller.
+                System.Windows.Forms.MessageBox.Show(
+                  "ERROR! Code integrity verification failed!" +
+                  "\r\nFile: " + Path.GetFileName(fileName) +
+                  "\r\nPlease check your SYNEBEX package files. The program will end now.",
+                  "SYNEBEX", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Hand);
+            }
+
+            return result;
+        }
+
+        /// <summary>
+        /// Returns TRUE when <i>fileName</i> is Authenticode-signed with the certificate whose
+        /// thumbprint is <b>Thumbprint</b>.
+        /// </summary>
+        public static bool CheckCodeSigning(string fileName)
+        {
+            try
+            {
+                // This throws when the file is unsigned, and the catch turns that into false.
+                X509Certificate cert = X509Certificate.CreateFromSignedFile(fileName);
+                X509Certificate2 fileCert = new X509Certificate2(cert);
+                // Thumbprints are compared ignoring case, because hex case differs between
+                // sources.
+                return string.Equals(fileCert.Thumbprint, Thumbprint, StringComparison.OrdinalIgnoreCase);
+            }
+            catch
+            {
+                return false;
+            }
+        }
+    }
+}

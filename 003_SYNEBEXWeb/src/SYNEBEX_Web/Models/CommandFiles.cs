@@ -1,0 +1,7 @@
+namespace SYNEBEX_Web.Models
+{
+    public class CommandFiles
+    {
+        public string CommandFileName { get; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace SYNEBEX_Web.Models
+{
+    public class Service
+    {
+        public string Command { get; set; }
+    }
+}
