@@ -19,7 +19,7 @@ namespace SyneBex.Core
         /// skips, so a filtered export can be read back in.
         /// </summary>
         public const string FilteredHeader =
-            "IP/Hostname;CommonName;CommandFile;SerialNumber;Status;TLS Cert Name;TLS Cert Date;802.1X Cert Name;802.1X Cert Date;Auto;Online;Last Contact;Device Type;Notes";
+            "IP/Hostname;CommonName;CommandFile;SerialNumber;Last Contact;Device Type;Status;TLS Cert Name;TLS Cert Date;802.1X Cert Name;802.1X Cert Date;Auto;Online;Notes";
 
         /// <summary>
         /// The full layout adds DeviceID, Actual Command and CMD Status, drops Online, and puts
@@ -120,6 +120,8 @@ namespace SyneBex.Core
                 Cell(cells, DeviceRow.CommonNameColumn),
                 Cell(cells, DeviceRow.CommandFileColumn),
                 Cell(cells, DeviceRow.SerialNumberColumn),
+                Cell(cells, DeviceRow.LastContactColumn),
+                Cell(cells, DeviceRow.DeviceTypeColumn),
                 Cell(cells, DeviceRow.StatusColumn),
                 Cell(cells, DeviceRow.CertNameTlsColumn),
                 Cell(cells, DeviceRow.CertDateTlsColumn),
@@ -127,8 +129,6 @@ namespace SyneBex.Core
                 Cell(cells, DeviceRow.CertDate802Column),
                 Cell(cells, DeviceRow.AutoColumn),
                 Cell(cells, DeviceRow.OnlineColumn),
-                Cell(cells, DeviceRow.LastContactColumn),
-                Cell(cells, DeviceRow.DeviceTypeColumn),
                 Cell(cells, DeviceRow.NotesColumn)
             });
         }
