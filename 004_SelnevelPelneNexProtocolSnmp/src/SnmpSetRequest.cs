@@ -77,7 +77,17 @@ namespace Selnevel.PelneNex.Protocol.Snmp
             /// <summary>
             /// 64bit正整数 
             /// </summary>
-            COUNTER64 = 0x46
+            COUNTER64 = 0x46,
+
+            /// <summary>
+            /// 真偽値型
+            /// </summary>
+            BOOLEAN = 0x01,
+
+            /// <summary>
+            /// MIBビューの終端
+            /// </summary>
+            ENDOFMIBVIEW = 0x82
         }
 
         /// <summary>

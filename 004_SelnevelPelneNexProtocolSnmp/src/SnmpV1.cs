@@ -299,10 +299,10 @@ namespace Selnevel.PelneNex.Protocol.Snmp
                 // The next round starts from the OID the agent returned, so each GetNext moves one
                 // step further through the agent's tree.
                 targetOids = (uint[])singleResult.VarBindList[0].OidUIntArray.Clone();
-                // The walk stays inside the root by comparing dotted strings. With root
+                // The walk stays inside the root by comparing whole sub-identifiers. With root
                 // 1.3.6.1.2.1.1, a reply of 1.3.6.1.2.1.1.5.0 is kept and the next round asks from
                 // it, while a reply of 1.3.6.1.2.1.2.1.0 ends the walk without being added.
-                if (!str.Contains(rootOidString))
+                if (!(str + ".").StartsWith(rootOidString + ".", StringComparison.Ordinal))
                 {
                     break;
                 }

@@ -50,8 +50,8 @@ namespace Selnevel.PelneNex.Protocol.Snmp
             if (i_contextName == null) { throw new ArgumentNullException(); }
             // Passwords are required only for the levels the flags ask for. A null password is
             // allowed when auth or priv is off.
-            if ((i_msgFlags & Constants.MsgFlags.AuthFlag) != 0 && i_authenticationPassword == null) { throw new ArgumentNullException(); }
-            if ((i_msgFlags & Constants.MsgFlags.PrivFlag) != 0 && i_privacyPassword == null) { throw new ArgumentNullException(); }
+            if ((i_msgFlags & (Constants.MsgFlags)Constants.MsgFlagsBit.AuthFlag) != 0 && i_authenticationPassword == null) { throw new ArgumentNullException(); }
+            if ((i_msgFlags & (Constants.MsgFlags)Constants.MsgFlagsBit.PrivFlag) != 0 && i_privacyPassword == null) { throw new ArgumentNullException(); }
 
             // Values below 484 are raised to 484 and never rejected.
             this.m_msgMaxSize = (i_msgMaxSize < MSG_MAX_SIZE_MIN ? MSG_MAX_SIZE_MIN : i_msgMaxSize);
@@ -335,10 +335,9 @@ namespace Selnevel.PelneNex.Protocol.Snmp
                 // The next GetNext starts from the OID the device returned. The cursor is advanced
                 // before the subtree check, so it has already moved even when the loop ends.
                 targetOid = (uint[])response.VarBindList[0].OidUIntArray.Clone();
-                // Walk stops when the returned OID string no longer contains the root OID string.
-                // The test is a substring match, not a prefix match on whole sub-identifiers, so
-                // "1.3.6.1.2.1.10" also contains "1.3.6.1.2.1.1".
-                if (!responseOidStr.Contains(rootOidStr)) { break; }
+                // Walk stops when the returned OID leaves the root's subtree, compared on whole
+                // sub-identifiers, so "1.3.6.1.2.1.10" is outside "1.3.6.1.2.1.1".
+                if (!(responseOidStr + ".").StartsWith(rootOidStr + ".", StringComparison.Ordinal)) { break; }
 
                 varBindList.Add(response.VarBindList[0]);
                 errorStatus = response.ErrorStatus;

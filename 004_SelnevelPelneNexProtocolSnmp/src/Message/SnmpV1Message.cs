@@ -139,7 +139,7 @@ namespace Selnevel.PelneNex.Protocol.Snmp.Message
         {
             var baseSeq = new Sequence();
             var version = new Integer(m_snmpVersion);
-            var comu = new OctetString(m_community);
+            var comu = new Tlv.OctetString(m_community);
             ITlvComponent pdu = Pdu.ToTlv();
 
             baseSeq.Add(version);

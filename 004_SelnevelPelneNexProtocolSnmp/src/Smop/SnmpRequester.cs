@@ -1,5 +1,5 @@
 using Selnevel.PelneNex.Protocol.Snmp.Message;
-using Selnevel.PelneNex.Protocol.Snmp.Message.Constants;
+using static Selnevel.PelneNex.Protocol.Snmp.Message.Constants;
 using Selnevel.PelneNex.Protocol.Snmp.Message.Pdu;
 using Selnevel.PelneNex.Protocol.Snmp.Message.VarBind;
 using System;
@@ -340,10 +340,8 @@ namespace Selnevel.PelneNex.Protocol.Snmp.Smop
                         io_request.AddVarBind(new Message.VarBind.OctetString(oid, bytes));
                         break;
                     case SnmpSetRequest.VarBindType.OBJECTIDENTIFIRE:
-                        var val = new uint[bytes.Length];
-                        // Copies each byte into one sub-identifier, so every component must fit in
-                        // 0 to 255.
-                        Array.Copy(bytes, val, bytes.Length);
+                        // The value is the encoded TLV that RequestOid.SetValue and ResponseOid make.
+                        var val = ((Tlv.ObjectIdentifier)new Tlv.Factory.TlvFactory().Create(bytes)).ValueArray;
                         io_request.AddVarBind(new Message.VarBind.ObjectIdentifier(oid, val));
                         continue;
                     case SnmpSetRequest.VarBindType.IPADDRESS:

@@ -1,4 +1,4 @@
-using Selnevel.PelneNex.Protocol.Snmp.Tlv.Constants;
+using static Selnevel.PelneNex.Protocol.Snmp.Tlv.Constants;
 using Selnevel.PelneNex.Protocol.Snmp.Tlv.Factory;
 
 namespace Selnevel.PelneNex.Protocol.Snmp.Tlv

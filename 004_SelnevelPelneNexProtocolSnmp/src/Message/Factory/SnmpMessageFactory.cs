@@ -16,7 +16,7 @@ namespace Selnevel.PelneNex.Protocol.Snmp.Message.Factory
     public ISnmpMessage Create(byte[] i_snmpMessageByteArray)
     {
       Tlv.Factory.TlvFactory tlvFactory = new Tlv.Factory.TlvFactory();
-      Tlv.Sequence tlvMessageNode = tlvFactory.Create(i_snmpMessageByteArray);
+      Tlv.Sequence tlvMessageNode = (Tlv.Sequence)tlvFactory.Create(i_snmpMessageByteArray);
 
       // Only the outer Sequence and version Integer are read here to pick a sub-factory; the
       // sub-factory then parses the full byte array again from the start.

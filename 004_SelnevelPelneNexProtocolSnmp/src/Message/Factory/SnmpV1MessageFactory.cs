@@ -21,7 +21,7 @@ namespace Selnevel.PelneNex.Protocol.Snmp.Message.Factory
       // This factory only accepts version 0 and checks it again itself, so it can also be called
       // directly without SnmpMessageFactory.
       TlvFactory tlvFactory = new TlvFactory();
-      Sequence tlvMessageNode = tlvFactory.Create(i_snmpMessageByteArray);
+      Sequence tlvMessageNode = (Sequence)tlvFactory.Create(i_snmpMessageByteArray);
 
       IEnumerator<ITlvComponent> tlvMsgNodeEnumerator = tlvMessageNode.GetEnumerator();
       tlvMsgNodeEnumerator.MoveNext();

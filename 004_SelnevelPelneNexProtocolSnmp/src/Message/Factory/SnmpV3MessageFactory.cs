@@ -21,7 +21,7 @@ namespace Selnevel.PelneNex.Protocol.Snmp.Message.Factory
       // Layout read in order: version, header Sequence (message id, max size, flags, security
       // model), security parameters, then the scoped PDU or its encrypted form.
       TlvFactory tlvFactory = new TlvFactory();
-      Sequence tlvMessageNode = tlvFactory.Create(i_snmpMessageByteArray);
+      Sequence tlvMessageNode = (Sequence)tlvFactory.Create(i_snmpMessageByteArray);
 
       IEnumerator<ITlvComponent> tlvMsgNodeEnumerator = tlvMessageNode.GetEnumerator();
       tlvMsgNodeEnumerator.MoveNext();
@@ -64,7 +64,7 @@ namespace Selnevel.PelneNex.Protocol.Snmp.Message.Factory
                         IScopedPduData scopedPduData;
                         // Without the privacy flag the scoped PDU is plaintext and is kept
                         // re-encoded as bytes for ScopedPdu to parse later.
-                        if ((messageFlags & Constants.MsgFlags.Privacy) != Constants.MsgFlags.Privacy)
+                        if ((messageFlags & (Constants.MsgFlags)Constants.MsgFlagsBit.PrivFlag) != (Constants.MsgFlags)Constants.MsgFlagsBit.PrivFlag)
                         {
                           scopedPduData = new ScopedPdu(tlvMsgNodeEnumerator.Current.ToByteArray());
                         }

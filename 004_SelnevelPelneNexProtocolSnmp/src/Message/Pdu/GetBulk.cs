@@ -4,6 +4,7 @@ namespace Selnevel.PelneNex.Protocol.Snmp.Message.Pdu
     using System.Collections.Generic;
     using Selnevel.PelneNex.Protocol.Snmp.Message.VarBind;
     using Selnevel.PelneNex.Protocol.Snmp.Tlv;
+    using Integer = Selnevel.PelneNex.Protocol.Snmp.Tlv.Integer;
 
     /// <summary>
     /// Get-Bulk PDUを表すクラス

@@ -3,6 +3,8 @@ namespace Selnevel.PelneNex.Protocol.Snmp.Message.Pdu
     using System;
     using System.Collections.Generic;
     using Tlv;
+    using Constants = Selnevel.PelneNex.Protocol.Snmp.Message.Constants;
+    using Integer = Selnevel.PelneNex.Protocol.Snmp.Tlv.Integer;
     using Selnevel.PelneNex.Protocol.Snmp.Message.VarBind;
 
     /// <summary>

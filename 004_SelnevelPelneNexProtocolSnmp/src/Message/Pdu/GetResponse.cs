@@ -4,6 +4,8 @@ namespace Selnevel.PelneNex.Protocol.Snmp.Message.Pdu
     using System.Collections.Generic;
     using Selnevel.PelneNex.Protocol.Snmp.Message.VarBind;
     using Selnevel.PelneNex.Protocol.Snmp.Tlv;
+    using Constants = Selnevel.PelneNex.Protocol.Snmp.Message.Constants;
+    using Integer = Selnevel.PelneNex.Protocol.Snmp.Tlv.Integer;
 
     /// <summary>
     /// GetResponsePDUを表すクラス

@@ -5,6 +5,8 @@ namespace Selnevel.PelneNex.Protocol.Snmp.Message.Pdu
 
     using Selnevel.PelneNex.Protocol.Snmp.Message.VarBind;
     using Selnevel.PelneNex.Protocol.Snmp.Tlv;
+    using Constants = Selnevel.PelneNex.Protocol.Snmp.Message.Constants;
+    using Integer = Selnevel.PelneNex.Protocol.Snmp.Tlv.Integer;
 
     /// <summary>
     /// Inform-Request PDUを表すクラス

@@ -5,6 +5,11 @@ namespace Selnevel.PelneNex.Protocol.Snmp.Message.Pdu
 
     using Selnevel.PelneNex.Protocol.Snmp.Message.VarBind;
     using Selnevel.PelneNex.Protocol.Snmp.Tlv;
+    using Constants = Selnevel.PelneNex.Protocol.Snmp.Message.Constants;
+    using Integer = Selnevel.PelneNex.Protocol.Snmp.Tlv.Integer;
+    using ObjectIdentifier = Selnevel.PelneNex.Protocol.Snmp.Tlv.ObjectIdentifier;
+    using IpAddress = Selnevel.PelneNex.Protocol.Snmp.Tlv.IpAddress;
+    using TimeTicks = Selnevel.PelneNex.Protocol.Snmp.Tlv.TimeTicks;
 
     /// <summary>
     /// Trap PDUを表すクラス

@@ -191,8 +191,8 @@ namespace Selnevel.PelneNex.Protocol.Snmp.Message.Security
         public SnmpV3CommunicationFormatMessage ConvertFormat(SnmpV3PlainFormatMessage i_v3PlainFormatMessage)
         {
             Constants.MsgFlags msgFlags = i_v3PlainFormatMessage.MsgFlags;
-            bool requireAuthentication = (Constants.MsgFlags.Authentication == (Constants.MsgFlags.Authentication & msgFlags));
-            bool needPrivacy = (Constants.MsgFlags.Privacy == (Constants.MsgFlags.Privacy & msgFlags));
+            bool requireAuthentication = ((Constants.MsgFlags)Constants.MsgFlagsBit.AuthFlag == ((Constants.MsgFlags)Constants.MsgFlagsBit.AuthFlag & msgFlags));
+            bool needPrivacy = ((Constants.MsgFlags)Constants.MsgFlagsBit.PrivFlag == ((Constants.MsgFlags)Constants.MsgFlagsBit.PrivFlag & msgFlags));
             if ((requireAuthentication && (null == this.m_localAuthenticationPassword)) || (needPrivacy && (null == this.m_localPrivacyPassword))) { throw new InvalidOperationException(); }
 
             var scopedPdu = new ScopedPdu(i_v3PlainFormatMessage.ContextEngineId, i_v3PlainFormatMessage.ContextName, i_v3PlainFormatMessage.Pdu);
@@ -250,8 +250,8 @@ namespace Selnevel.PelneNex.Protocol.Snmp.Message.Security
         public SnmpV3PlainFormatMessage ConvertFormat(SnmpV3CommunicationFormatMessage i_v3CommunicationFormatMessage)
         {
             Constants.MsgFlags msgFlags = i_v3CommunicationFormatMessage.MsgFlags;
-            bool requireAuthentication = (Constants.MsgFlags.Authentication == (Constants.MsgFlags.Authentication & msgFlags));
-            bool needPrivacy = (Constants.MsgFlags.Privacy == (Constants.MsgFlags.Privacy & msgFlags));
+            bool requireAuthentication = ((Constants.MsgFlags)Constants.MsgFlagsBit.AuthFlag == ((Constants.MsgFlags)Constants.MsgFlagsBit.AuthFlag & msgFlags));
+            bool needPrivacy = ((Constants.MsgFlags)Constants.MsgFlagsBit.PrivFlag == ((Constants.MsgFlags)Constants.MsgFlagsBit.PrivFlag & msgFlags));
             if ((requireAuthentication && (null == this.m_localAuthenticationPassword)) || (needPrivacy && (null == this.m_localPrivacyPassword))) { throw new InvalidOperationException(); }
 
             if (requireAuthentication)

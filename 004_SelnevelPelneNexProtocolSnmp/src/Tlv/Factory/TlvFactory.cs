@@ -1,4 +1,4 @@
-using Selnevel.PelneNex.Protocol.Snmp.Tlv.Constants;
+using static Selnevel.PelneNex.Protocol.Snmp.Tlv.Constants;
 using Selnevel.PelneNex.Protocol.Snmp.Tlv.Utility;
 using System;
 using System.Collections.Generic;
@@ -203,7 +203,7 @@ namespace Selnevel.PelneNex.Protocol.Snmp.Tlv.Factory
                         result.Add(new Null(i_message, i_messageOffset + tempMessageOffset, valueLength));
                         break;
 
-                    case TagId.OBJECTIDENTIFIER:
+                    case TagId.OBJECTIDENTIFIRE:
                         // OBJECTIDENTIFIER (AUniversal6bytes ObjectIdentifier)
                         result.Add(new ObjectIdentifier(i_message, i_messageOffset + tempMessageOffset, valueLength));
                         break;
@@ -268,7 +268,7 @@ namespace Selnevel.PelneNex.Protocol.Snmp.Tlv.Factory
                         result.Add(new TrapPdu(i_message, i_messageOffset + tempMessageOffset, valueLength));
                         break;
 
-                    case TagId.GETBULKPDU:
+                    case TagId.GETBULKREQUESTPDU:
                         // GetBulkRequest-PDU(A-1613)
                         result.Add(new GetBulkPdu(i_message, i_messageOffset + tempMessageOffset, valueLength));
                         break;
@@ -288,17 +288,17 @@ namespace Selnevel.PelneNex.Protocol.Snmp.Tlv.Factory
                         result.Add(new ReportPdu(i_message, i_messageOffset + tempMessageOffset, valueLength));
                         break;
 
-                    case TagId.NOSUCHOBJECT_VB:
+                    case TagId.NOSUCHOBJECT:
                         // noSuchObject(AContext80) Exception
                         result.Add(new NoSuchObject(i_message, i_messageOffset + tempMessageOffset, valueLength));
                         break;
 
-                    case TagId.NOSUCHINSTANCE_VB:
+                    case TagId.NOSUCHINSTANCE:
                         // noSuchInstance(AContext81) Excetpion
                         result.Add(new NoSuchInstance(i_message, i_messageOffset + tempMessageOffset, valueLength));
                         break;
 
-                    case TagId.ENDOFMIBVIEW_VB:
+                    case TagId.ENDOFMIBVIEW:
                         // endOfMibView(AContext82) Excception
                         result.Add(new EndOfMibView(i_message, i_messageOffset + tempMessageOffset, valueLength));
                         break;
