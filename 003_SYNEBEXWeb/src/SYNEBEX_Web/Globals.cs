@@ -21,7 +21,7 @@ namespace SYNEBEX_Web
             
             if (string.IsNullOrEmpty(JALNOLIOPath))
             {
-                string outputPath = Path.GetFullPath(Path.Combine(Environment.CurrentDirectory, @"..\"));
+                string outputPath = Path.GetFullPath(Path.Combine(Environment.CurrentDirectory, ".." + Path.DirectorySeparatorChar));
                 JALNOLIOPath = outputPath;
             }
             return (JALNOLIOPath);

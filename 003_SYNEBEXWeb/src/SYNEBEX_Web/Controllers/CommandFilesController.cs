@@ -19,7 +19,7 @@ namespace SYNEBEX_Web.Controllers
         public JsonResult Get()
         {
             // Get list of LCM Command Files from Folder
-            string[] Files = Directory.GetFiles(SYNEBEXFolder + @"\LCMCommands", "*.mlc");
+            string[] Files = Directory.GetFiles(Path.Combine(SYNEBEXFolder, "LCMCommands"), "*.mlc");
 
             string FileNames = "";
 

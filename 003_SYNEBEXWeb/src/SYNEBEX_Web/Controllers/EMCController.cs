@@ -74,7 +74,7 @@ namespace SYNEBEX_Web.Controllers
             // Walks the whole serialized tree, so nested Authentication entries are masked as well
             // as top-level fields.
             JToken token = JToken.FromObject(value);
-            foreach (JProperty property in token.Descendants().OfType<JProperty>().ToList())
+            foreach (JProperty property in ((JContainer)token).Descendants().OfType<JProperty>().ToList())
             {
                 // Matches any property name containing "Pass" in any case, so UserAuthPass2 and
                 // DomainAuthPass are masked along with the rest.
@@ -154,7 +154,7 @@ namespace SYNEBEX_Web.Controllers
                 return new JsonResult(res);
             }
 
-            IniFile miniWS = new IniFile(SYNEBEXFolder + "\\SYNEBEX_Service.ini");
+            IniFile miniWS = new IniFile(Path.Combine(SYNEBEXFolder, "SYNEBEX_Service.ini"));
 
             //*** RUN   ***
             if (taskType == "Normal" || taskType == "Force Check" || taskType == "Reset Errors" || taskType == "Reset Processes")
@@ -218,7 +218,7 @@ namespace SYNEBEX_Web.Controllers
                 // fields that are present are written.
                 if (request.Authentication != null && request.Authentication.Count > 0)
                 {
-                    IniFile miniWS2 = new IniFile(SYNEBEXFolder + "\\WS2.ini");
+                    IniFile miniWS2 = new IniFile(Path.Combine(SYNEBEXFolder, "WS2.ini"));
                     var auth = request.Authentication[0];
                     //Skip the write when the supplied value already matches the (decrypted) stored value.
                     WriteCredIfChanged(miniWS2, "MfpRuiUser", auth.UserAuthUsername);
@@ -520,7 +520,7 @@ namespace SYNEBEX_Web.Controllers
             }
 
             //List all .mlc command files from the LCMCommands folder
-            string[] files = Directory.GetFiles(SYNEBEXFolder + "\\LCMCommands", "*.mlc");
+            string[] files = Directory.GetFiles(Path.Combine(SYNEBEXFolder, "LCMCommands"), "*.mlc");
             string jsonResult = "";
             foreach (string file in files)
             {

@@ -1,0 +1,31 @@
+-- The device list shared by SYNEBEX_Service, SYNEBEX_Web (a copy per EMC task, from
+-- SYNEBEX_Empty.db) and NorsaFen; columns from the SQL the three parts run.
+CREATE TABLE LCMDevices (
+    DeviceID INTEGER PRIMARY KEY AUTOINCREMENT,
+    Status INTEGER DEFAULT 0,
+    HostName TEXT,
+    CommonName TEXT,
+    Comment TEXT,
+    CertNameTLS TEXT,
+    CertDateTLS TEXT,
+    CertName802 TEXT,
+    CertDate802 TEXT,
+    Auto INTEGER DEFAULT 0,
+    LastContact TEXT,
+    LastSSLCertCheck TEXT,
+    Last802CertCheck TEXT,
+    CommandFile TEXT,
+    ActualCommandNo INTEGER DEFAULT 0,
+    ActualCommand TEXT DEFAULT '',
+    CommandStatus TEXT DEFAULT '',
+    CommandHandle INTEGER DEFAULT 0,
+    ErrorTime TEXT,
+    ErrorCounter INTEGER DEFAULT 0,
+    SerialNumber TEXT,
+    NextTimeTask INTEGER DEFAULT 0,
+    WorkingOn TEXT DEFAULT '',
+    LMErrorCounter INTEGER DEFAULT 0,
+    FinalErrorCounter INTEGER DEFAULT 0,
+    DeviceType TEXT,
+    LoginMethod TEXT
+);
