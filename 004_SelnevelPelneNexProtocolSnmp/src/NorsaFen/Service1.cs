@@ -25,7 +25,7 @@ namespace NorsaFen
 	public class Service1 : ServiceBase
 	{
 		private static String exePath = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location);
-		private static String myWorkDir = exePath + "\\";
+		private static String myWorkDir = exePath + Path.DirectorySeparatorChar;
 		private static string parentDir = Directory.GetParent(exePath)?.FullName;
 		private static string connectionString =
 			"Data Source="
@@ -685,7 +685,7 @@ namespace NorsaFen
 			WriteLog("Trying to invoke scheduled task for SYNEBEX service...");
 			// Überprüfen, ob der Prozess oder Task läuft oder gestoppt ist
 			String taskName = "SYNEBEX-Service";
-			if (!IsProcessRunning(taskName))
+			if (!IsProcessRunning("SYNEBEX_Service"))
 			{
 				var taskState = GetTaskState(taskName);
 				if (taskState == Microsoft.Win32.TaskScheduler.TaskState.Ready)
