@@ -38,10 +38,14 @@ namespace SYNEBEX_Service
         /// Returns TRUE when the file's hash matches one of the whitelisted <b>Hashes</b>,
         /// or when code integrity verification is <b>Disabled</b>. Unless silent, a failure is shown to the user.
         /// </summary>
-        public static bool CheckCodeIntegrity(string fileName, bool silent = true)
+        private static readonly System.Collections.Generic.HashSet<string> Verified = new System.Collections.Generic.HashSet<string>();
+
+        public static bool CheckCodeIntegrity(string fileName, bool silent = true, bool verifyOnce = false)
         {
             // Only the exact string "Disabled" turns the check off; comparison is case-sensitive.
             if (CodeIntegrityVerification == "Disabled") return true;
+            // With verifyOnce a file that passed once in this run is not hashed again.
+            if (verifyOnce && Verified.Contains(fileName)) return true;
 
             bool result = false;
 
@@ -51,6 +55,7 @@ namespace SYNEBEX_Service
             string[] hashesArray = Hashes.Split('#');
             foreach (string lHash in hashesArray)
                 if (hash.Contains(lHash.ToUpper())) result = true;
+            if (result) Verified.Add(fileName);
 
             if (!silent && !result)
             {

@@ -1542,7 +1542,7 @@ namespace SYNEBEX_Service
             int processNo;
             for (processNo = 1; processNo <= AppState.MaxProcesses; processNo++)
             {
-                string title = AppState.WSName + $"{processNo:D2}";
+                string title = AppState.Sim + $"{processNo:D2}" + AppState.WSName;
                 Process runningProcess = ProcessHelper.FindProcessByWindowTitle(title);
                 string startTime = IniHelper.GetINISetting(AppState.WSFilename, "Processes", string.Format("{0:D2}Time", processNo), "");
                 if (runningProcess != null)
@@ -1831,8 +1831,8 @@ namespace SYNEBEX_Service
             string cmdStatus = Utils.CheckNull(rs["CommandStatus"], "");
             if (attachStatus)
             {
-                if (actualCmd != "") errorMessage = errorMessage + "/nActualCommand: " + actualCmd;
-                if (cmdStatus != "") errorMessage = errorMessage + "/nCommandStatus: " + cmdStatus;
+                if (actualCmd != "") errorMessage = errorMessage + "\nActualCommand: " + actualCmd;
+                if (cmdStatus != "") errorMessage = errorMessage + "\nCommandStatus: " + cmdStatus;
             }
             string errorMail;
             if (MailSender.Send(dbpath, MailSender.CleanUp(hName), MailSender.CleanUp(cn), MailSender.CleanUp(serial), warningLevel, errorMessage, out errorMail))
