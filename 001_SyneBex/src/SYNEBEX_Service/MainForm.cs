@@ -2450,7 +2450,7 @@ namespace SYNEBEX_Service
                             int actualCmdNo = Utils.CheckNull(rs["ActualCommandNo"], 0);
                             string workingOn = Utils.CheckNull(rs["WorkingOn"], "");
                             string cStatus = Utils.CheckNull(rs["CommandStatus"], "");
-                            string commandPath = ((!(commandFile != "")) ? "" : (AppDomain.CurrentDomain.BaseDirectory + "LCMCommands\\" + commandFile + ".mlc"));
+                            string commandPath = ((!(commandFile != "")) ? "" : Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "LCMCommands", commandFile + ".mlc"));
                             if (actualCommand != "")
                             {
                                 string sResult = GetProcessStatus(hName, actualCommand, cn);
