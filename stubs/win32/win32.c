@@ -6,6 +6,8 @@
  *    case-insensitive, whitespace trimmed, the default when the file or key is missing).
  *  - SetSystemTime records the time it was asked to set in SetSystemTime.log (working folder)
  *    and never changes the machine's clock.
+ *  - CreateProcess starts the command line (a .exe with mono) detached and returns its process id;
+ *    CloseHandle has nothing to close.
  *  - LogonUser, CreateProcessWithLogonW, CreateProcessAsUser (a sign-in service) always refuse.
  */
 #include <ctype.h>
@@ -14,6 +16,7 @@
 #include <string.h>
 #include <strings.h>
 #include <unistd.h>
+#include <sys/wait.h>
 
 typedef struct { char *text; size_t len; } buffer;
 
@@ -217,3 +220,82 @@ int LogonUserW(void) { return 0; }
 int CreateProcessWithLogonW(void) { return 0; }
 int CreateProcessAsUser(void) { return 0; }
 int CreateProcessAsUserW(void) { return 0; }
+
+typedef struct { void *process; void *thread; int process_id; int thread_id; } PROCESS_INFORMATION;
+
+/* Splits a Windows command line: arguments by spaces, "..." quoted. */
+static char **split_command_line(const char *line, int *count)
+{
+    char **argv = calloc(strlen(line) + 3, sizeof(char *));
+    int n = 0;
+    const char *p = line;
+    while (*p)
+    {
+        while (*p == ' ' || *p == '\t') p++;
+        if (!*p) break;
+        buffer arg = { NULL, 0 };
+        append(&arg, "", 0);
+        int quoted = 0;
+        for (; *p && (quoted || (*p != ' ' && *p != '\t')); p++)
+        {
+            if (*p == '"') quoted = !quoted;
+            else append(&arg, p, 1);
+        }
+        argv[n++] = arg.text;
+    }
+    *count = n;
+    return argv;
+}
+
+int CreateProcess(const char *application, const char *command_line, void *process_attributes, void *thread_attributes,
+                  int inherit_handles, int creation_flags, void *environment, const char *current_directory,
+                  void *startup_info, PROCESS_INFORMATION *info)
+{
+    int count;
+    char **args = split_command_line(command_line ? command_line : application, &count);
+    if (count == 0) return 0;
+    size_t len = strlen(args[0]);
+    int mono = len > 4 && strcasecmp(args[0] + len - 4, ".exe") == 0;
+    char **argv = calloc(count + 2, sizeof(char *));
+    int a = 0;
+    if (mono) argv[a++] = "mono";
+    for (int i = 0; i < count; i++) argv[a++] = args[i];
+    int pipe_fd[2];
+    if (pipe(pipe_fd) != 0) return 0;
+    /* Started twice removed, so it never stays behind as a zombie of the caller. */
+    pid_t child = fork();
+    if (child == 0)
+    {
+        setsid();
+        pid_t grandchild = fork();
+        if (grandchild == 0)
+        {
+            close(pipe_fd[0]);
+            close(pipe_fd[1]);
+            if (current_directory && chdir(current_directory) != 0) _exit(127);
+            execvp(argv[0], argv);
+            _exit(127);
+        }
+        if (write(pipe_fd[1], &grandchild, sizeof grandchild) != sizeof grandchild) _exit(1);
+        _exit(0);
+    }
+    close(pipe_fd[1]);
+    pid_t pid = -1;
+    if (child > 0)
+    {
+        if (read(pipe_fd[0], &pid, sizeof pid) != sizeof pid) pid = -1;
+        waitpid(child, NULL, 0);
+    }
+    close(pipe_fd[0]);
+    for (int i = 0; i < count; i++) free(args[i]);
+    free(args);
+    free(argv);
+    if (pid <= 0) return 0;
+    memset(info, 0, sizeof *info);
+    info->process_id = pid;
+    return 1;
+}
+int CreateProcessA(const char *a, const char *c, void *pa, void *ta, int ih, int cf, void *e, const char *d, void *si, PROCESS_INFORMATION *pi)
+{ return CreateProcess(a, c, pa, ta, ih, cf, e, d, si, pi); }
+
+int CloseHandle(void *handle) { return 1; }

@@ -58,8 +58,9 @@ namespace SYNEBEX_Service.Tests
             return rows;
         }
 
-        /// <summary>Runs the program until it ends by itself; returns its exit code.</summary>
-        public int Run(int seconds = 60)
+        /// <summary>Runs the program until it ends by itself (else, with endsByItself false, until
+        /// seconds have passed); returns its exit code.</summary>
+        public int Run(int seconds = 60, bool endsByItself = true)
         {
             var start = new ProcessStartInfo("mono", "SYNEBEX_Service.exe") { WorkingDirectory = Folder, UseShellExecute = false };
             start.EnvironmentVariables["MONO_IOMAP"] = "all";
@@ -68,6 +69,7 @@ namespace SYNEBEX_Service.Tests
                 if (!process.WaitForExit(seconds * 1000))
                 {
                     process.Kill();
+                    if (!endsByItself) return -1;
                     throw new TimeoutException("SYNEBEX_Service did not end. Log:\n" + Log);
                 }
                 return process.ExitCode;

@@ -85,10 +85,9 @@ namespace SYNEBEX_Service.Tests
                 Directory.CreateDirectory(Path.Combine(installation.Folder, "NewDevices"));
                 string file = Path.Combine(installation.Folder, "NewDevices", "scan.txt");
                 File.WriteAllText(file, "x;SN9;printer9.example.local\nnot;a device\nx;;empty\n");
-                // The device goes on with its workflow, and nothing else is left: the service ends.
-                File.WriteAllText(Path.Combine(installation.Folder, "LCMCommands", "Onboarding.mlc"), "[SSLWorkflow]\nElements=1\n1=end\n");
                 installation.Sql(Device + "('keep', 'keep', 'S0', '', 1, 0, datetime('now', 'localtime'))");
-                Assert.Equal(0, installation.Run());
+                // The new device then goes on to read its certificates through WS2.
+                installation.Run(8, endsByItself: false);
                 var added = installation.Devices().Single(d => (string)d["CommonName"] == "printer9.example.local");
                 Assert.Equal("SN9", added["SerialNumber"]);
                 Assert.Equal("Onboarding", added["CommandFile"]);
@@ -146,6 +145,72 @@ namespace SYNEBEX_Service.Tests
                 Assert.Equal(6L, devices[1]["Status"]);
                 Assert.Contains("<59>SYNEBEX failed certificate enrollment for device 'fail'.", installation.SysLogMessages());
             }
+        }
+
+        [Fact]
+        public void AutoEMCImport_AddsTheDevicesOfTheGroupsFilter()
+        {
+            string emc = Path.Combine(Path.GetTempPath(), "emc-" + Guid.NewGuid().ToString("N") + ".db");
+            using (var connection = new System.Data.SQLite.SQLiteConnection("Data Source=" + emc))
+            {
+                connection.Open();
+                new System.Data.SQLite.SQLiteCommand("CREATE TABLE SYS_DeviceGroups (Name TEXT, FilterJson TEXT); CREATE TABLE SYS_Devices (HostName TEXT, SerialNumber TEXT, Model TEXT);"
+                    + "INSERT INTO SYS_DeviceGroups VALUES ('Office', '[{\"Field\":\"HostName\",\"Operator\":\"StartsWith\",\"Value\":\"prn\"},{\"Field\":\"Model\",\"Operator\":\"Contains\",\"Value\":\"ADV\"}]');"
+                    + "INSERT INTO SYS_Devices VALUES ('prn1.example.local', 'E1', 'iR-ADV C5840'), ('prn2.example.local', 'E2', 'LBP 352'), ('scan1.example.local', 'E3', 'iR-ADV C3830');", connection).ExecuteNonQuery();
+            }
+            try
+            {
+                using (var installation = new ServiceInstallation("[AutoEMCImport]\nUseAutoEMCImport=1\nEMCConnectionString=" + emc + "\nEMCGroup1Name=Office\nEMCGroup1CommandFile=Default\n[Settings]\nReadIntervalDays=100\n"))
+                {
+                    // The imported device then goes on to read its certificates through WS2.
+                    installation.Run(8, endsByItself: false);
+                    var device = installation.Devices().Single();
+                    Assert.Equal("prn1.example.local", device["CommonName"]);
+                    Assert.Equal("E1", device["SerialNumber"]);
+                    Assert.Equal("Default", device["CommandFile"]);
+                    Assert.Contains("Imported 1 device(s) from EMC group 'Office'.", installation.Log);
+                }
+            }
+            finally { File.Delete(emc); }
+        }
+
+        [Fact]
+        public void StatusMail_GoesToTheSmtpServerOfMailClientIni()
+        {
+            var smtp = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            smtp.Start();
+            var received = System.Threading.Tasks.Task.Run(() =>
+            {
+                using (var client = smtp.AcceptTcpClient())
+                using (var stream = client.GetStream())
+                using (var reader = new StreamReader(stream))
+                using (var writer = new StreamWriter(stream) { AutoFlush = true, NewLine = "\r\n" })
+                {
+                    var mail = new System.Text.StringBuilder();
+                    writer.WriteLine("220 sink");
+                    for (string line; (line = reader.ReadLine()) != null;)
+                    {
+                        mail.AppendLine(line);
+                        if (line.StartsWith("DATA")) writer.WriteLine("354 go on");
+                        else if (line == "." ) writer.WriteLine("250 queued");
+                        else if (line.StartsWith("QUIT")) { writer.WriteLine("221 bye"); break; }
+                        else if (line.StartsWith("EHLO") || line.StartsWith("HELO") || line.StartsWith("MAIL") || line.StartsWith("RCPT")) writer.WriteLine("250 ok");
+                    }
+                    return mail.ToString();
+                }
+            });
+            using (var installation = new ServiceInstallation("[Settings]\nReadIntervalDays=100\n"))
+            {
+                File.WriteAllText(Path.Combine(installation.Folder, "MailClient.ini"), "[Mail]\nEnableWarningMails=1\nServer=127.0.0.1\nPort="
+                    + ((System.Net.IPEndPoint)smtp.LocalEndpoint).Port + "\nFrom=synebex@example.local\nTo=admin@example.local\n");
+                installation.Sql(Device + "('late', 'late', 'S1', '', 1, 1, datetime('now', '-10 days'))");
+                Assert.Equal(0, installation.Run());
+                Assert.True(received.Wait(5000), installation.Log);
+                Assert.Contains("RCPT TO:<admin@example.local>", received.Result);
+                Assert.Contains("Common name: late", received.Result);
+                Assert.Contains("Mail with Warning for device late sent successfully.", installation.Log);
+            }
+            smtp.Stop();
         }
     }
 }
