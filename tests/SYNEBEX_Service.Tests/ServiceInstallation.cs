@@ -31,9 +31,33 @@ namespace SYNEBEX_Service.Tests
             foreach (string file in Directory.GetFiles(Path.Combine(repo, "out")).Where(f => !f.EndsWith(".ini") && !f.EndsWith(".db")))
                 File.Copy(file, Path.Combine(Folder, Path.GetFileName(file)));
             File.Copy(Path.Combine(repo, "install", "SYNEBEX.db"), Db);
+            Directory.CreateDirectory(Path.Combine(Folder, "OpenSSL"));
+            foreach (string file in Directory.GetFiles(Path.Combine(repo, "out", "OpenSSL")))
+                File.Copy(file, Path.Combine(Folder, "OpenSSL", Path.GetFileName(file)));
+            Directory.CreateDirectory(Path.Combine(Folder, "LCMCertificates"));
             File.WriteAllText(Path.Combine(Folder, "SYNEBEX_Service.ini"), settings + "\n[Settings]\nLogging=1\n[Development]\nCodeIntegrityVerification=Disabled\n[SysLog]\nSysLogServer=127.0.0.1\nSysLogPort="
                 + ((IPEndPoint)SysLog.Client.LocalEndPoint).Port + "\nStartStopService=6\nAddedDevice=6\nServiceError=3\nExceededMaxDaysSinceLastContact=4\nEnrollmentError=3\n");
             SysLog.Client.ReceiveTimeout = 200;
+        }
+
+        /// <summary>Makes the local CA in CA_JALNOLIO as the README says.</summary>
+        public void CreateCa()
+        {
+            string ca = Path.Combine(Folder, "CA_JALNOLIO");
+            Directory.CreateDirectory(ca);
+            OpenSsl(ca, "req -x509 -newkey rsa:2048 -sha256 -days 3650 -subj /CN=JALNOLIO-CA -keyout ca-key.pem -out ca-root.pem -passout pass:KEY_PASSWORD_PLACEHOLDER");
+            OpenSsl(ca, "genrsa -out certificate-key2048.pem 2048");
+        }
+
+        public string OpenSsl(string folder, string arguments)
+        {
+            var start = new ProcessStartInfo("openssl", arguments) { WorkingDirectory = folder, UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+            using (Process process = Process.Start(start))
+            {
+                string output = process.StandardOutput.ReadToEnd() + process.StandardError.ReadToEnd();
+                process.WaitForExit();
+                return output;
+            }
         }
 
         public void Sql(string sql)
