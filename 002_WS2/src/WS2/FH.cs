@@ -1586,6 +1586,83 @@ namespace WS2
                     .Replace("\n", "\\n");
         }
 
+
+        /// <summary>
+        /// The first load of a device's start page: false when it cannot be reached; true otherwise,
+        /// a 401 page included, so that the basic-auth retry can run. The page then settles.
+        /// </summary>
+        public static async Task<bool> NavigateInitialAndStabilizeAsync(IPage page, string url, int timeoutMs, int settleMs, int pollIntervalMs)
+        {
+            try
+            {
+                if (!await NavigateAndWaitAsync(page, url, timeoutMs)) return false;
+            }
+            catch (PlaywrightException)
+            {
+                return false;
+            }
+            catch (TimeoutException)
+            {
+                return false;
+            }
+            await Task.Delay(pollIntervalMs);
+            await StabilizePageAsync(page, settleMs + pollIntervalMs, waitForNetworkIdle: false);
+            return true;
+        }
+
+        /// <summary>The HTML as the page has it: the whole document, or only the body.</summary>
+        public static async Task<string> GetInnerHTMLAsync(IPage page, bool requireEntireDocument)
+        {
+            return requireEntireDocument ? await GetHTMLAsync(page, ToLower: false) : await GetInnerHTMLAsync(page, ToLower: false);
+        }
+
+        /// <summary>The body HTML as the page has it, read after a delay and, if asked, once rendering settled.</summary>
+        public static async Task<string> GetInnerHTMLAsync(IPage page, int initialDelayMs, bool forceRenderCheck, bool ToLower = false)
+        {
+            await Task.Delay(initialDelayMs);
+            if (forceRenderCheck) await StabilizePageAsync(page, waitForNetworkIdle: false);
+            return await GetInnerHTMLAsync(page, ToLower: ToLower);
+        }
+
+        /// <summary>Waits initialDelayMs, then polls as WaitForUrlAsync does.</summary>
+        public static async Task<bool> WaitForUrlAsync(IPage page, string urlPart, int initialDelayMs, int pollIntervalMs, int timeoutMs = 10000)
+        {
+            await Task.Delay(initialDelayMs);
+            return await WaitForUrlAsync(page, urlPart, timeoutMs, pollIntervalMs);
+        }
+
+        /// <summary>Waits initialDelayMs, then polls as WaitUntilUrlNotContainsAsync does.</summary>
+        public static async Task<bool> WaitUntilUrlNotContainsAsync(IPage page, string forbiddenPart, int initialDelayMs, int pollIntervalMs, int timeoutMs = 10000)
+        {
+            await Task.Delay(initialDelayMs);
+            return await WaitUntilUrlNotContainsAsync(page, forbiddenPart, timeoutMs, pollIntervalMs);
+        }
+
+        /// <summary>StabilizePageAsync that, when asked, also waits for the page's scripts and requests to go idle.</summary>
+        public static Task<bool> StabilizePageAsync(IPage page, int timeoutMs, bool requireFrameworkSettle)
+        {
+            return StabilizePageAsync(page, timeoutMs, waitForNetworkIdle: requireFrameworkSettle);
+        }
+
+        /// <summary>
+        /// Fills the form's fields (select values are fields too) and submits it, waiting up to
+        /// navTimeoutMs for the landing page when clickAndWaitNav; with failSilently a failure is
+        /// swallowed. scopeSelector: the callers name none, and the form is found by its name.
+        /// </summary>
+        public static async Task FillAndSubmitFormWithOptionsAndWaitAsync(IPage page, string formName, Dictionary<string, string> fields,
+            Dictionary<string, string> selectValues = null, string scopeSelector = null, bool clickAndWaitNav = true, int navTimeoutMs = 15000, bool failSilently = false)
+        {
+            var values = new Dictionary<string, string>(fields);
+            foreach (var select in selectValues ?? new Dictionary<string, string>()) values[select.Key] = select.Value;
+            try
+            {
+                await FillAndSubmitFormWithOptionsAndWaitAsync(page, formName, values, new Dictionary<string, bool>(), new string[0],
+                    timeoutMs: navTimeoutMs, waitLandingpage: clickAndWaitNav);
+            }
+            catch (Exception) when (failSilently)
+            {
+            }
+        }
     }
 
 

@@ -434,8 +434,8 @@ namespace WS2
 		public IniFile(string INIPath)
 		{
 			path = INIPath;
-			// The path must contain a backslash, and its folder is created if missing.
-			System.IO.Directory.CreateDirectory(path.Substring(0, path.LastIndexOf("\\")));
+			// Its folder is created if missing.
+			System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(path));
 		} 
 
 		// Write to INI file

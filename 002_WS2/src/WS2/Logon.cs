@@ -1,3 +1,4 @@
+using OtpNet;
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;

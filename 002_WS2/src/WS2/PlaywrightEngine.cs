@@ -37,14 +37,14 @@ namespace WS2
         public IntPtr BrowserWindowHandle { get; private set; } = IntPtr.Zero;
         public string DebugUserDataDir { get; private set; }
 
-        public static async Task<PlaywrightEngine> StartAsync(bool debugVisible, Form parentForm = null)
+        public static async Task<PlaywrightEngine> StartAsync(bool visible, Form owner = null)
         {
             CleanupStaleTempProfiles();
 
             var engine = new PlaywrightEngine();
-            bool effectiveVisible = debugVisible;
+            bool effectiveVisible = visible;
 
-            if (debugVisible)
+            if (visible)
             {
                 try
                 {
@@ -72,11 +72,11 @@ namespace WS2
                 int appW = 1200;
                 int appH = 900;
 
-                if (effectiveVisible && parentForm != null)
+                if (effectiveVisible && owner != null)
                 {
-                    winX = parentForm.Left + parentForm.Width - 15;
-                    winY = parentForm.Top;
-                    appH = parentForm.Height;
+                    winX = owner.Left + owner.Width - 15;
+                    winY = owner.Top;
+                    appH = owner.Height;
                 }
 
                 if (effectiveVisible)
@@ -373,7 +373,7 @@ namespace WS2
             WinApi.ShowWindow(BrowserWindowHandle, WinApi.SW_RESTORE);
         }
 
-        public void MoveBrowserNextTo(Form parent, int offsetPx = 2, int widthPx = 1200)
+        public void MoveBrowserNextTo(Form parent, int offsetPx = 2, int browserWidth = 1200)
         {
             if (parent == null) return;
             if (!IsVisible) return;
@@ -384,7 +384,7 @@ namespace WS2
 
             int x = b.Right + offsetPx;
             int y = b.Top;
-            int w = widthPx;
+            int w = browserWidth;
             int h = b.Height;
 
             WinApi.MoveWindow(BrowserWindowHandle, x, y, w, h, true);
