@@ -212,5 +212,21 @@ namespace SYNEBEX_Service.Tests
             }
             smtp.Stop();
         }
+
+        [Fact]
+        public void Workflow_WaitThenManualInstall()
+        {
+            using (var installation = new ServiceInstallation("[Settings]\nManualInstallCertificateValidityMonths=12\n"))
+            {
+                File.WriteAllText(Path.Combine(installation.Folder, "LCMCommands", "Manual.mlc"), "[SSLWorkflow]\nElements=3\n1=Wait 0m\n2=ManualInstall\n3=end\n[SSLCertificateRequirements]\nIssuedBy=x\n");
+                installation.Sql(Device + "('h1', 'cn1', 'S1', 'Manual', 1, 0, datetime('now', 'localtime'))");
+                Assert.Equal(0, installation.Run());
+                var device = installation.Devices().Single();
+                Assert.Equal(7L, device["Status"]);
+                Assert.Equal(0L, device["Auto"]);
+                Assert.StartsWith(System.DateTime.Today.AddMonths(12).ToString("yyyy-MM-dd"), (string)device["CertDateTLS"]);
+                Assert.Contains("Starting Wait 0m for device 'cn1'...", installation.Log);
+            }
+        }
     }
 }
