@@ -4,7 +4,7 @@
 It serves, on 127.0.0.1 only, the Remote UI pages WS2's code for that family expects: the login form,
 the portal page with the serial number, /cctrlset.cgi, the key list /keymanage.cgi (disp_KeyInfo) and
 each key's certificate details. It keeps its state in a folder: its keys (key.pem, cert.pem) and which
-one serves TLS (usage 1) and 802.1X (usage 16). The certificates are real, made with openssl.
+one serves TLS (usage 1) and 802.1X (usage 16); a key whose CSR waits for its certificate has usage 128. The certificates are real, made with openssl.
 Every page may be asked for below /rps as well, and nothing it names is missing.
 
 Usage: lbp_device.py PORT PASSWORD STATE_FOLDER
@@ -12,6 +12,7 @@ Usage: lbp_device.py PORT PASSWORD STATE_FOLDER
 import json
 import os
 import secrets
+import shutil
 import subprocess
 import sys
 import urllib.parse
@@ -45,7 +46,9 @@ def save_keys(keys):
 
 
 def certificate(key_id):
-    """Serial, validity and issuer of a key's certificate."""
+    """Serial, validity and issuer of a key's certificate (empty for a key whose CSR waits)."""
+    if not os.path.exists(os.path.join(STATE, str(key_id), "cert.pem")):
+        return "", "", "", ""
     text = openssl("x509", "-in", os.path.join(STATE, str(key_id), "cert.pem"), "-noout", "-serial", "-startdate",
                    "-enddate", "-issuer", "-nameopt", "multiline")
     lines = text.splitlines()
@@ -90,9 +93,67 @@ class Handler(BaseHTTPRequestHandler):
         path = url.path[4:] if url.path.startswith("/rps") else url.path
         return path.strip("/"), dict(urllib.parse.parse_qsl(url.query))
 
+    def key_list(self):
+        rows = "".join("<tr><td><script>disp_KeyInfo(%d,'%s',%d,1)</script>%s</td></tr>" % (
+            k["id"], k["name"], k["usage"], "<a href='javascript:viewPropCsr(%d)'>CSR</a>" % k["id"] if k["usage"] == 128 else "")
+            for k in load_keys())
+        script = ("function disp_KeyInfo(id, name, usage, n) { document.write(\"<a href=\\\"javascript:load_certdetail(\" + id + \")\\\">\" + name + \"</a>\"); }"
+                  "function load_certdetail(id) { location.href = 'keydetail.cgi?KeyID=' + id; }"
+                  "function viewPropCsr(id) { location.href = 'keydetail.cgi?KeyID=' + id; }")
+        return self.reply(page("Key and Certificate Settings", "<table>%s</table>" % rows, script))
+
+    def new_key(self, query):
+        """Makes a key and its CSR; the key waits (usage 128) for the certificate signed for it."""
+        keys = load_keys()
+        key_id = max(k["id"] for k in keys) + 1
+        folder = os.path.join(STATE, str(key_id))
+        shutil.rmtree(folder, ignore_errors=True)  # what a deleted key left
+        os.makedirs(folder)
+        subject = "".join("/%s=%s" % (name, query[field]) for name, field in
+                          [("C", "CertCountry"), ("ST", "CertState"), ("L", "CertLocation"), ("O", "CertOrg"),
+                           ("OU", "CertOrgUnit"), ("CN", "CertShareName")] if query.get(field))
+        openssl("req", "-new", "-newkey", "rsa:2048", "-nodes", "-subj", subject or "/CN=" + MODEL,
+                "-keyout", os.path.join(folder, "key.pem"), "-out", os.path.join(folder, "csr.pem"))
+        keys.append({"id": key_id, "name": query.get("KeyName", "Key%d" % key_id), "usage": 128})
+        save_keys(keys)
+        with open(os.path.join(folder, "csr.pem")) as f:
+            return self.reply(page("Key and Certificate Settings", "<textarea name='csr' rows='20' cols='70'>%s</textarea>" % f.read()))
+
+    def install_certificate(self, body):
+        """The multipart upload of the certificate signed for a pending CSR (its delimiters lack the leading --)."""
+        boundary = self.headers["Content-Type"].split("boundary=")[1].strip('"').encode()
+        fields = {}
+        for part in body.split(boundary)[1:]:
+            head, _, value = part.partition(b"\r\n\r\n")
+            if b"name=" in head:
+                name = head.split(b'name="')[1].split(b'"')[0].decode()
+                fields[name] = value.rsplit(b"\r\n", 1)[0].rstrip(b"-")
+        key_id = int(fields["KeyID"])
+        folder = os.path.join(STATE, str(key_id))
+        with open(os.path.join(folder, "upload.pem"), "wb") as f:
+            f.write(fields["CsrFile"])
+        key_modulus = openssl("rsa", "-in", os.path.join(folder, "key.pem"), "-noout", "-modulus")
+        upload = os.path.join(folder, "upload.pem")
+        try:
+            cert_modulus = openssl("x509", "-in", upload, "-noout", "-modulus")
+        except subprocess.CalledProcessError:  # a DER certificate
+            openssl("x509", "-inform", "der", "-in", upload, "-out", upload)
+            cert_modulus = openssl("x509", "-in", upload, "-noout", "-modulus")
+        keys = load_keys()
+        if key_modulus == cert_modulus:
+            os.replace(os.path.join(folder, "upload.pem"), os.path.join(folder, "cert.pem"))
+            for key in keys:
+                if key["id"] == key_id:
+                    key["usage"] = 0
+            save_keys(keys)
+        return self.key_list()
+
     def do_POST(self):
         path, _ = self.route()
-        form = dict(urllib.parse.parse_qsl(self.rfile.read(int(self.headers.get("Content-Length", 0))).decode()))
+        body = self.rfile.read(int(self.headers.get("Content-Length", 0)))
+        if path == "keymanageCsrInst.cgi" and self.logged_in():
+            return self.install_certificate(body)
+        form = dict(urllib.parse.parse_qsl(body.decode()))
         if path == "login":
             if form.get("password") == PASSWORD:
                 session = secrets.token_hex(8)
@@ -112,11 +173,29 @@ class Handler(BaseHTTPRequestHandler):
         if path == "cctrlset.cgi":
             return self.reply(page("Settings", "<a href='cctrlset.cgi'>Device Control</a> <a href='keymanage.cgi'>Key and Certificate Settings</a>"))
         if path == "keymanage.cgi":
-            rows = "".join("<tr><td><script>disp_KeyInfo(%d,'%s',%d,1)</script></td></tr>" % (k["id"], k["name"], k["usage"])
-                           for k in load_keys())
-            script = ("function disp_KeyInfo(id, name, usage, n) { document.write(\"<a href=\\\"javascript:load_certdetail(\" + id + \")\\\">\" + name + \"</a>\"); }"
-                      "function load_certdetail(id) { location.href = 'keydetail.cgi?KeyID=' + id; }")
-            return self.reply(page("Key and Certificate Settings", "<table>%s</table>" % rows, script))
+            if query.get("Action") == "GO_KEY_KEYDEL":
+                save_keys([k for k in load_keys() if str(k["id"]) != query.get("KeyID")])
+            return self.key_list()
+        if path == "keymanageCsrGen.cgi" and query.get("Action") == "SET_NEWKEY":
+            return self.new_key(query)
+        if path == "secruiedit.cgi":
+            if query.get("Action") == "SET_RUISECU":
+                with open(os.path.join(STATE, "tls"), "w") as f:
+                    f.write(query.get("UseRemoteUiSsl", "0"))
+            state = open(os.path.join(STATE, "tls")).read() if os.path.exists(os.path.join(STATE, "tls")) else "1"
+            return self.reply(page("TLS Settings", "<div id='contents'><div class='ContentModule'><div class='ContentOperation'>"
+                                   "<fieldset><input type='button' value='Edit'></fieldset></div></div></div>",
+                                   "function disp_onoff(v) {} disp_onoff(\"%s\");" % state).replace("</head><body>", "</head><body><script>disp_onoff(\"%s\");</script>" % state))
+        if path == "netssl.cgi" and query.get("Action") == "GO_KEYSETUSE_SSL":
+            keys = load_keys()
+            for key in keys:
+                key["usage"] = (key["usage"] | 1) if str(key["id"]) == query.get("KeyID") else (key["usage"] & ~1)
+            save_keys(keys)
+            return self.key_list()
+        if path == "dsdevctrl.cgi" and query.get("CONTROL") == "HARD_RESET":
+            with open(os.path.join(STATE, "restarts"), "a") as f:
+                f.write("restart\n")
+            return self.reply(page("Device Control", "<p class='mainmessage'>The device is restarting.</p>"))
         if path == "keydetail.cgi":
             serial, start, end, issuer = certificate(int(query.get("KeyID", "0")))
             cells = ["<br>V3", "<br>" + serial, "<br>sha256WithRSAEncryption", "<br>RSA", "<br>" + start, "<br>" + end, issuer]

@@ -23,7 +23,8 @@ namespace WS2.Tests
             while (!File.Exists(Path.Combine(repo, "SyneBex.sln"))) repo = Path.GetDirectoryName(repo.TrimEnd('/'));
             Directory.CreateDirectory(Folder);
             // The program's files are linked, not copied: the Playwright driver is large.
-            foreach (string entry in Directory.GetFileSystemEntries(Path.Combine(repo, "out")).Where(e => !e.EndsWith(".ini") && !e.EndsWith("Logs")))
+            string[] own = { "Logs", "LCMCertificates", "LCMCommands", "CA_JALNOLIO", "Temp", "SYNEBEX.db" };
+            foreach (string entry in Directory.GetFileSystemEntries(Path.Combine(repo, "out")).Where(e => !e.EndsWith(".ini") && !own.Contains(Path.GetFileName(e))))
                 Process.Start("ln", "-s \"" + entry + "\" \"" + Path.Combine(Folder, Path.GetFileName(entry)) + "\"").WaitForExit();
             DeviceState = Path.Combine(Folder, "device");
             _device = Process.Start(new ProcessStartInfo("python3", Path.Combine(repo, "stubs", "device", "lbp_device.py") + " 80 devpass " + DeviceState) { UseShellExecute = false });
@@ -33,7 +34,8 @@ namespace WS2.Tests
 
         public void Credentials(string lbpPassword)
         {
-            File.WriteAllText(Path.Combine(Folder, "WS2.ini"), "[Settings]\nUseChromiumHeadless=1\nChromiumHeadlessPath=/usr/bin/chromium\nLogging=1\n[Credentials]\nLBPRuiPass="
+            Directory.CreateDirectory(Path.Combine(Folder, "LCMCertificates"));
+            File.WriteAllText(Path.Combine(Folder, "WS2.ini"), "[Settings]\nCertificateBasePath=" + Path.Combine(Folder, "LCMCertificates") + "\nUseChromiumHeadless=1\nChromiumHeadlessPath=/usr/bin/chromium\nLogging=1\n[Credentials]\nLBPRuiPass="
                 + AlvaBex.Encryption.EncryptS(lbpPassword, WS2.Globals.PL()) + "\n");
         }
 
@@ -52,6 +54,8 @@ namespace WS2.Tests
                 : null;
         }
 
+        public string Keys => File.ReadAllText(Path.Combine(DeviceState, "keys.json"));
+
         public string Log => File.ReadAllText(Directory.GetFiles(Path.Combine(Folder, "Logs"), "DebugLog*").Single());
 
         public void Dispose()
@@ -62,36 +66,74 @@ namespace WS2.Tests
         }
     }
 
-    public class WS2Tests : IClassFixture<Ws2Installation>
+    public class WS2Tests
     {
-        readonly Ws2Installation _ws2;
-
-        public WS2Tests(Ws2Installation ws2) { _ws2 = ws2; }
+        static string OpenSsl(string folder, string arguments)
+        {
+            var start = new ProcessStartInfo("openssl", arguments) { WorkingDirectory = folder, UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+            using (Process process = Process.Start(start))
+            {
+                string output = process.StandardOutput.ReadToEnd() + process.StandardError.ReadToEnd();
+                process.WaitForExit();
+                return output;
+            }
+        }
 
         [Fact]
         public void Logon_RightAndWrongCredentials_AndNoDevice()
         {
-            _ws2.Credentials("devpass");
-            Assert.Null(_ws2.Run("01;0;Debug;127.0.0.1"));
-            Assert.Contains("Login successful.", _ws2.Log);
+            using (var ws2 = new Ws2Installation())
+            {
+                ws2.Credentials("devpass");
+                Assert.Null(ws2.Run("01;0;Debug;127.0.0.1"));
+                Assert.Contains("Login successful.", ws2.Log);
 
-            _ws2.Credentials("wrong");
-            Assert.Equal("Error. Login failure.", _ws2.Run("01;0;GetActiveCertificates;127.0.0.1"));
-            Assert.Equal("Error. Offline.", _ws2.Run("01;0;GetActiveCertificates;127.0.0.2"));
+                ws2.Credentials("wrong");
+                Assert.Equal("Error. Login failure.", ws2.Run("01;0;GetActiveCertificates;127.0.0.1"));
+                Assert.Equal("Error. Offline.", ws2.Run("01;0;GetActiveCertificates;127.0.0.2"));
+            }
         }
 
         [Fact]
         public void GetActiveCertificates_ReportsTheDevicesCertificates()
         {
-            _ws2.Credentials("devpass");
-            string result = _ws2.Run("01;0;GetActiveCertificates;127.0.0.1");
+            using (var ws2 = new Ws2Installation())
+            {
+                ws2.Credentials("devpass");
+                string result = ws2.Run("01;0;GetActiveCertificates;127.0.0.1");
 
-            var openssl = Process.Start(new ProcessStartInfo("openssl", "x509 -in " + Path.Combine(_ws2.DeviceState, "1", "cert.pem") + " -noout -serial -startdate -enddate")
-            { UseShellExecute = false, RedirectStandardOutput = true });
-            var fields = openssl.StandardOutput.ReadToEnd().Split('\n').Where(l => l.Contains("=")).ToDictionary(l => l.Split('=')[0], l => l.Split('=')[1]);
-            Func<string, string> date = d => DateTime.ParseExact(string.Join(" ", d.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries).Take(4)), "MMM d HH:mm:ss yyyy", null).ToString("yyyy-MM-dd");
-            Assert.Equal("Success,TLS:default key#" + fields["serial"].ToLowerInvariant() + "#" + date(fields["notBefore"]) + "#" + date(fields["notAfter"])
-                + "#lbp352|802.1X:-####|LBP352|XYZ01234|1", result);
+                var fields = OpenSsl(ws2.DeviceState, "x509 -in 1/cert.pem -noout -serial -startdate -enddate").Split('\n').Where(l => l.Contains("=")).ToDictionary(l => l.Split('=')[0], l => l.Split('=')[1]);
+                Func<string, string> date = d => DateTime.ParseExact(string.Join(" ", d.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries).Take(4)), "MMM d HH:mm:ss yyyy", null).ToString("yyyy-MM-dd");
+                Assert.Equal("Success,TLS:default key#" + fields["serial"].ToLowerInvariant() + "#" + date(fields["notBefore"]) + "#" + date(fields["notAfter"])
+                    + "#lbp352|802.1X:-####|LBP352|XYZ01234|1", result);
+            }
+        }
+
+        [Fact]
+        public void RequestCsr_InstallCertificateFromCsr_ActivateSslCertificate()
+        {
+            using (var ws2 = new Ws2Installation())
+            {
+                ws2.Credentials("devpass");
+                string certs = Path.Combine(ws2.Folder, "LCMCertificates");
+                Assert.Equal("Successfully requested CSR.", ws2.Run("01;0;RequestCSR;127.0.0.1;prn1.csr;prn1.example.local#DE#BY#Town#Example#IT"));
+                // A second request replaces the pending one.
+                Assert.Equal("Successfully requested CSR.", ws2.Run("01;0;RequestCSR;127.0.0.1;prn1.csr;prn1.example.local#DE#BY#Town#Example#IT"));
+                Assert.Single(ws2.Keys.Split(new[] { "\"usage\": 128" }, StringSplitOptions.None).Skip(1));
+                Assert.Contains("subject=C = DE, ST = BY, L = Town, O = Example, OU = IT, CN = prn1.example.local", OpenSsl(certs, "req -in prn1.csr -noout -subject"));
+
+                OpenSsl(certs, "req -x509 -newkey rsa:2048 -nodes -days 30 -subj /CN=TestCA -keyout ca.key -out ca.pem");
+                OpenSsl(certs, "x509 -req -in prn1.csr -CA ca.pem -CAkey ca.key -CAcreateserial -days 30 -outform der -out prn1.cer");
+                Assert.Equal("Successfully installed certificate from CSR.", ws2.Run("01;0;InstallCertificateFromCSR;127.0.0.1;prn1.cer"));
+                Assert.DoesNotContain("\"usage\": 128", ws2.Keys);
+
+                string name = "prn1_" + DateTime.Now.ToString("yyMMdd");
+                Assert.Equal("Successfully activated SSL certficate.", ws2.Run("01;0;ActivateSSLCertificate;127.0.0.1;prn1.cer"));
+                Assert.Contains("{\"id\": 1, \"name\": \"Default Key\", \"usage\": 0}", ws2.Keys);
+                Assert.Contains("\"name\": \"" + name + "\", \"usage\": 1}", ws2.Keys);
+                Assert.StartsWith("Success,TLS:" + name + "#", ws2.Run("01;0;GetActiveCertificates;127.0.0.1"));
+                Assert.StartsWith("Error", ws2.Run("01;0;ActivateExistingSSLCertificate;127.0.0.1;nokey_010101"));
+            }
         }
     }
 }

@@ -548,7 +548,7 @@ namespace WS2
                 int pos = htm.IndexOf("'" + certName + "',");
                 if (pos > 0)
                 {
-                    iPos = htm.LastIndexOf("disp_KeyInfo", pos);
+                    iPos = htm.LastIndexOf("disp_KeyInfo", pos, StringComparison.OrdinalIgnoreCase);
                     if (iPos > 0)
                     {
                         // The first argument of the disp_KeyInfo call before the name is the KeyID

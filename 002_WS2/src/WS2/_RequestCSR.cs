@@ -365,7 +365,7 @@ namespace WS2
                 if (pos1 > 0)
                 {
                     Globals.WriteResult("RequestCSR", "deleting old CSR ...");
-                    var pos2 = content.LastIndexOf("disp_KeyInfo", pos1);
+                    var pos2 = content.LastIndexOf("disp_KeyInfo", pos1, StringComparison.OrdinalIgnoreCase);
                     if (pos2 > 0)
                     {
                         // The key id is the first argument of the last disp_KeyInfo( call before
