@@ -60,7 +60,7 @@ namespace WS2.Tests
 
         public void Dispose()
         {
-            _device.Kill();
+            if (!_device.HasExited) _device.Kill();
             _device.WaitForExit();
             Directory.Delete(Folder, true);
         }
