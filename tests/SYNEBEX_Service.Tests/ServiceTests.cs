@@ -228,5 +228,20 @@ namespace SYNEBEX_Service.Tests
                 Assert.Contains("Starting Wait 0m for device 'cn1'...", installation.Log);
             }
         }
+
+        [Fact]
+        public void LostWS2Process_IsClearedFromItsSlotAfterTheTimeout()
+        {
+            using (var installation = new ServiceInstallation("[Settings]\nProcessTimeOutMinutes=1\nReadIntervalDays=100\n"))
+            {
+                installation.Sql(Device + "('h1', 'cn1', 'S1', '', 1, 1, datetime('now', 'localtime'))");
+                installation.Sql("UPDATE LCMDevices SET CommandHandle=99999, ActualCommand='GetActiveCertificates', CommandStatus='in progress'");
+                File.WriteAllText(Path.Combine(installation.Folder, "WS2.ini"), "[Processes]\n01Handle=99999\n01Time=2000-01-01 00:00:00\n");
+                installation.Run(12, endsByItself: false);
+                Assert.Contains("Cleared process 01 in WS ini file due to timeout.", installation.Log);
+                Assert.Equal(0L, installation.Devices().Single()["CommandHandle"]);
+                Assert.DoesNotContain("01Handle=99999", File.ReadAllText(Path.Combine(installation.Folder, "WS2.ini")));
+            }
+        }
     }
 }

@@ -15,12 +15,14 @@ namespace WS2.Tests
     {
         public readonly string Folder = Path.Combine(Path.GetTempPath(), "synebex-ws2-" + Guid.NewGuid().ToString("N"));
         public readonly string DeviceState;
+        public readonly string Repo;
         readonly Process _device;
 
         public Ws2Installation()
         {
             string repo = AppDomain.CurrentDomain.BaseDirectory;
             while (!File.Exists(Path.Combine(repo, "SyneBex.sln"))) repo = Path.GetDirectoryName(repo.TrimEnd('/'));
+            Repo = repo;
             Directory.CreateDirectory(Folder);
             // The program's files are linked, not copied: the Playwright driver is large.
             string[] own = { "Logs", "LCMCertificates", "LCMCommands", "CA_JALNOLIO", "Temp", "SYNEBEX.db" };
@@ -133,6 +135,47 @@ namespace WS2.Tests
                 Assert.Contains("\"name\": \"" + name + "\", \"usage\": 1}", ws2.Keys);
                 Assert.StartsWith("Success,TLS:" + name + "#", ws2.Run("01;0;GetActiveCertificates;127.0.0.1"));
                 Assert.StartsWith("Error", ws2.Run("01;0;ActivateExistingSSLCertificate;127.0.0.1;nokey_010101"));
+            }
+        }
+
+        [Fact]
+        // The device is read first (GetActiveCertificates: its certificate is not from the CA), then the workflow runs.
+        public void Chain_SynebexServiceRunsAWholeWorkflowThroughWS2()
+        {
+            using (var ws2 = new Ws2Installation())
+            {
+                ws2.Credentials("devpass");
+                string folder = ws2.Folder, ca = Path.Combine(folder, "CA_JALNOLIO");
+                File.WriteAllText(Path.Combine(folder, "SYNEBEX_Service.ini"), "[Settings]\nLogging=1\n[Development]\nCodeIntegrityVerification=Disabled\n");
+                Directory.CreateDirectory(ca);
+                OpenSsl(ca, "req -x509 -newkey rsa:2048 -sha256 -days 3650 -subj /CN=JALNOLIO-CA -keyout ca-key.pem -out ca-root.pem -passout pass:KEY_PASSWORD_PLACEHOLDER");
+                Directory.CreateDirectory(Path.Combine(folder, "LCMCommands"));
+                File.WriteAllText(Path.Combine(folder, "LCMCommands", "Chain.mlc"), "[SSLWorkflow]\nElements=5\n1=RequestCSR\n2=SignJALNOLIO\n3=InstallCertificateFromCSR\n4=ActivateSSLCertificate\n5=end\n"
+                    + "[SSLCertificateRequirements]\nIssuedBy=jalnolio-ca\n[SSLCertificateRequest]\nC=DE\nO=Example\n");
+                File.Copy(Path.Combine(ws2.Repo, "install", "SYNEBEX.db"), Path.Combine(folder, "SYNEBEX.db"));
+                var db = new System.Data.SQLite.SQLiteConnection("Data Source=" + Path.Combine(folder, "SYNEBEX.db"));
+                db.Open();
+                new System.Data.SQLite.SQLiteCommand("INSERT INTO LCMDevices (HostName, CommonName, SerialNumber, CommandFile, Auto, Status, LastContact) VALUES ('127.0.0.1', 'prn1.example.local', 'S1', 'Chain', 1, 0, '2000-01-01')", db).ExecuteNonQuery();
+
+                var start = new ProcessStartInfo("mono", "SYNEBEX_Service.exe") { WorkingDirectory = folder, UseShellExecute = false };
+                start.EnvironmentVariables["MONO_IOMAP"] = "all";
+                using (Process service = Process.Start(start))
+                    Assert.True(service.WaitForExit(300000), File.ReadAllText(Path.Combine(folder, "Logs", "SYNEBEX_Service_Log.txt")));
+
+                string log = File.ReadAllText(Path.Combine(folder, "Logs", "SYNEBEX_Service_Log.txt"));
+                string name = "prn1_" + DateTime.Now.ToString("yyMMdd");
+                Assert.True(ws2.Keys.Contains("\"name\": \"" + name + "\", \"usage\": 1}"), ws2.Keys + "\n" + log);
+                Assert.Contains("Ended SSL certificate enrollment for device 'prn1.example.local'.", log);
+                using (var reader = new System.Data.SQLite.SQLiteCommand("SELECT Status, CertNameTLS, SerialNumber, ActualCommand FROM LCMDevices", db).ExecuteReader())
+                {
+                    Assert.True(reader.Read());
+                    Assert.Equal(7L, reader["Status"]);
+                    Assert.StartsWith("default key", (string)reader["CertNameTLS"]);
+                    Assert.Equal("XYZ01234", reader["SerialNumber"]);
+                    Assert.Equal("", reader["ActualCommand"]);
+                }
+                db.Close();
+                Assert.Contains("JALNOLIO-CA", OpenSsl(ws2.DeviceState, "x509 -in " + ws2.Keys.Split(new[] { "\"id\": " }, StringSplitOptions.None).Last().Split(',')[0] + "/cert.pem -noout -issuer"));
             }
         }
     }
