@@ -139,7 +139,40 @@ namespace WS2.Tests
         }
 
         [Fact]
+        public void EnableTls_DisableTls()
+        {
+            using (var ws2 = new Ws2Installation())
+            {
+                ws2.Credentials("devpass");
+                Assert.Equal("Successfully disabled TLS.", ws2.Run("01;0;DisableTLS;127.0.0.1"));
+                Assert.Equal("0", File.ReadAllText(Path.Combine(ws2.DeviceState, "tls")));
+                Assert.Equal("Successfully enabled TLS.", ws2.Run("01;0;EnableTLS;127.0.0.1"));
+                Assert.Equal("1", File.ReadAllText(Path.Combine(ws2.DeviceState, "tls")));
+            }
+        }
+
+        [Fact]
+        public void RemoveUnusedCertificates_KeepsTheKeysInUse()
+        {
+            using (var ws2 = new Ws2Installation())
+            {
+                ws2.Credentials("devpass");
+                string certs = Path.Combine(ws2.Folder, "LCMCertificates");
+                // An unused key with its certificate, then a pending CSR.
+                ws2.Run("01;0;RequestCSR;127.0.0.1;old.csr;old.example.local#DE#BY#Town#Example#IT");
+                OpenSsl(certs, "req -x509 -newkey rsa:2048 -nodes -days 30 -subj /CN=TestCA -keyout ca.key -out ca.pem");
+                OpenSsl(certs, "x509 -req -in old.csr -CA ca.pem -CAkey ca.key -CAcreateserial -days 30 -out old.cer");
+                ws2.Run("01;0;InstallCertificateFromCSR;127.0.0.1;old.cer");
+                ws2.Run("01;0;RequestCSR;127.0.0.1;new.csr;new.example.local#DE#BY#Town#Example#IT");
+                Assert.Equal(3, ws2.Keys.Split(new[] { "\"id\"" }, StringSplitOptions.None).Length - 1);
+
+                Assert.Equal("Successfully removed unused certificates.", ws2.Run("01;0;RemoveUnusedCertificates;127.0.0.1"));
+                Assert.Equal("[{\"id\": 1, \"name\": \"Default Key\", \"usage\": 1}]", ws2.Keys);
+            }
+        }
+
         // The device is read first (GetActiveCertificates: its certificate is not from the CA), then the workflow runs.
+        [Fact]
         public void Chain_SynebexServiceRunsAWholeWorkflowThroughWS2()
         {
             using (var ws2 = new Ws2Installation())

@@ -240,7 +240,7 @@ namespace WS2
                 {
                     Globals.WriteResult("RemoveUnusedCertificates", "deleting certificate ...");
 
-                    pos = c.LastIndexOf("disp_KeyInfo", pos2, System.StringComparison.Ordinal);
+                    pos = c.LastIndexOf("disp_KeyInfo", pos2, System.StringComparison.OrdinalIgnoreCase);
                     if (pos > -1)
                     {
                         // Get key number (first argument in disp_KeyInfo).
