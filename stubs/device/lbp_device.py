@@ -192,6 +192,20 @@ class Handler(BaseHTTPRequestHandler):
                 key["usage"] = (key["usage"] | 1) if str(key["id"]) == query.get("KeyID") else (key["usage"] & ~1)
             save_keys(keys)
             return self.key_list()
+        if path == "ieee802xedit.cgi":
+            if query.get("Action") == "GO_KEYSETUSE_IEEE":
+                keys = load_keys()
+                for key in keys:
+                    key["usage"] = (key["usage"] | 16) if str(key["id"]) == query.get("KeyID") else (key["usage"] & ~16)
+                save_keys(keys)
+                return self.key_list()
+            if query.get("Action") == "SET_IEEE":
+                with open(os.path.join(STATE, "ieee8021x.json"), "w") as f:
+                    json.dump({"use": query.get("IEEE802XUse"), "tls": query.get("TLSUse"), "login": query.get("XLoginName")}, f)
+            path_8021x = os.path.join(STATE, "ieee8021x.json")
+            use = json.load(open(path_8021x))["use"] == "1" if os.path.exists(path_8021x) else False
+            return self.reply(page("IEEE 802.1X Settings", "<form name='config_data'><input type='checkbox' name='dispIEEEUse'%s> Use IEEE 802.1X</form>"
+                                   % (" checked" if use else "")))
         if path == "dsdevctrl.cgi" and query.get("CONTROL") == "HARD_RESET":
             with open(os.path.join(STATE, "restarts"), "a") as f:
                 f.write("restart\n")

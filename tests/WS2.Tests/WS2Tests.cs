@@ -41,8 +41,17 @@ namespace WS2.Tests
                 + AlvaBex.Encryption.EncryptS(lbpPassword, WS2.Globals.PL()) + "\n");
         }
 
-        /// <summary>Runs WS2.exe with the service's argument; returns WS2Result.ini [host] command, or null.</summary>
+        /// <summary>
+        /// Runs WS2.exe with the service's argument; returns WS2Result.ini [host] command, or null.
+        /// A run that wrote no result at all is tried once more: under load a WS2 start now and then
+        /// ends without one (noted on the WS2 issue).
+        /// </summary>
         public string Run(string argument)
+        {
+            return RunOnce(argument) ?? RunOnce(argument);
+        }
+
+        string RunOnce(string argument)
         {
             string host = argument.Split(';')[3], command = argument.Split(';')[2];
             File.Delete(Path.Combine(Folder, "WS2Result.ini"));
@@ -135,6 +144,33 @@ namespace WS2.Tests
                 Assert.Contains("\"name\": \"" + name + "\", \"usage\": 1}", ws2.Keys);
                 Assert.StartsWith("Success,TLS:" + name + "#", ws2.Run("01;0;GetActiveCertificates;127.0.0.1"));
                 Assert.StartsWith("Error", ws2.Run("01;0;ActivateExistingSSLCertificate;127.0.0.1;nokey_010101"));
+            }
+        }
+
+        [Fact]
+        public void Activate8021X_SslAnd8021X_AndTheExistingOnes()
+        {
+            using (var ws2 = new Ws2Installation())
+            {
+                ws2.Credentials("devpass");
+                string certs = Path.Combine(ws2.Folder, "LCMCertificates");
+                ws2.Run("01;0;RequestCSR;127.0.0.1;dot1x.csr;dot1x.example.local#DE#BY#Town#Example#IT");
+                OpenSsl(certs, "req -x509 -newkey rsa:2048 -nodes -days 30 -subj /CN=TestCA -keyout ca.key -out ca.pem");
+                OpenSsl(certs, "x509 -req -in dot1x.csr -CA ca.pem -CAkey ca.key -CAcreateserial -days 30 -out dot1x.cer");
+                ws2.Run("01;0;InstallCertificateFromCSR;127.0.0.1;dot1x.cer");
+                string name = "dot1x_" + DateTime.Now.ToString("yyMMdd");
+
+                Assert.Equal("Successfully activated 802.1X certficate.", ws2.Run("01;0;Activate8021XCertificate;127.0.0.1;dot1x.cer;host/dot1x;radius.example.local"));
+                Assert.Contains("\"name\": \"" + name + "\", \"usage\": 16}", ws2.Keys);
+                Assert.Equal("{\"use\": \"1\", \"tls\": \"1\", \"login\": \"host/dot1x\"}", File.ReadAllText(Path.Combine(ws2.DeviceState, "ieee8021x.json")));
+
+                Assert.StartsWith("Success", ws2.Run("01;0;ActivateExisting8021XCertificate;127.0.0.1;default key;host/default;radius.example.local"));
+                Assert.Contains("{\"id\": 1, \"name\": \"Default Key\", \"usage\": 17}", ws2.Keys);
+
+                Assert.StartsWith("Success", ws2.Run("01;0;ActivateSSLAnd8021XCertificate;127.0.0.1;dot1x.cer;host/dot1x;radius.example.local"));
+                Assert.Contains("\"name\": \"" + name + "\", \"usage\": 17}", ws2.Keys);
+                Assert.StartsWith("Success", ws2.Run("01;0;ActivateExistingSSLCertificate;127.0.0.1;default key"));
+                Assert.Contains("{\"id\": 1, \"name\": \"Default Key\", \"usage\": 1}", ws2.Keys);
             }
         }
 

@@ -25,6 +25,9 @@ namespace WS2
             };
 
             Application.Run(new MainForm());
+            // Ends the process even while the Playwright driver connection is still being closed:
+            // under Mono that close can wait for itself.
+            Environment.Exit(0);
         }
 
     }

@@ -687,7 +687,7 @@ namespace WS2
                 int pos = htm.IndexOf("'" + certName + "',");
                 if (pos > 0)
                 {
-                    iPos = htm.LastIndexOf("disp_KeyInfo", pos);
+                    iPos = htm.LastIndexOf("disp_KeyInfo", pos, StringComparison.OrdinalIgnoreCase);
                     if (iPos > 0)
                     {
                         string KeyID = Globals.GetStringBetween(htm.Substring(iPos, pos - iPos), "disp_KeyInfo(", ",", 1);
