@@ -148,11 +148,63 @@ class Handler(BaseHTTPRequestHandler):
             save_keys(keys)
         return self.key_list()
 
+    def redirect(self, location):
+        self.send_response(303)
+        self.send_header("Location", location)
+        self.send_header("Content-Length", "0")
+        self.end_headers()
+
+    def temp_store(self, kind):
+        folder = os.path.join(STATE, kind + "_temp")
+        os.makedirs(folder, exist_ok=True)
+        return folder
+
+    def temp_list(self, cgi, kind, function):
+        names = sorted(os.listdir(self.temp_store(kind)))
+        rows = "".join("<tr><td><script>%s('%s')</script>%s</td></tr>" % (function, n, n) for n in names)
+        return self.reply(page("Temporary Store", "<table>%s</table>" % rows, "function %s(name) {}" % function))
+
+    def upload(self, body, kind, cgi):
+        """A standard multipart upload into the temporary store; then the store's list."""
+        boundary = b"--" + self.headers["Content-Type"].split("boundary=")[1].strip('"').encode()
+        fields = {}
+        for part in body.split(boundary)[1:]:
+            head, _, value = part.partition(b"\r\n\r\n")
+            if b'name="' in head:
+                fields[head.split(b'name="')[1].split(b'"')[0].decode()] = value[:-2] if value.endswith(b"\r\n") else value
+        name = os.path.basename(fields["FileName"].decode())
+        with open(os.path.join(self.temp_store(kind), name), "wb") as f:
+            f.write(fields["KeyFile"])
+        return self.redirect("/%s?Action=GET_KEYREG&FileName=%s" % (cgi, urllib.parse.quote(name)))
+
+    def register_pkcs12(self, query):
+        """Makes a key of the uploaded PKCS#12 file, opened with its password."""
+        source = os.path.join(self.temp_store("key"), os.path.basename(query.get("FileName", "")))
+        keys = load_keys()
+        key_id = max(k["id"] for k in keys) + 1
+        folder = os.path.join(STATE, str(key_id))
+        shutil.rmtree(folder, ignore_errors=True)
+        os.makedirs(folder)
+        password = "pass:" + query.get("KeyPasswd", "")
+        try:
+            openssl("pkcs12", "-in", source, "-passin", password, "-nokeys", "-clcerts", "-out", os.path.join(folder, "cert.pem"))
+            openssl("pkcs12", "-in", source, "-passin", password, "-nocerts", "-nodes", "-out", os.path.join(folder, "key.pem"))
+        except subprocess.CalledProcessError:
+            shutil.rmtree(folder)
+            return self.reply(page("Key and Certificate Settings", "<p>The password is wrong.</p>"))
+        keys.append({"id": key_id, "name": query.get("KeyName", "Key%d" % key_id), "usage": 0})
+        save_keys(keys)
+        return self.redirect("/keymanage.cgi")
+
     def do_POST(self):
         path, _ = self.route()
         body = self.rfile.read(int(self.headers.get("Content-Length", 0)))
         if path == "keymanageCsrInst.cgi" and self.logged_in():
             return self.install_certificate(body)
+        if path == "camanageinst.cgi" and self.logged_in():
+            return self.upload(body, "ca", "camanage.cgi")
+        if path == "keymanageinst.cgi" and self.logged_in():
+            return self.upload(body, "key", "keymanage.cgi")
         form = dict(urllib.parse.parse_qsl(body.decode()))
         if path == "login":
             if form.get("password") == PASSWORD:
@@ -172,6 +224,26 @@ class Handler(BaseHTTPRequestHandler):
             return self.reply(LOGIN)
         if path == "cctrlset.cgi":
             return self.reply(page("Settings", "<a href='cctrlset.cgi'>Device Control</a> <a href='keymanage.cgi'>Key and Certificate Settings</a>"))
+        if path == "camanage.cgi":
+            action, name = query.get("Action"), os.path.basename(query.get("FileName", ""))
+            if action == "GO_CA_INSTKEYDEL":
+                os.remove(os.path.join(self.temp_store("ca"), name))
+                return self.redirect("/camanage.cgi?Action=GET_KEYREG")
+            if action == "GO_INSTKEYREG":
+                os.makedirs(os.path.join(STATE, "ca"), exist_ok=True)
+                shutil.copy(os.path.join(self.temp_store("ca"), name), os.path.join(STATE, "ca", name))
+                return self.redirect("/camanage.cgi")
+            if action == "GET_KEYREG":
+                return self.temp_list("camanage.cgi", "ca", "disp_InstCAInfo")
+            names = sorted(os.listdir(os.path.join(STATE, "ca"))) if os.path.isdir(os.path.join(STATE, "ca")) else []
+            return self.reply(page("CA Certificate Settings", "<ul>%s</ul>" % "".join("<li>%s</li>" % n for n in names)))
+        if path == "keymanage.cgi" and query.get("Action") in ("GET_KEYREG", "GO_KEY_INSTKEYDEL", "SET_KEYPASSWD"):
+            if query["Action"] == "GO_KEY_INSTKEYDEL":
+                os.remove(os.path.join(self.temp_store("key"), os.path.basename(query.get("FileName", ""))))
+                return self.redirect("/keymanage.cgi?Action=GET_KEYREG")
+            if query["Action"] == "SET_KEYPASSWD":
+                return self.register_pkcs12(query)
+            return self.temp_list("keymanage.cgi", "key", "disp_InstKeyInfo")
         if path == "keymanage.cgi":
             if query.get("Action") == "GO_KEY_KEYDEL":
                 save_keys([k for k in load_keys() if str(k["id"]) != query.get("KeyID")])

@@ -175,6 +175,27 @@ namespace WS2.Tests
         }
 
         [Fact]
+        public void InstallCaCertificate_InstallPkcs12Certificate()
+        {
+            using (var ws2 = new Ws2Installation())
+            {
+                ws2.Credentials("devpass");
+                string certs = Path.Combine(ws2.Folder, "LCMCertificates");
+                OpenSsl(certs, "req -x509 -newkey rsa:2048 -nodes -days 30 -subj /CN=TestCA -keyout ca.key -out RootCA.cer");
+                OpenSsl(certs, "req -x509 -newkey rsa:2048 -nodes -days 30 -subj /CN=pfx.example.local -keyout p.key -out p.pem");
+                OpenSsl(certs, "pkcs12 -export -in p.pem -inkey p.key -out pfx1.pfx -passout pass:secret -certpbe PBE-SHA1-3DES -keypbe PBE-SHA1-3DES -macalg sha1");
+
+                Assert.Equal("Successfully installed CA certificate.", ws2.Run("01;0;InstallCACertificate;127.0.0.1;RootCA.cer"));
+                Assert.Equal(File.ReadAllText(Path.Combine(certs, "RootCA.cer")), File.ReadAllText(Path.Combine(ws2.DeviceState, "ca", "RootCA.cer")));
+                Assert.Empty(Directory.GetFiles(Path.Combine(ws2.DeviceState, "ca_temp")));
+
+                Assert.Equal("Successfully installed PKCS12 certificate.", ws2.Run("01;0;InstallPKCS12Certificate;127.0.0.1;pfx1.pfx;secret"));
+                Assert.Contains("\"name\": \"pfx1_" + DateTime.Now.ToString("yyMMdd") + "\", \"usage\": 0}", ws2.Keys);
+                Assert.Contains("CN = pfx.example.local", OpenSsl(Path.Combine(ws2.DeviceState, "2"), "x509 -in cert.pem -noout -subject"));
+            }
+        }
+
+        [Fact]
         public void EnableTls_DisableTls()
         {
             using (var ws2 = new Ws2Installation())
