@@ -90,6 +90,13 @@ namespace WS2.Tests
             }
         }
 
+        /// <summary>Signs name.csr in the certificate folder with a test CA made there, into name.cer.</summary>
+        static void SignWithTestCa(string certs, string name, string outform = "pem")
+        {
+            OpenSsl(certs, "req -x509 -newkey rsa:2048 -nodes -days 30 -subj /CN=TestCA -keyout ca.key -out ca.pem");
+            OpenSsl(certs, "x509 -req -in " + name + ".csr -CA ca.pem -CAkey ca.key -CAcreateserial -days 30 -outform " + outform + " -out " + name + ".cer");
+        }
+
         [Fact]
         public void Logon_RightAndWrongCredentials_AndNoDevice()
         {
@@ -133,8 +140,7 @@ namespace WS2.Tests
                 Assert.Single(ws2.Keys.Split(new[] { "\"usage\": 128" }, StringSplitOptions.None).Skip(1));
                 Assert.Contains("subject=C = DE, ST = BY, L = Town, O = Example, OU = IT, CN = prn1.example.local", OpenSsl(certs, "req -in prn1.csr -noout -subject"));
 
-                OpenSsl(certs, "req -x509 -newkey rsa:2048 -nodes -days 30 -subj /CN=TestCA -keyout ca.key -out ca.pem");
-                OpenSsl(certs, "x509 -req -in prn1.csr -CA ca.pem -CAkey ca.key -CAcreateserial -days 30 -outform der -out prn1.cer");
+                SignWithTestCa(certs, "prn1", "der");
                 Assert.Equal("Successfully installed certificate from CSR.", ws2.Run("01;0;InstallCertificateFromCSR;127.0.0.1;prn1.cer"));
                 Assert.DoesNotContain("\"usage\": 128", ws2.Keys);
 
@@ -155,8 +161,7 @@ namespace WS2.Tests
                 ws2.Credentials("devpass");
                 string certs = Path.Combine(ws2.Folder, "LCMCertificates");
                 ws2.Run("01;0;RequestCSR;127.0.0.1;dot1x.csr;dot1x.example.local#DE#BY#Town#Example#IT");
-                OpenSsl(certs, "req -x509 -newkey rsa:2048 -nodes -days 30 -subj /CN=TestCA -keyout ca.key -out ca.pem");
-                OpenSsl(certs, "x509 -req -in dot1x.csr -CA ca.pem -CAkey ca.key -CAcreateserial -days 30 -out dot1x.cer");
+                SignWithTestCa(certs, "dot1x");
                 ws2.Run("01;0;InstallCertificateFromCSR;127.0.0.1;dot1x.cer");
                 string name = "dot1x_" + DateTime.Now.ToString("yyMMdd");
 
@@ -217,8 +222,7 @@ namespace WS2.Tests
                 string certs = Path.Combine(ws2.Folder, "LCMCertificates");
                 // An unused key with its certificate, then a pending CSR.
                 ws2.Run("01;0;RequestCSR;127.0.0.1;old.csr;old.example.local#DE#BY#Town#Example#IT");
-                OpenSsl(certs, "req -x509 -newkey rsa:2048 -nodes -days 30 -subj /CN=TestCA -keyout ca.key -out ca.pem");
-                OpenSsl(certs, "x509 -req -in old.csr -CA ca.pem -CAkey ca.key -CAcreateserial -days 30 -out old.cer");
+                SignWithTestCa(certs, "old");
                 ws2.Run("01;0;InstallCertificateFromCSR;127.0.0.1;old.cer");
                 ws2.Run("01;0;RequestCSR;127.0.0.1;new.csr;new.example.local#DE#BY#Town#Example#IT");
                 Assert.Equal(3, ws2.Keys.Split(new[] { "\"id\"" }, StringSplitOptions.None).Length - 1);
