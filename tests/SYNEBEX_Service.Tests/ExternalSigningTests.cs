@@ -1,0 +1,132 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using Xunit;
+
+namespace SYNEBEX_Service.Tests
+{
+    /// <summary>SignExternal against the CA stand-in (stubs/ca) on 127.0.0.1, with its definitions written as a
+    /// customer would, with curl and PowerShell.</summary>
+    public class ExternalSigningTests : IDisposable
+    {
+        const string Device = "INSERT INTO LCMDevices (HostName, CommonName, SerialNumber, CommandFile, Auto, Status, LastContact) VALUES ";
+        const string Requirements = "[SSLCertificateRequirements]\nIssuedBy=x\n[SSLCertificateRequest]\nC=DE\nKeyAlg=RSA2048\n";
+        readonly Process _ca;
+        readonly string _url;
+        readonly string _repo = AppDomain.CurrentDomain.BaseDirectory;
+        readonly string _caFolder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "synebex-ca-" + Guid.NewGuid().ToString("N"))).FullName;
+
+        public ExternalSigningTests()
+        {
+            while (!File.Exists(Path.Combine(_repo, "SyneBex.sln"))) _repo = Path.GetDirectoryName(_repo.TrimEnd('/'));
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            _url = "http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            _ca = Process.Start(new ProcessStartInfo("dotnet", Path.Combine(_repo, "stubs", "ca", "bin", "CaServer.dll") + " " + _url.Substring(17) + " " + _caFolder + " api secret 0123456789ABCDEF") { UseShellExecute = false });
+            for (int i = 0; i < 100 && !File.Exists(Path.Combine(_caFolder, "ca.pem")); i++) Thread.Sleep(100);
+            Thread.Sleep(500);
+        }
+
+        ServiceInstallation Installation(string settings = "")
+        {
+            var installation = new ServiceInstallation("[OtherPasswords]\nAPIPass=" + AlvaBex.Encryption.EncryptS("secret", "ENCRYPTION_KEY_PLACEHOLDER") + "\n" + settings);
+            installation.CreateCa();
+            return installation;
+        }
+
+        string Post(string path)
+        {
+            using (var http = new HttpClient())
+            {
+                http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes("api:secret")));
+                return http.PostAsync(_url + path, new StringContent("")).Result.Content.ReadAsStringAsync().Result;
+            }
+        }
+
+        static string StoredToken(ServiceInstallation installation) => AlvaBex.Encryption.DecryptS(File.ReadAllLines(Path.Combine(installation.Folder, "SYNEBEX_Service.ini"))
+            .First(line => line.StartsWith("APIToken=")).Substring(9), "ENCRYPTION_KEY_PLACEHOLDER");
+
+        string Issuer(ServiceInstallation installation, string file) =>
+            installation.OpenSsl(Path.Combine(installation.Folder, "LCMCertificates"), "x509 -in " + file + " -noout -subject -issuer");
+
+        [Fact]
+        public void Certreq_PendingThenApproved_OrDenied()
+        {
+            using (var installation = Installation())
+            {
+                string lcm = Path.Combine(installation.Folder, "LCMCommands");
+                File.WriteAllLines(Path.Combine(lcm, "Certreq.txt"), new[]
+                {
+                    "curl -s -u api:{APIPASSWORD} --data-binary @{FILENAMECSR} \"" + _url + "/api/requests?approval=manual\" | sed 's/.*\"id\":\"\\([0-9]*\\)\",\"status\":\"\\([a-z]*\\)\".*/RequestId: \\1\\nCertificate request is \\2/'",
+                    "",
+                    "curl -s -f -o {FILENAMECERT} " + _url + "/api/requests/{ID}/certificate || curl -s " + _url + "/api/requests/{ID} | sed -e 's/.*\"status\":\"pending\".*/Certificate request is pending/' -e 's/.*\"status\":\"denied\".*/Denied by policy module/'"
+                });
+                File.WriteAllText(Path.Combine(lcm, "Ext.mlc"), "[SSLWorkflow]\nElements=3\n1=GenerateCSR\n2=SignExternal:Certreq\n3=end\n" + Requirements);
+                installation.Sql(Device + "('a', 'a.example.local', 'S1', 'Ext', 1, 0, datetime('now', 'localtime')), ('b', 'b.example.local', 'S2', 'Ext', 1, 0, datetime('now', 'localtime'))");
+
+                Assert.Equal(0, installation.Run(120));
+                Assert.Equal(new[] { "Approval pending. ID:1", "Approval pending. ID:2" }, installation.Devices().Select(d => (string)d["CommandStatus"]));
+                Assert.Equal(0, installation.Run(120));
+                Assert.Equal(new[] { "Approval pending. ID:1", "Approval pending. ID:2" }, installation.Devices().Select(d => (string)d["CommandStatus"]));
+
+                Post("/api/requests/1/approve");
+                Post("/api/requests/2/deny");
+                Assert.Equal(0, installation.Run(120));
+                var devices = installation.Devices();
+                Assert.Equal(7L, devices[0]["Status"]);
+                Assert.Contains("CN = Test Issuing CA", Issuer(installation, "a.cer"));
+                Assert.Equal(8L, devices[1]["Status"]);
+                Assert.Contains("Result: Error. Approval denied. ID:2", installation.Log);
+            }
+        }
+
+        [Fact]
+        public void Api_CallsWithAnswers_ReauthenticatesAndStoresTheToken_InShellAndPowerShell()
+        {
+            using (var installation = Installation())
+            {
+                string lcm = Path.Combine(installation.Folder, "LCMCommands");
+                Process.Start("ln", "-s " + Path.Combine(_repo, "out", "PowerShell") + " " + Path.Combine(installation.Folder, "PowerShell")).WaitForExit();
+                // The shell definition, embedded in the workflow.
+                File.WriteAllText(Path.Combine(lcm, "Shell.mlc"), "[SSLWorkflow]\nElements=3\n1=GenerateCSR\n2=SignExternal\n3=end\n" + Requirements
+                    + "[SSLAPICall_1]\nCommand=curl -s -H \"Authorization: Bearer {APITOKEN}\" --data-binary @{CSRFILENAME} " + _url + "/api/requests\nSuccessContains=status\nCallAnswer1=id\n"
+                    + "[SSLAPICall_2]\nCommand=curl -s " + _url + "/api/requests/{CALLANSWER1}\nSuccessContains=issued\nCertificateTag=WellFormat(certificate)\n"
+                    + "[SSLAPIAuthenticationCall]\nCommand=curl -s -u api:{APIPASSWORD} -d \"\" " + _url + "/api/token\nSuccessContains=token\nAPIToken=token\n");
+                // The PowerShell definition, in a command file.
+                File.WriteAllText(Path.Combine(lcm, "CaApi.txt"),
+                    "[APICall_1]\nPSCommand=(Invoke-WebRequest -UseBasicParsing -Method Post -Uri " + _url + "/api/requests -Headers @{Authorization='Bearer {APITOKEN}'} -InFile '{CSRFILENAME}').Content\nSuccessContains=issued\nCertificateTag=WellFormat(certificate)\n"
+                    + "[APIAuthenticationCall]\nPSCommand=(Invoke-WebRequest -UseBasicParsing -Method Post -Uri " + _url + "/api/token -Headers @{Authorization='Basic ' + [Convert]::ToBase64String([Text.Encoding]::UTF8.GetBytes('api:{APIPASSWORD}'))}).Content\nSuccessContains=token\nAPIToken=token\n");
+                File.WriteAllText(Path.Combine(lcm, "Ps.mlc"), "[SSLWorkflow]\nElements=3\n1=GenerateCSR\n2=SignExternal:CaApi\n3=end\n" + Requirements);
+                installation.Sql(Device + "('a', 'a.example.local', 'S1', 'Shell', 1, 0, datetime('now', 'localtime'))");
+
+                Assert.Equal(0, installation.Run(120));
+                Assert.Equal(7L, installation.Devices()[0]["Status"]);
+                Assert.Contains("CN = Test Issuing CA", Issuer(installation, "a.cer"));
+                Assert.Contains("Authentication error. Trying reauthentication ...", installation.Log);
+                string token = StoredToken(installation);
+
+                // A new token makes the stored one stale: PowerShell's call is refused, then authenticates again.
+                Post("/api/token");
+                installation.Sql(Device + "('b', 'b.example.local', 'S2', 'Ps', 1, 0, datetime('now', 'localtime'))");
+                Assert.Equal(0, installation.Run(120));
+                Assert.Equal(7L, installation.Devices()[1]["Status"]);
+                Assert.Contains("CN = b.example.local", Issuer(installation, "b.cer"));
+                Assert.NotEqual(token, StoredToken(installation));
+            }
+        }
+
+        public void Dispose()
+        {
+            _ca.Kill();
+            Directory.Delete(_caFolder, true);
+        }
+    }
+}
