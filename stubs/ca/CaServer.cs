@@ -57,7 +57,7 @@ class CaServer
             try { Handle(context.Request, context.Response); }
             catch (Exception e)
             {
-                Console.WriteLine(e.Message);
+                Console.WriteLine(e);
                 try { Answer(context.Response, 400, "text/plain", Encoding.UTF8.GetBytes(e.Message)); } catch (ObjectDisposedException) { }
             }
         }
@@ -143,7 +143,9 @@ class CaServer
         var envelope = new EnvelopedCms();
         envelope.Decode(signed.ContentInfo.Content);
         envelope.Decrypt(new X509Certificate2Collection(_ra));
-        CertificateRequest csr = CertificateRequest.LoadSigningRequest(envelope.ContentInfo.Content, HashAlgorithmName.SHA256, CertificateRequestLoadOptions.UnsafeLoadCertificateExtensions, RSASignaturePadding.Pkcs1);
+        // Windows' (and Mono's) EnvelopedCms puts data content into an OCTET STRING before it encrypts it.
+        byte[] csrDer = envelope.ContentInfo.Content[0] == 0x04 ? new AsnReader(envelope.ContentInfo.Content, AsnEncodingRules.BER).ReadOctetString() : envelope.ContentInfo.Content;
+        CertificateRequest csr = CertificateRequest.LoadSigningRequest(csrDer, HashAlgorithmName.SHA256, CertificateRequestLoadOptions.UnsafeLoadCertificateExtensions, RSASignaturePadding.Pkcs1);
         AsnEncodedData challengeAttribute = csr.OtherRequestAttributes.FirstOrDefault(a => a.Oid.Value == "1.2.840.113549.1.9.7");
         string challenge = challengeAttribute == null ? "" : ReadString(challengeAttribute.RawData);
         bool accepted;

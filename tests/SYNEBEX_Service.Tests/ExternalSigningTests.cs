@@ -123,6 +123,45 @@ namespace SYNEBEX_Service.Tests
             }
         }
 
+        [Fact]
+        public void Scep_ChallengeFromTheAdminPage_OrFixed()
+        {
+            using (var installation = Installation())
+            {
+                string lcm = Path.Combine(installation.Folder, "LCMCommands");
+                File.WriteAllText(Path.Combine(lcm, "Admin.mlc"), "[SSLWorkflow]\nElements=3\n1=GenerateCSR\n2=SignExternal\n3=end\n" + Requirements
+                    + "[SSLSCEP]\nAdminURL=" + _url + "/certsrv/mscep_admin/\nOperationURL=" + _url + "/certsrv/mscep/mscep.dll\n");
+                File.WriteAllText(Path.Combine(lcm, "Scep.txt"), "[SCEP]\nOperationURL=" + _url + "/certsrv/mscep/mscep.dll\nFixedChallenge=0123456789ABCDEF\nContentEncryptionAlgorithm=AES256\n");
+                File.WriteAllText(Path.Combine(lcm, "Fixed.mlc"), "[SSLWorkflow]\nElements=3\n1=GenerateCSR\n2=SignExternal:Scep\n3=end\n" + Requirements);
+                installation.Sql(Device + "('a', 'a.example.local', 'S1', 'Admin', 1, 0, datetime('now', 'localtime')), ('b', 'b.example.local', 'S2', 'Fixed', 1, 0, datetime('now', 'localtime'))");
+
+                Assert.Equal(0, installation.Run(120));
+                Assert.True(installation.Devices().All(d => (long)d["Status"] == 7), installation.Log);
+                Assert.Contains("SCEP: Retrieved challenge password from admin page.", installation.Log);
+                Assert.Contains("SCEP: Using challenge password from FixedChallenge setting.", installation.Log);
+                Assert.Contains("subject=CN = a.example.local\nissuer=CN = Test Issuing CA", Issuer(installation, "a.cer"));
+                Assert.Contains("subject=CN = b.example.local\nissuer=CN = Test Issuing CA", Issuer(installation, "b.cer"));
+            }
+        }
+
+        [Fact]
+        public void UseAccount_TheSignInServiceRefusesTheLogon()
+        {
+            using (var installation = Installation("[ExternalSigning]\nUseAccount=1\nUser=EXAMPLE\\signer\nPassword=\n"))
+            {
+                File.WriteAllText(Path.Combine(installation.Folder, "LCMCommands", "Sign.txt"), "curl -s -u api:{APIPASSWORD} --data-binary @{FILENAMECSR} " + _url + "/api/requests\n");
+                File.WriteAllText(Path.Combine(installation.Folder, "LCMCommands", "Ext.mlc"), "[SSLWorkflow]\nElements=3\n1=GenerateCSR\n2=SignExternal:Sign\n3=end\n" + Requirements);
+                installation.Sql(Device + "('a', 'a.example.local', 'S1', 'Ext', 1, 0, datetime('now', 'localtime'))");
+
+                Assert.Equal(0, installation.Run(120));
+                // As root the account is logged on with LogonUser, else the process started with CreateProcessWithLogonW.
+                Assert.Matches("Stopping service due to service error: (LogonUser|CreateProcessWithLogonW) failed", installation.Log);
+                Assert.False(File.Exists(Path.Combine(installation.Folder, "LCMCertificates", "a.cer")));
+                using (var http = new HttpClient())
+                    Assert.Equal(HttpStatusCode.NotFound, http.GetAsync(_url + "/api/requests/1").Result.StatusCode);
+            }
+        }
+
         public void Dispose()
         {
             _ca.Kill();
