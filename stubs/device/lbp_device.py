@@ -7,8 +7,10 @@ each key's certificate details. It keeps its state in a folder: its keys (key.pe
 one serves TLS (usage 1) and 802.1X (usage 16); a key whose CSR waits for its certificate has usage 128. The certificates are real, made with openssl.
 Every page may be asked for below /rps as well, and nothing it names is missing.
 
-Usage: lbp_device.py PORT PASSWORD STATE_FOLDER
+Usage: lbp_device.py PORT PASSWORD STATE_FOLDER [USER:PASSWORD]
+With USER:PASSWORD the device sits behind a login manager's basic authentication.
 """
+import base64
 import json
 import os
 import secrets
@@ -19,6 +21,7 @@ import urllib.parse
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 
 PORT, PASSWORD, STATE = int(sys.argv[1]), sys.argv[2], sys.argv[3]
+BASIC = "Basic " + base64.b64encode(sys.argv[4].encode()).decode() if len(sys.argv) > 4 else None
 MODEL, SERIAL = "LBP352", "XYZ01234"
 SESSIONS = set()
 
@@ -89,6 +92,10 @@ class Handler(BaseHTTPRequestHandler):
         self.wfile.write(data)
 
     def route(self):
+        """The path below an optional /rps and the query; None when basic authentication fails (answered 401)."""
+        if BASIC and self.headers.get("Authorization") != BASIC:
+            self.reply("<html><body><h1>401 Unauthorized</h1></body></html>", 401, [("WWW-Authenticate", 'Basic realm="Login Manager"')])
+            return None, None
         url = urllib.parse.urlparse(self.path)
         path = url.path[4:] if url.path.startswith("/rps") else url.path
         return path.strip("/"), dict(urllib.parse.parse_qsl(url.query))
@@ -199,6 +206,8 @@ class Handler(BaseHTTPRequestHandler):
     def do_POST(self):
         path, _ = self.route()
         body = self.rfile.read(int(self.headers.get("Content-Length", 0)))
+        if path is None:
+            return None
         if path == "keymanageCsrInst.cgi" and self.logged_in():
             return self.install_certificate(body)
         if path == "camanageinst.cgi" and self.logged_in():
@@ -218,6 +227,8 @@ class Handler(BaseHTTPRequestHandler):
 
     def do_GET(self):
         path, query = self.route()
+        if path is None:
+            return None
         if path in ("", "index.html"):
             return self.reply(LOGIN)
         if not self.logged_in():

@@ -18,7 +18,8 @@ namespace WS2.Tests
         public readonly string Repo;
         readonly Process _device;
 
-        public Ws2Installation()
+        /// <param name="basic">USER:PASSWORD of the basic authentication the device sits behind, if any.</param>
+        public Ws2Installation(string basic = "")
         {
             string repo = AppDomain.CurrentDomain.BaseDirectory;
             while (!File.Exists(Path.Combine(repo, "SyneBex.sln"))) repo = Path.GetDirectoryName(repo.TrimEnd('/'));
@@ -29,16 +30,16 @@ namespace WS2.Tests
             foreach (string entry in Directory.GetFileSystemEntries(Path.Combine(repo, "out")).Where(e => !e.EndsWith(".ini") && !own.Contains(Path.GetFileName(e))))
                 Process.Start("ln", "-s \"" + entry + "\" \"" + Path.Combine(Folder, Path.GetFileName(entry)) + "\"").WaitForExit();
             DeviceState = Path.Combine(Folder, "device");
-            _device = Process.Start(new ProcessStartInfo("python3", Path.Combine(repo, "stubs", "device", "lbp_device.py") + " 80 devpass " + DeviceState) { UseShellExecute = false });
+            _device = Process.Start(new ProcessStartInfo("python3", Path.Combine(repo, "stubs", "device", "lbp_device.py") + " 80 devpass " + DeviceState + " " + basic) { UseShellExecute = false });
             for (int i = 0; i < 100 && !File.Exists(Path.Combine(DeviceState, "keys.json")); i++) Thread.Sleep(100);
             Thread.Sleep(500);
         }
 
-        public void Credentials(string lbpPassword)
+        public void Credentials(string lbpPassword, string lmPassword = "")
         {
             Directory.CreateDirectory(Path.Combine(Folder, "LCMCertificates"));
             File.WriteAllText(Path.Combine(Folder, "WS2.ini"), "[Settings]\nCertificateBasePath=" + Path.Combine(Folder, "LCMCertificates") + "\nUseChromiumHeadless=1\nChromiumHeadlessPath=/usr/bin/chromium\nLogging=1\n[Credentials]\nLBPRuiPass="
-                + AlvaBex.Encryption.EncryptS(lbpPassword, WS2.Globals.PL()) + "\n");
+                + AlvaBex.Encryption.EncryptS(lbpPassword, WS2.Globals.PL()) + "\n" + (lmPassword == "" ? "" : "LMUser=lm\nLMPass=" + AlvaBex.Encryption.EncryptS(lmPassword, WS2.Globals.PL()) + "\n"));
         }
 
         /// <summary>
@@ -109,6 +110,18 @@ namespace WS2.Tests
                 ws2.Credentials("wrong");
                 Assert.Equal("Error. Login failure.", ws2.Run("01;0;GetActiveCertificates;127.0.0.1"));
                 Assert.Equal("Error. Offline.", ws2.Run("01;0;GetActiveCertificates;127.0.0.2"));
+            }
+        }
+
+        // A headless run (as the service starts WS2) passes the basic authentication with the LM credentials.
+        [Fact]
+        public void Logon_BehindBasicAuthentication()
+        {
+            using (var ws2 = new Ws2Installation("lm:lmpass"))
+            {
+                ws2.Credentials("devpass", "lmpass");
+                Assert.StartsWith("Success,TLS:default key#", ws2.Run("01;0;GetActiveCertificates;127.0.0.1"));
+                Assert.Contains("Login succeeded with credential slot 1.", ws2.Log);
             }
         }
 
@@ -270,6 +283,61 @@ namespace WS2.Tests
                 }
                 db.Close();
                 Assert.Contains("JALNOLIO-CA", OpenSsl(ws2.DeviceState, "x509 -in " + ws2.Keys.Split(new[] { "\"id\": " }, StringSplitOptions.None).Last().Split(',')[0] + "/cert.pem -noout -issuer"));
+            }
+        }
+
+        static string XDoTool(string arguments)
+        {
+            var start = new ProcessStartInfo("xdotool", arguments) { UseShellExecute = false, RedirectStandardOutput = true };
+            using (Process process = Process.Start(start))
+            {
+                string output = process.StandardOutput.ReadToEnd().Trim();
+                process.WaitForExit();
+                return output;
+            }
+        }
+
+        // The form a person uses (no argument, or one beginning with #), on the test run's X display: the visible
+        // browser is the msedge stand-in; an address typed in and "Logon + GAC" pressed, the result is logged.
+        [Theory]
+        [InlineData("")]
+        [InlineData("\"#;0\"")]
+        public void Form_LogonAndGetActiveCertificates_ForATypedAddress(string argument)
+        {
+            using (var ws2 = new Ws2Installation())
+            {
+                ws2.Credentials("devpass");
+                var start = new ProcessStartInfo("mono", "WS2.exe " + argument) { WorkingDirectory = ws2.Folder, UseShellExecute = false };
+                start.EnvironmentVariables["MONO_IOMAP"] = "all";
+                // Only 127.0.0.1 is reached: the form's address box starts with another address.
+                start.EnvironmentVariables["http_proxy"] = start.EnvironmentVariables["https_proxy"] = "http://127.0.0.1:9";
+                start.EnvironmentVariables["no_proxy"] = "127.0.0.1";
+                using (Process process = Process.Start(start))
+                {
+                    try
+                    {
+                        string window = "";
+                        for (int i = 0; i < 60 && window == ""; i++, Thread.Sleep(500))
+                            if (Process.GetProcesses().Any(p => p.ProcessName == "chromium")) window = XDoTool("search --name ^WS2$").Split('\n')[0];
+                        XDoTool("windowfocus --sync " + window);
+                        XDoTool("mousemove --window " + window + " 150 20 click 1");
+                        Assert.Equal(window, XDoTool("getwindowfocus"));
+                        XDoTool("key End " + string.Join(" ", Enumerable.Repeat("BackSpace", 20)));
+                        XDoTool("type 127.0.0.1");
+                        // Until the browser is ready the button only logs "Playwright is not ready."
+                        for (int i = 0; i < 15 && !(File.Exists(Path.Combine(ws2.Folder, "Logs", "DebugLog.txt")) && ws2.Log.Contains("Logging on")); i++, Thread.Sleep(2000))
+                            XDoTool("mousemove --window " + window + " 55 20 click 1");
+                        string result = Path.Combine(ws2.Folder, "WS2Result.ini");
+                        for (int i = 0; i < 120 && !(File.Exists(result) && File.ReadAllText(result).Contains("=Success")); i++) Thread.Sleep(500);
+                        Assert.Contains("GetActiveCertificates=Success,TLS:default key#", File.ReadAllText(result));
+                        Assert.Contains("|LBP352|XYZ01234|1", ws2.Log);
+                    }
+                    finally
+                    {
+                        process.Kill();
+                        process.WaitForExit();
+                    }
+                }
             }
         }
     }

@@ -1597,9 +1597,12 @@ namespace WS2
             {
                 if (!await NavigateAndWaitAsync(page, url, timeoutMs)) return false;
             }
-            catch (PlaywrightException)
+            catch (PlaywrightException ex)
             {
-                return false;
+                // A page that asks for basic authentication: the browser gives up on it; Logon retries with credentials.
+                if (!ex.Message.Contains("ERR_INVALID_AUTH_CREDENTIALS")) return false;
+                Globals.Alert401 = true;
+                return true;
             }
             catch (TimeoutException)
             {

@@ -111,6 +111,7 @@ namespace WS2
             {
                 LogonBT.Visible = true;
                 IPTB.Visible = true;
+                try { _engine = await PlaywrightEngine.StartAsync(visible: true, owner: this); _page = _engine.Page; } catch { }
                 return;
             }
 

@@ -587,7 +587,6 @@ namespace WS2
 
             string encoded = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(username + ":" + password));
 
-            if (IsVisible)
             {
                 try { await Page.UnrouteAsync("**/*"); } catch { }
                 await Page.RouteAsync("**/*", async route =>
