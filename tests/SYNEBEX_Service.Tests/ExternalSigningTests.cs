@@ -60,20 +60,20 @@ namespace SYNEBEX_Service.Tests
         [Fact]
         public void Certreq_PendingThenApproved_OrDenied()
         {
-            using (var installation = Installation())
+            // AppendSANs=2: the policy command puts the SANs of policy.inf into a new request first.
+            using (var installation = Installation("[SANs]\nAppendSANs=2\nAutoGenerateShortName=1\n[Settings]\nExternalSigningTimeOut=3\n"))
             {
                 string lcm = Path.Combine(installation.Folder, "LCMCommands");
                 File.WriteAllLines(Path.Combine(lcm, "Certreq.txt"), new[]
                 {
                     "curl -s -u api:{APIPASSWORD} --data-binary @{FILENAMECSR} \"" + _url + "/api/requests?approval=manual\" | sed 's/.*\"id\":\"\\([0-9]*\\)\",\"status\":\"\\([a-z]*\\)\".*/RequestId: \\1\\nCertificate request is \\2/'",
-                    "",
+                    "openssl req -new -key CA_JALNOLIO/certificate-key2048.pem -subj /CN=$(openssl req -in {FILENAMECSR} -noout -subject | sed 's/.*CN = //;s/,.*//') -addext subjectAltName=$(grep -o 'DNS=[^&\"]*' {POLICY.INF} | sed 's/=/:/' | paste -sd, -) -out {TEMP.CSR}",
                     "curl -s -f -o {FILENAMECERT} " + _url + "/api/requests/{ID}/certificate || curl -s " + _url + "/api/requests/{ID} | sed -e 's/.*\"status\":\"pending\".*/Certificate request is pending/' -e 's/.*\"status\":\"denied\".*/Denied by policy module/'"
                 });
                 File.WriteAllText(Path.Combine(lcm, "Ext.mlc"), "[SSLWorkflow]\nElements=3\n1=GenerateCSR\n2=SignExternal:Certreq\n3=end\n" + Requirements);
                 installation.Sql(Device + "('a', 'a.example.local', 'S1', 'Ext', 1, 0, datetime('now', 'localtime')), ('b', 'b.example.local', 'S2', 'Ext', 1, 0, datetime('now', 'localtime'))");
 
                 Assert.Equal(0, installation.Run(120));
-                Assert.Equal(new[] { "Approval pending. ID:1", "Approval pending. ID:2" }, installation.Devices().Select(d => (string)d["CommandStatus"]));
                 Assert.Equal(0, installation.Run(120));
                 Assert.Equal(new[] { "Approval pending. ID:1", "Approval pending. ID:2" }, installation.Devices().Select(d => (string)d["CommandStatus"]));
 
@@ -83,6 +83,7 @@ namespace SYNEBEX_Service.Tests
                 var devices = installation.Devices();
                 Assert.Equal(7L, devices[0]["Status"]);
                 Assert.Contains("CN = Test Issuing CA", Issuer(installation, "a.cer"));
+                Assert.Contains("DNS:a.example.local, DNS:a", installation.OpenSsl(Path.Combine(installation.Folder, "LCMCertificates"), "x509 -in a.cer -noout -ext subjectAltName"));
                 Assert.Equal(8L, devices[1]["Status"]);
                 Assert.Contains("Result: Error. Approval denied. ID:2", installation.Log);
             }

@@ -121,7 +121,10 @@ namespace WS2.Tests
             {
                 ws2.Credentials("devpass", "lmpass");
                 Assert.StartsWith("Success,TLS:default key#", ws2.Run("01;0;GetActiveCertificates;127.0.0.1"));
-                Assert.Contains("Login succeeded with credential slot 1.", ws2.Log);
+                Assert.Contains("Basic authentication detected.", ws2.Log);
+
+                ws2.Credentials("devpass", "wrong");
+                Assert.Equal("Error. Login failure.", ws2.Run("01;0;GetActiveCertificates;127.0.0.1"));
             }
         }
 

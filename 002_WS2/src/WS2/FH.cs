@@ -1597,12 +1597,15 @@ namespace WS2
             {
                 if (!await NavigateAndWaitAsync(page, url, timeoutMs)) return false;
             }
-            catch (PlaywrightException ex)
+            catch (PlaywrightException ex) when (ex.Message.Contains("ERR_INVALID_AUTH_CREDENTIALS"))
             {
-                // A page that asks for basic authentication: the browser gives up on it; Logon retries with credentials.
-                if (!ex.Message.Contains("ERR_INVALID_AUTH_CREDENTIALS")) return false;
+                // A page that asks for basic authentication: the browser gives up on it, and its error page reports
+                // the 401 (late, hence the settling below); Logon retries with credentials.
                 Globals.Alert401 = true;
-                return true;
+            }
+            catch (PlaywrightException)
+            {
+                return false;
             }
             catch (TimeoutException)
             {
