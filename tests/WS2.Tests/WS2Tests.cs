@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Text;
 using System.Threading;
 using Xunit;
 
@@ -300,6 +301,12 @@ namespace WS2.Tests
             }
         }
 
+        static bool BrowserRuns() => Process.GetProcesses().Any(p =>
+        {
+            try { return p.ProcessName == "chromium"; }
+            catch (InvalidOperationException) { return false; } // it ended meanwhile
+        });
+
         // The form a person uses (no argument, or one beginning with #), on the test run's X display: the visible
         // browser is the msedge stand-in; an address typed in and "Logon + GAC" pressed, the result is logged.
         [Theory]
@@ -310,18 +317,24 @@ namespace WS2.Tests
             using (var ws2 = new Ws2Installation())
             {
                 ws2.Credentials("devpass");
-                var start = new ProcessStartInfo("mono", "WS2.exe " + argument) { WorkingDirectory = ws2.Folder, UseShellExecute = false };
+                // A browser of an earlier run may still be closing.
+                for (int i = 0; i < 40 && BrowserRuns(); i++) Thread.Sleep(250);
+                var start = new ProcessStartInfo("mono", "WS2.exe " + argument) { WorkingDirectory = ws2.Folder, UseShellExecute = false, RedirectStandardError = true };
                 start.EnvironmentVariables["MONO_IOMAP"] = "all";
                 // Only 127.0.0.1 is reached: the form's address box starts with another address.
                 start.EnvironmentVariables["http_proxy"] = start.EnvironmentVariables["https_proxy"] = "http://127.0.0.1:9";
                 start.EnvironmentVariables["no_proxy"] = "127.0.0.1";
+                var errors = new StringBuilder();
                 using (Process process = Process.Start(start))
                 {
+                    process.ErrorDataReceived += (s, e) => { lock (errors) errors.AppendLine(e.Data); };
+                    process.BeginErrorReadLine();
                     try
                     {
                         string window = "";
-                        for (int i = 0; i < 60 && window == ""; i++, Thread.Sleep(500))
-                            if (Process.GetProcesses().Any(p => p.ProcessName == "chromium")) window = XDoTool("search --name ^WS2$").Split('\n')[0];
+                        for (int i = 0; i < 60 && window == "" && !process.HasExited; i++, Thread.Sleep(500))
+                            if (BrowserRuns()) window = XDoTool("search --name ^WS2$").Split('\n')[0];
+                        Assert.False(window == "", "No window; WS2 " + (process.HasExited ? "ended: " : "runs: ") + errors);
                         XDoTool("windowfocus --sync " + window);
                         XDoTool("mousemove --window " + window + " 150 20 click 1");
                         Assert.Equal(window, XDoTool("getwindowfocus"));
@@ -337,7 +350,7 @@ namespace WS2.Tests
                     }
                     finally
                     {
-                        process.Kill();
+                        if (!process.HasExited) process.Kill();
                         process.WaitForExit();
                     }
                 }
