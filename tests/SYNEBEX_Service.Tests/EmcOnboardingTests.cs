@@ -2,10 +2,8 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
-using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using Xunit;
@@ -21,14 +19,9 @@ namespace SYNEBEX_Service.Tests
 
         public EmcOnboardingTests()
         {
-            string repo = AppDomain.CurrentDomain.BaseDirectory;
-            while (!File.Exists(Path.Combine(repo, "SyneBex.sln"))) repo = Path.GetDirectoryName(repo.TrimEnd('/'));
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            _port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
+            _port = ServiceInstallation.FreePort();
             File.WriteAllText(_network, "{\"127.0.0.1\": \"printer-old\"}");
-            _emc = Process.Start(new ProcessStartInfo("python3", Path.Combine(repo, "stubs", "emc", "emc_server.py") + " " + _port + " api secret " + _network) { UseShellExecute = false });
+            _emc = Process.Start(new ProcessStartInfo("python3", Path.Combine(ServiceInstallation.Repo, "stubs", "emc", "emc_server.py") + " " + _port + " api secret " + _network) { UseShellExecute = false });
             for (int i = 0; i < 50 && Devices() == null; i++) Thread.Sleep(100);
         }
 

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
-using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using Xunit;
@@ -20,17 +19,12 @@ namespace SYNEBEX_Service.Tests
         const string Requirements = "[SSLCertificateRequirements]\nIssuedBy=x\n[SSLCertificateRequest]\nC=DE\nKeyAlg=RSA2048\n";
         readonly Process _ca;
         readonly string _url;
-        readonly string _repo = AppDomain.CurrentDomain.BaseDirectory;
         readonly string _caFolder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "synebex-ca-" + Guid.NewGuid().ToString("N"))).FullName;
 
         public ExternalSigningTests()
         {
-            while (!File.Exists(Path.Combine(_repo, "SyneBex.sln"))) _repo = Path.GetDirectoryName(_repo.TrimEnd('/'));
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            _url = "http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            _ca = Process.Start(new ProcessStartInfo("dotnet", Path.Combine(_repo, "stubs", "ca", "bin", "CaServer.dll") + " " + _url.Substring(17) + " " + _caFolder + " api secret 0123456789ABCDEF") { UseShellExecute = false });
+            _url = "http://127.0.0.1:" + ServiceInstallation.FreePort();
+            _ca = Process.Start(new ProcessStartInfo("dotnet", Path.Combine(ServiceInstallation.Repo, "stubs", "ca", "bin", "CaServer.dll") + " " + _url.Substring(17) + " " + _caFolder + " api secret 0123456789ABCDEF") { UseShellExecute = false });
             for (int i = 0; i < 100 && !File.Exists(Path.Combine(_caFolder, "ca.pem")); i++) Thread.Sleep(100);
             Thread.Sleep(500);
         }
@@ -95,7 +89,7 @@ namespace SYNEBEX_Service.Tests
             using (var installation = Installation())
             {
                 string lcm = Path.Combine(installation.Folder, "LCMCommands");
-                Process.Start("ln", "-s " + Path.Combine(_repo, "out", "PowerShell") + " " + Path.Combine(installation.Folder, "PowerShell")).WaitForExit();
+                Process.Start("ln", "-s " + Path.Combine(ServiceInstallation.Repo, "out", "PowerShell") + " " + Path.Combine(installation.Folder, "PowerShell")).WaitForExit();
                 // The shell definition, embedded in the workflow.
                 File.WriteAllText(Path.Combine(lcm, "Shell.mlc"), "[SSLWorkflow]\nElements=3\n1=GenerateCSR\n2=SignExternal\n3=end\n" + Requirements
                     + "[SSLAPICall_1]\nCommand=curl -s -H \"Authorization: Bearer {APITOKEN}\" --data-binary @{CSRFILENAME} " + _url + "/api/requests\nSuccessContains=status\nCallAnswer1=id\n"

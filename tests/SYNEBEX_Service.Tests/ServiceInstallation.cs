@@ -23,10 +23,29 @@ namespace SYNEBEX_Service.Tests
         public string Log => File.Exists(LogFile) ? File.ReadAllText(LogFile) : "";
         string LogFile => Path.Combine(Folder, "Logs", "SYNEBEX_Service_Log.txt");
 
-        public ServiceInstallation(string settings = "")
+        /// <summary>The repository's root folder (the one with SyneBex.sln).</summary>
+        public static readonly string Repo = FindRepo();
+
+        static string FindRepo()
         {
             string repo = AppDomain.CurrentDomain.BaseDirectory;
             while (!File.Exists(Path.Combine(repo, "SyneBex.sln"))) repo = Path.GetDirectoryName(repo.TrimEnd('/'));
+            return repo;
+        }
+
+        /// <summary>A TCP port on 127.0.0.1 that nothing listens on, for a stand-in server.</summary>
+        public static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        public ServiceInstallation(string settings = "")
+        {
+            string repo = Repo;
             Directory.CreateDirectory(Path.Combine(Folder, "LCMCommands"));
             foreach (string file in Directory.GetFiles(Path.Combine(repo, "out")).Where(f => !f.EndsWith(".ini") && !f.EndsWith(".db")))
                 File.Copy(file, Path.Combine(Folder, Path.GetFileName(file)));
