@@ -91,7 +91,7 @@ class CaServer
             string csr = Encoding.UTF8.GetString(body);
             lock (Requests)
             {
-                Requests.Add(request.QueryString["approval"] == "manual" ? ("pending", csr, null) : ("issued", csr, Issue(CertificateRequest.LoadSigningRequestPem(csr, HashAlgorithmName.SHA256, CertificateRequestLoadOptions.UnsafeLoadCertificateExtensions, RSASignaturePadding.Pkcs1))));
+                Requests.Add(request.QueryString["approval"] == "manual" ? ("pending", csr, null) : ("issued", csr, IssuePem(csr)));
                 Json(response, 200, Status(Requests.Count));
             }
         }
@@ -108,7 +108,7 @@ class CaServer
                     Unauthorized(response);
                 else if (entry.Status == "pending" && (parts[4] == "approve" || parts[4] == "deny"))
                 {
-                    Requests[id - 1] = parts[4] == "approve" ? ("issued", entry.Csr, Issue(CertificateRequest.LoadSigningRequestPem(entry.Csr, HashAlgorithmName.SHA256, CertificateRequestLoadOptions.UnsafeLoadCertificateExtensions, RSASignaturePadding.Pkcs1))) : ("denied", entry.Csr, null);
+                    Requests[id - 1] = parts[4] == "approve" ? ("issued", entry.Csr, IssuePem(entry.Csr)) : ("denied", entry.Csr, null);
                     Json(response, 200, Status(id));
                 }
                 else
@@ -125,6 +125,9 @@ class CaServer
         using (X509Certificate2 certificate = request.Create(_ca, DateTimeOffset.Now.AddMinutes(-5), DateTimeOffset.Now.AddYears(1), RandomNumberGenerator.GetBytes(8)))
             return certificate.ExportCertificatePem() + "\n";
     }
+
+    static string IssuePem(string csr) =>
+        Issue(CertificateRequest.LoadSigningRequestPem(csr, HashAlgorithmName.SHA256, CertificateRequestLoadOptions.UnsafeLoadCertificateExtensions, RSASignaturePadding.Pkcs1));
 
     static string Status(int id)
     {
