@@ -81,9 +81,10 @@ namespace WS2.Tests
 
     public class WS2Tests
     {
-        static string OpenSsl(string folder, string arguments)
+        /// <summary>Runs a program in a folder; returns what it wrote to its output and error streams.</summary>
+        static string Output(string program, string folder, string arguments)
         {
-            var start = new ProcessStartInfo("openssl", arguments) { WorkingDirectory = folder, UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+            var start = new ProcessStartInfo(program, arguments) { WorkingDirectory = folder, UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
             using (Process process = Process.Start(start))
             {
                 string output = process.StandardOutput.ReadToEnd() + process.StandardError.ReadToEnd();
@@ -91,6 +92,8 @@ namespace WS2.Tests
                 return output;
             }
         }
+
+        static string OpenSsl(string folder, string arguments) => Output("openssl", folder, arguments);
 
         /// <summary>Signs name.csr in the certificate folder with a test CA made there, into name.cer.</summary>
         static void SignWithTestCa(string certs, string name, string outform = "pem")
@@ -290,16 +293,7 @@ namespace WS2.Tests
             }
         }
 
-        static string XDoTool(string arguments)
-        {
-            var start = new ProcessStartInfo("xdotool", arguments) { UseShellExecute = false, RedirectStandardOutput = true };
-            using (Process process = Process.Start(start))
-            {
-                string output = process.StandardOutput.ReadToEnd().Trim();
-                process.WaitForExit();
-                return output;
-            }
-        }
+        static string XDoTool(string arguments) => Output("xdotool", "", arguments).Trim();
 
         static bool BrowserRuns() => Process.GetProcesses().Any(p =>
         {
