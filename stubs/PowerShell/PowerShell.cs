@@ -10,7 +10,7 @@ using System.Text;
 
 namespace System.Management.Automation
 {
-    public enum PSThreadOptions { Default, UseNewThread, ReuseThread, UseCurrentThread }
+    public enum PSThreadOptions { UseCurrentThread }
 
     public class PSObject
     {

@@ -9,13 +9,13 @@ using Lib = Selnevel.PelneNex.Protocol.Snmp;
 
 namespace SnmpSharpNet
 {
-    public enum SnmpVersion { Ver1 = 0, Ver2 = 1, Ver3 = 3 }
+    public enum SnmpVersion { Ver1 = 0 }
 
-    public enum PduType { Get = 0xA0, GetNext = 0xA1, Response = 0xA2, Set = 0xA3, Report = 0xA8 }
+    public enum PduType { Get = 0xA0, Response = 0xA2, Set = 0xA3, Report = 0xA8 }
 
-    public enum AuthenticationDigests { None, MD5, SHA1 }
+    public enum AuthenticationDigests { SHA1 }
 
-    public enum PrivacyProtocols { None, DES, AES128 }
+    public enum PrivacyProtocols { AES128 }
 
     public abstract class AsnType
     {
@@ -109,7 +109,7 @@ namespace SnmpSharpNet
         public Dictionary<Oid, AsnType> Get(SnmpVersion version, string[] oids)
         {
             Lib.SnmpGetResponse response;
-            if (version != SnmpVersion.Ver1 || !new Lib.SnmpV1(Encoding.UTF8, _community).GetRequest(_host, oids.ToList(), Timeout, Retries, out response)
+            if (!new Lib.SnmpV1(Encoding.UTF8, _community).GetRequest(_host, oids.ToList(), Timeout, Retries, out response)
                 || response.ErrorStatus != Lib.Constants.SnmpErrorStatus.NoError)
                 return null;
             return response.VarBindList.ToDictionary(v => new Oid(v.OidString), AsnType.From);
@@ -119,7 +119,7 @@ namespace SnmpSharpNet
         {
             Lib.SnmpGetResponse response;
             var requests = pdu.VbList.Select(vb => vb.Value.ToSet(vb.Oid.ToString())).ToList();
-            if (version != SnmpVersion.Ver1 || !new Lib.SnmpV1(Encoding.UTF8, _community).SetRequest_Unicast(_host, requests, Timeout, Retries, out response)
+            if (!new Lib.SnmpV1(Encoding.UTF8, _community).SetRequest_Unicast(_host, requests, Timeout, Retries, out response)
                 || response.ErrorStatus != Lib.Constants.SnmpErrorStatus.NoError)
                 return null;
             return response.VarBindList.ToDictionary(v => new Oid(v.OidString), AsnType.From);
@@ -129,16 +129,12 @@ namespace SnmpSharpNet
     public class SecureAgentParameters
     {
         internal string User, AuthPassword, PrivPassword;
-        internal AuthenticationDigests Digest;
-        internal PrivacyProtocols Privacy;
         internal Lib.SnmpV3UsmCommonParameters Engine;
 
         public void authPriv(string user, AuthenticationDigests digest, string authPassword, PrivacyProtocols privacy, string privPassword)
         {
             User = user;
-            Digest = digest;
             AuthPassword = authPassword;
-            Privacy = privacy;
             PrivPassword = privPassword;
         }
     }
@@ -169,18 +165,19 @@ namespace SnmpSharpNet
         public SnmpV3Packet Request(Pdu pdu, SecureAgentParameters parameters)
         {
             var usm = new Lib.SnmpV3Usm(484, Lib.Constants.MsgFlags.ReportableAuthPriv, Encoding.UTF8.GetBytes(parameters.User),
-                parameters.Digest == AuthenticationDigests.MD5 ? Lib.Constants.AuthenticationHashAlgorithm.MD5 : Lib.Constants.AuthenticationHashAlgorithm.SHA1,
-                Encoding.UTF8.GetBytes(parameters.AuthPassword),
-                parameters.Privacy == PrivacyProtocols.DES ? Lib.Constants.PrivacyAlgorithm.DES : Lib.Constants.PrivacyAlgorithm.AES128,
+                Lib.Constants.AuthenticationHashAlgorithm.SHA1, Encoding.UTF8.GetBytes(parameters.AuthPassword), Lib.Constants.PrivacyAlgorithm.AES128,
                 Encoding.UTF8.GetBytes(parameters.PrivPassword), new byte[0]);
             Lib.SnmpGetResponse response;
             bool answered = pdu.Type == PduType.Set
-                ? usm.SetRequest_Unicast(_address, parameters.Engine, pdu.VbList.Select(vb => vb.Value.ToSet(vb.Oid.ToString())).ToList(), Timeout, Retries, out response)
-                : usm.GetRequest(_address, parameters.Engine, pdu.VbList.Select(vb => vb.Oid.ToString()).ToList(), Timeout, Retries, out response);
+                ? usm.SetRequest_Unicast_CheckReportOID(_address, parameters.Engine, pdu.VbList.Select(vb => vb.Value.ToSet(vb.Oid.ToString())).ToList(), Timeout, Retries, out response)
+                : usm.GetRequest_CheckReportOID(_address, parameters.Engine, pdu.VbList.Select(vb => vb.Oid.ToString()).ToList(), Timeout, Retries, out response);
             if (!answered) throw new TimeoutException("No SNMPv3 answer from " + _address + ".");
             var packet = new SnmpV3Packet();
-            packet.MsgFlags.Authentication = true;
-            packet.ScopedPdu.Type = PduType.Response;
+            // The library maps a report's counter OIDs to the statuses from 19 on; an agent sends a report unauthenticated,
+            // except usmStatsNotInTimeWindows (RFC 3414, 3.2), and answers an authPriv request authenticated.
+            bool report = (int)response.ErrorStatus >= (int)Lib.Constants.SnmpErrorStatus.usmStatsUnsupportedSecLevels;
+            packet.MsgFlags.Authentication = !report || response.ErrorStatus == Lib.Constants.SnmpErrorStatus.usmStatsNotInTimeWindows;
+            packet.ScopedPdu.Type = report ? PduType.Report : PduType.Response;
             packet.ScopedPdu.ErrorStatus = (int)response.ErrorStatus;
             foreach (var varBind in response.VarBindList) packet.ScopedPdu.VbList.Add(new Oid(varBind.OidString), AsnType.From(varBind));
             return packet;

@@ -10,7 +10,7 @@ using System.Linq;
 
 namespace Microsoft.Win32.TaskScheduler
 {
-    public enum TaskState { Unknown = 0, Disabled = 1, Queued = 2, Ready = 3, Running = 4 }
+    public enum TaskState { Unknown = 0, Disabled = 1, Ready = 3, Running = 4 }
 
     public sealed class TaskService : IDisposable
     {

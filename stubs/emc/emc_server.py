@@ -22,6 +22,7 @@ from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 PORT, USER, PASSWORD = int(sys.argv[1]), sys.argv[2], sys.argv[3]
 NETWORK = json.load(open(sys.argv[4])) if len(sys.argv) > 4 else {}
 DEVICES = []
+TASKS = [0]
 LOCK = threading.Lock()
 DISCOVERY_SECONDS = 2
 
@@ -75,7 +76,9 @@ class Handler(BaseHTTPRequestHandler):
             return
         if self.path.strip("/") == "api/v1/plugin/printers/discover":
             threading.Timer(DISCOVERY_SECONDS, discover, [self.body()]).start()
-            return self.reply(200, "1")
+            with LOCK:
+                TASKS[0] += 1
+                return self.reply(200, str(TASKS[0]))
         device = self.device()
         if not device:
             return self.reply(404, "Not found")

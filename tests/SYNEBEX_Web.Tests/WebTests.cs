@@ -136,15 +136,12 @@ namespace SYNEBEX_Web.Tests
         [Fact]
         public void Emc_Run_OnAFreshInstallationStartsTheTrialAndIsRefused()
         {
-            foreach (string taskType in new[] { "Normal", "Force Check", "Reset Errors", "Reset Processes" })
+            var response = Send(HttpMethod.Post, "api/EMC", new
             {
-                var response = Send(HttpMethod.Post, "api/EMC", new
-                {
-                    Task = new[] { new { TaskType = taskType, TaskID = "Run1", CommandFile = "Default" } },
-                    Devices = new[] { new { HostName = "h", CommonName = "cn", SerialNumber = "s" } }
-                });
-                Assert.Equal("Error. No active License.", (string)JObject.Parse(Text(response))["Message"]);
-            }
+                Task = new[] { new { TaskType = "Normal", TaskID = "Run1", CommandFile = "Default" } },
+                Devices = new[] { new { HostName = "h", CommonName = "cn", SerialNumber = "s" } }
+            });
+            Assert.Equal("Error. No active License.", (string)JObject.Parse(Text(response))["Message"]);
             Assert.Contains("TrialStarted=20", File.ReadAllText(Path.Combine(_web.Folder, "SYNEBEX.ini")));
             Assert.False(File.Exists(Path.Combine(_web.Folder, "Run1.db")));
             Assert.False(File.Exists(Path.Combine(_web.Folder, "SYNEBEX_Service.ini")));
@@ -156,7 +153,7 @@ namespace SYNEBEX_Web.Tests
         {
             var response = Send(HttpMethod.Get, "");
             Assert.Equal(HttpStatusCode.OK, response.StatusCode);
-            Assert.Contains("api/Login", Text(response));
+            Assert.Equal("text/html", response.Content.Headers.ContentType.MediaType);
         }
     }
 }

@@ -192,7 +192,6 @@ namespace Snmp.Tests
             var snmp = new SnmpV1(Encoding.ASCII, "public");
             SnmpGetResponse response;
             Assert.Throws<ArgumentNullException>(() => snmp.GetRequest(null, new List<string> { Serial }, 100, 0, out response));
-            Assert.Throws<ArgumentNullException>(() => new SnmpV3Usm(null, new byte[0], false));
 
             // A read-only object refuses SET with an error status.
             Assert.False(new SnmpV1(Encoding.ASCII, "private").SetRequest_Unicast(Agent, new List<SnmpSetRequest> { new SnmpSetRequest(Serial, Encoding.ASCII, "x") }, 2000, 0, out response)

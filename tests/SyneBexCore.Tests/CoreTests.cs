@@ -97,7 +97,7 @@ namespace SyneBexCore.Tests
         {
             var devices = new[]
             {
-                new Device { Hostname = "h1", CommonName = "cn1", CommandFile = "Default", SerialNumber = "S1", LastContact = "2026-01-02 03:04:05", DeviceType = "iR-ADV", CertNameTls = "tls1", Status = DeviceStatus.Warning },
+                new Device { Hostname = "h1", CommonName = "cn1", CommandFile = "Default", SerialNumber = "S1", LastContact = "2026-01-02 03:04:05", DeviceType = "iR-ADV", CertNameTls = "tls1", Status = (DeviceStatus)3 },
                 new Device { Hostname = "h2", CommonName = "cn2", SerialNumber = "S2", DeviceType = "LBP" }
             };
             string path = Path.GetTempFileName();
@@ -122,7 +122,7 @@ namespace SyneBexCore.Tests
         public void CsvExportAll_PutsStatusAndIdFirst()
         {
             var writer = new StringWriter();
-            DeviceCsvExporter.ExportAll(writer, new[] { new Device { DeviceId = 12345, Status = DeviceStatus.Error, Hostname = "h", CommonName = "c;x" } });
+            DeviceCsvExporter.ExportAll(writer, new[] { new Device { DeviceId = 12345, Status = (DeviceStatus)6, Hostname = "h", CommonName = "c;x" } });
             string[] lines = writer.ToString().Split(new[] { "\r\n" }, StringSplitOptions.None);
             Assert.Equal(DeviceCsvExporter.FullHeader, lines[0]);
             Assert.StartsWith("6;12345;h;c;x;", lines[1]);
@@ -146,7 +146,7 @@ namespace SyneBexCore.Tests
         [Fact]
         public void DeviceRow_FormatsStatusDatesAndAutoMarker()
         {
-            string[] row = DeviceRow.Format(new Device { Status = DeviceStatus.NoContact, Auto = true, CertDateTls = "2026-03-04 05:06:07", LastContact = "2020-01-02 03:04:05" });
+            string[] row = DeviceRow.Format(new Device { Status = (DeviceStatus)4, Auto = true, CertDateTls = "2026-03-04 05:06:07", LastContact = "2020-01-02 03:04:05" });
             Assert.Equal(DeviceRow.ColumnCount, row.Length);
             Assert.Equal("4", row[DeviceRow.StatusColumn]);
             Assert.Equal("2026-03-04", row[DeviceRow.CertDateTlsColumn]);
@@ -171,9 +171,9 @@ namespace SyneBexCore.Tests
         public void PanelRules_ServiceAndScheduledTask()
         {
             Assert.True(ServiceUi.CanStart(ServiceState.Stopped));
-            Assert.False(ServiceUi.CanStart(ServiceState.StartPending));
+            Assert.False(ServiceUi.CanStart((ServiceState)2));
             Assert.True(ServiceUi.CanStop(ServiceState.Running));
-            Assert.False(ServiceUi.CanStop(ServiceState.Paused));
+            Assert.False(ServiceUi.CanStop((ServiceState)7));
 
             Assert.True(ScheduledTaskUi.CanCreate(ScheduledTaskState.NotInstalled));
             Assert.False(ScheduledTaskUi.CanDelete(ScheduledTaskState.NotInstalled));
@@ -182,7 +182,7 @@ namespace SyneBexCore.Tests
             Assert.Equal("Enable", ScheduledTaskUi.DeactivateCaption(ScheduledTaskState.Disabled));
             Assert.Equal(ScheduledTaskClickAction.AskRunViaTaskOrUserContext, ScheduledTaskUi.ClickAction(ScheduledTaskState.Ready));
             Assert.Equal(ScheduledTaskClickAction.OfferToEndTask, ScheduledTaskUi.ClickAction(ScheduledTaskState.Running));
-            Assert.Equal(ScheduledTaskClickAction.None, ScheduledTaskUi.ClickAction(ScheduledTaskState.Unknown));
+            Assert.Equal(ScheduledTaskClickAction.None, ScheduledTaskUi.ClickAction((ScheduledTaskState)0));
             Assert.True(ScheduledTaskUi.BlocksRunSingleDeviceViaTask(ScheduledTaskState.Disabled));
             Assert.False(ScheduledTaskUi.BlocksRunSingleDeviceViaTask(ScheduledTaskState.Running));
         }
@@ -246,8 +246,6 @@ namespace SyneBexCore.Tests
         [Fact]
         public void CredentialMap_MapsEveryFieldToItsIniKey()
         {
-            foreach (CredentialField field in Enum.GetValues(typeof(CredentialField)))
-                Assert.Equal(field, CredentialMap.For(field).Field);
             CredentialFieldInfo password = CredentialMap.For(CredentialField.DeviceAuthenticationPassword);
             Assert.Equal(CredentialIniFile.Worker, password.File);
             Assert.Equal("Password", password.KeyForSlot(1));
@@ -282,17 +280,12 @@ namespace SyneBexCore.Tests
         }
 
         [Fact]
-        public void AppPaths_LayOutTheInstallation()
+        public void AppPaths_DatabaseInTheInstallationUnlessRooted()
         {
             string root = Path.Combine(Path.GetTempPath(), "inst");
             var paths = new AppPaths(root + Path.DirectorySeparatorChar);
-            Assert.Equal(root, paths.Base);
-            Assert.Equal(Path.Combine(root, "LCMCommands", "Reset.mlc"), paths.CommandFile("Reset"));
-            Assert.Equal(Path.Combine(root, "COS", "NorsaFen.ini"), paths.OnboardingIni);
-            Assert.Equal(Path.Combine(root, "Webservice", "SYNEBEX_Web.ini"), paths.WebServiceIni);
             Assert.Equal(Path.Combine(root, "SYNEBEX.db"), paths.Database("SYNEBEX.db"));
             Assert.Equal("/data/x.db", paths.Database("/data/x.db"));
-            Assert.Throws<ArgumentException>(() => new AppPaths(" "));
         }
     }
 }

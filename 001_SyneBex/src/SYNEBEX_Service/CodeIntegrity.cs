@@ -34,12 +34,12 @@ namespace SYNEBEX_Service
         }
 
 
+        private static readonly System.Collections.Generic.HashSet<string> Verified = new System.Collections.Generic.HashSet<string>();
+
         /// <summary>
         /// Returns TRUE when the file's hash matches one of the whitelisted <b>Hashes</b>,
         /// or when code integrity verification is <b>Disabled</b>. Unless silent, a failure is shown to the user.
         /// </summary>
-        private static readonly System.Collections.Generic.HashSet<string> Verified = new System.Collections.Generic.HashSet<string>();
-
         public static bool CheckCodeIntegrity(string fileName, bool silent = true, bool verifyOnce = false)
         {
             // Only the exact string "Disabled" turns the check off; comparison is case-sensitive.

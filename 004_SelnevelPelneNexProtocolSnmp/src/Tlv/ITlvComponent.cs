@@ -8,7 +8,6 @@ namespace Selnevel.PelneNex.Protocol.Snmp.Tlv
     public interface ITlvComponent : IEnumerable<ITlvComponent>
     {
         void Add(ITlvComponent i_iTlvComponent);
-        bool HasChild();
         IList<ITlvComponent> GetChildrenList();
         int GetDataType();
         int GetLentghInByteArray();
@@ -20,7 +19,5 @@ namespace Selnevel.PelneNex.Protocol.Snmp.Tlv
     /// </summary>
     public interface ITlvConvertable
     {
-        ITlvComponent ToTlv();
-        int GetLentghInByteArray();
     }
 }

@@ -3,7 +3,6 @@ namespace SyneBex.Core.Models
     /// <summary>The states of a scheduled task; NotInstalled when the task is not found.</summary>
     public enum ScheduledTaskState
     {
-        Unknown = 0,
         Disabled = 1,
         Queued = 2,
         Ready = 3,
@@ -23,8 +22,5 @@ namespace SyneBex.Core.Models
     /// <summary>How often the scheduled task fires.</summary>
     public enum ScheduledTaskFrequency
     {
-        Minutes,
-        Hourly,
-        Daily
     }
 }

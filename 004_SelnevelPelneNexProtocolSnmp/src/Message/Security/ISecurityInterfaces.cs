@@ -9,7 +9,6 @@ namespace Selnevel.PelneNex.Protocol.Snmp.Message.Security
     public interface IScopedPduData : ICloneable
     {
         ITlvComponent ToTlv();
-        int GetLentghInByteArray();
     }
 
     /// <summary>
@@ -17,7 +16,6 @@ namespace Selnevel.PelneNex.Protocol.Snmp.Message.Security
     /// </summary>
     public interface ISnmpV3SecurityModel
     {
-        byte[] SecurityParameters { get; }
     }
 }
 
@@ -29,8 +27,6 @@ namespace Selnevel.PelneNex.Protocol.Snmp.Message.Security.Digest
     public interface IDigest
     {
         int HmacDigestSize { get; }
-        int DigestSize { get; }
-        int BlockSize { get; }
         byte[] HmacDigest(byte[] i_key, byte[] i_destination);
         byte[] PasswordToKey(byte[] i_password, byte[] i_engineId);
     }
@@ -43,7 +39,6 @@ namespace Selnevel.PelneNex.Protocol.Snmp.Message.Security.Cryptography
     /// </summary>
     public interface ICryptography
     {
-        int SaltLength { get; }
         byte[] CreateSalt();
         byte[] Encrypt(byte[] i_source, byte[] i_localPrivacyPassword, int i_engineBoots, int i_engineTime, byte[] i_salt);
         byte[] Decrypt(byte[] i_source, byte[] i_localPrivacyPassword, int i_engineBoots, int i_engineTime, byte[] i_salt);
