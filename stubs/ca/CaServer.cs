@@ -26,7 +26,8 @@ using System.Text;
 class CaServer
 {
     const string MessageType = "2.16.840.1.113733.1.9.2", PkiStatus = "2.16.840.1.113733.1.9.3", FailInfo = "2.16.840.1.113733.1.9.4",
-        SenderNonce = "2.16.840.1.113733.1.9.5", RecipientNonce = "2.16.840.1.113733.1.9.6", TransactionId = "2.16.840.1.113733.1.9.7";
+        SenderNonce = "2.16.840.1.113733.1.9.5", RecipientNonce = "2.16.840.1.113733.1.9.6", TransactionId = "2.16.840.1.113733.1.9.7",
+        Data = "1.2.840.113549.1.7.1";
 
     static X509Certificate2 _ca, _ra;
     static string _user, _password, _fixedChallenge, _token;
@@ -155,7 +156,7 @@ class CaServer
         lock (Challenges) accepted = challenge == _fixedChallenge || Challenges.Remove(challenge);
         Console.WriteLine("SCEP request for " + csr.SubjectName.Name + (accepted ? ": issued" : ": wrong challenge password"));
 
-        byte[] content = Array.Empty<byte>();
+        byte[] content = null;
         if (accepted)
         {
             byte[] issued = X509Certificate2.CreateFromPem(Issue(csr)).RawData;
@@ -163,18 +164,88 @@ class CaServer
             reply.Encrypt(new CmsRecipient(SubjectIdentifierType.IssuerAndSerialNumber, signer.Certificate));
             content = reply.Encode();
         }
-        var certRep = new SignedCms(new ContentInfo(content), false);
-        var raSigner = new CmsSigner(SubjectIdentifierType.IssuerAndSerialNumber, _ra) { DigestAlgorithm = signer.DigestAlgorithm, IncludeOption = X509IncludeOption.EndCertOnly };
-        raSigner.SignedAttributes.Add(Attribute(MessageType, Printable("3")));
-        raSigner.SignedAttributes.Add(Attribute(PkiStatus, Printable(accepted ? "0" : "2")));
-        if (!accepted) raSigner.SignedAttributes.Add(Attribute(FailInfo, Printable("2")));
-        raSigner.SignedAttributes.Add(Attribute(TransactionId, SignedAttribute(signer, TransactionId)));
-        raSigner.SignedAttributes.Add(Attribute(RecipientNonce, SignedAttribute(signer, SenderNonce)));
         var nonce = new AsnWriter(AsnEncodingRules.DER);
         nonce.WriteOctetString(RandomNumberGenerator.GetBytes(16));
-        raSigner.SignedAttributes.Add(Attribute(SenderNonce, nonce.Encode()));
-        certRep.ComputeSignature(raSigner);
-        return certRep.Encode();
+        var attributes = new List<(string, byte[])> { (MessageType, Printable("3")), (PkiStatus, Printable(accepted ? "0" : "2")),
+            (TransactionId, SignedAttribute(signer, TransactionId)), (RecipientNonce, SignedAttribute(signer, SenderNonce)), (SenderNonce, nonce.Encode()) };
+        if (!accepted) attributes.Add((FailInfo, Printable("2")));
+        return SignedByRa(signer.DigestAlgorithm.Value, content, attributes);
+    }
+
+    /// <summary>CMS SignedData signed by the RA with the attributes given (besides content type and message digest);
+    /// without content (a failure reply) it carries no eContent, which SignedCms can't sign.</summary>
+    static byte[] SignedByRa(string digestOid, byte[] content, List<(string Oid, byte[] Value)> attributes)
+    {
+        HashAlgorithmName hash = HashAlgorithmName.FromOid(digestOid);
+        var contentType = new AsnWriter(AsnEncodingRules.DER);
+        contentType.WriteObjectIdentifier(Data);
+        var digest = new AsnWriter(AsnEncodingRules.DER);
+        using (var hasher = IncrementalHash.CreateHash(hash))
+        {
+            hasher.AppendData(content ?? Array.Empty<byte>());
+            digest.WriteOctetString(hasher.GetHashAndReset());
+        }
+        attributes.Add(("1.2.840.113549.1.9.3", contentType.Encode()));
+        attributes.Add(("1.2.840.113549.1.9.4", digest.Encode()));
+        var set = new AsnWriter(AsnEncodingRules.DER);
+        set.PushSetOf();
+        foreach (var (oid, value) in attributes)
+        {
+            set.PushSequence();
+            set.WriteObjectIdentifier(oid);
+            set.PushSetOf();
+            set.WriteEncodedValue(value);
+            set.PopSetOf();
+            set.PopSequence();
+        }
+        set.PopSetOf();
+        byte[] signedAttributes = set.Encode();
+        var explicit0 = new Asn1Tag(TagClass.ContextSpecific, 0, true);
+        var w = new AsnWriter(AsnEncodingRules.DER);
+        w.PushSequence();
+        w.WriteObjectIdentifier("1.2.840.113549.1.7.2");
+        w.PushSequence(explicit0);
+        w.PushSequence();
+        w.WriteInteger(1);
+        w.PushSetOf();
+        w.PushSequence();
+        w.WriteObjectIdentifier(digestOid);
+        w.PopSequence();
+        w.PopSetOf();
+        w.PushSequence();
+        w.WriteObjectIdentifier(Data);
+        if (content != null)
+        {
+            w.PushSequence(explicit0);
+            w.WriteOctetString(content);
+            w.PopSequence(explicit0);
+        }
+        w.PopSequence();
+        w.PushSetOf(explicit0);
+        w.WriteEncodedValue(_ra.RawData);
+        w.PopSetOf(explicit0);
+        w.PushSetOf();
+        w.PushSequence();
+        w.WriteInteger(1);
+        w.PushSequence();
+        w.WriteEncodedValue(_ra.IssuerName.RawData);
+        w.WriteInteger(_ra.SerialNumberBytes.Span);
+        w.PopSequence();
+        w.PushSequence();
+        w.WriteObjectIdentifier(digestOid);
+        w.PopSequence();
+        // The signed attributes are signed as a SET OF and sent as [0] IMPLICIT.
+        w.WriteEncodedValue(new byte[] { 0xA0 }.Concat(signedAttributes.Skip(1)).ToArray());
+        w.PushSequence();
+        w.WriteObjectIdentifier("1.2.840.113549.1.1.1");
+        w.PopSequence();
+        w.WriteOctetString(_ra.GetRSAPrivateKey().SignData(signedAttributes, hash, RSASignaturePadding.Pkcs1));
+        w.PopSequence();
+        w.PopSetOf();
+        w.PopSequence();
+        w.PopSequence(explicit0);
+        w.PopSequence();
+        return w.Encode();
     }
 
     static byte[] SignedAttribute(SignerInfo signer, string oid) =>
@@ -185,8 +256,6 @@ class CaServer
         var reader = new AsnReader(der, AsnEncodingRules.BER);
         return reader.ReadCharacterString((UniversalTagNumber)reader.PeekTag().TagValue);
     }
-
-    static AsnEncodedData Attribute(string oid, byte[] value) => new Pkcs9AttributeObject(oid, value);
 
     static byte[] Printable(string text)
     {

@@ -119,7 +119,7 @@ namespace SYNEBEX_Service.Tests
         }
 
         [Fact]
-        public void Scep_ChallengeFromTheAdminPage_OrFixed()
+        public void Scep_ChallengeFromTheAdminPage_OrFixed_OrRefused()
         {
             using (var installation = Installation())
             {
@@ -128,10 +128,16 @@ namespace SYNEBEX_Service.Tests
                     + "[SSLSCEP]\nAdminURL=" + _url + "/certsrv/mscep_admin/\nOperationURL=" + _url + "/certsrv/mscep/mscep.dll\n");
                 File.WriteAllText(Path.Combine(lcm, "Scep.txt"), "[SCEP]\nOperationURL=" + _url + "/certsrv/mscep/mscep.dll\nFixedChallenge=0123456789ABCDEF\nContentEncryptionAlgorithm=AES256\n");
                 File.WriteAllText(Path.Combine(lcm, "Fixed.mlc"), "[SSLWorkflow]\nElements=3\n1=GenerateCSR\n2=SignExternal:Scep\n3=end\n" + Requirements);
-                installation.Sql(Device + "('a', 'a.example.local', 'S1', 'Admin', 1, 0, datetime('now', 'localtime')), ('b', 'b.example.local', 'S2', 'Fixed', 1, 0, datetime('now', 'localtime'))");
+                File.WriteAllText(Path.Combine(lcm, "WrongScep.txt"), "[SCEP]\nOperationURL=" + _url + "/certsrv/mscep/mscep.dll\nFixedChallenge=FEDCBA9876543210\n");
+                File.WriteAllText(Path.Combine(lcm, "Wrong.mlc"), "[SSLWorkflow]\nElements=3\n1=GenerateCSR\n2=SignExternal:WrongScep\n3=end\n" + Requirements);
+                installation.Sql(Device + "('a', 'a.example.local', 'S1', 'Admin', 1, 0, datetime('now', 'localtime')), ('b', 'b.example.local', 'S2', 'Fixed', 1, 0, datetime('now', 'localtime')), "
+                    + "('c', 'c.example.local', 'S3', 'Wrong', 1, 0, datetime('now', 'localtime'))");
 
                 Assert.Equal(0, installation.Run(120));
-                Assert.True(installation.Devices().All(d => (long)d["Status"] == 7), installation.Log);
+                Assert.True(installation.Devices().Take(2).All(d => (long)d["Status"] == 7), installation.Log);
+                // The CA refuses the wrong challenge password with a signed FAILURE (badRequest) and no certificate.
+                Assert.Contains("SCEP: Enrollment failed. pkiStatus=2 failInfo=2", installation.Log);
+                Assert.False(File.Exists(Path.Combine(installation.Folder, "LCMCertificates", "c.cer")));
                 Assert.Contains("SCEP: Retrieved challenge password from admin page.", installation.Log);
                 Assert.Contains("SCEP: Using challenge password from FixedChallenge setting.", installation.Log);
                 Assert.Contains("subject=CN = a.example.local\nissuer=CN = Test Issuing CA", Issuer(installation, "a.cer"));

@@ -115,6 +115,19 @@ namespace SYNEBEX_Service.Tests
         }
 
         [Fact]
+        public void CloseAfterInactiveMinutes_EndsARunWhoseDevicesOnlyWait()
+        {
+            using (var installation = new ServiceInstallation("[Settings]\nCloseAfterInactiveMinutes=0\n"))
+            {
+                File.WriteAllText(Path.Combine(installation.Folder, "LCMCommands", "Default.mlc"), "[SSLWorkflow]\nElements=2\n1=Wait 5m\n2=end\n[SSLCertificateRequirements]\nIssuedBy=x\n");
+                installation.Sql(Device + "('h1', 'cn1', 'S1', 'Default', 1, 0, datetime('now', 'localtime'))");
+                Assert.Equal(0, installation.Run(150));
+                Assert.Contains("Starting Wait 5m for device 'cn1'", installation.Log);
+                Assert.Contains("Ending service due to inactivity timeout.", installation.Log);
+            }
+        }
+
+        [Fact]
         public void DeviceLoop_MaxDaysSinceLastContact_DeleteAfterInactiveDays_NextRunOnlyFor()
         {
             using (var installation = new ServiceInstallation("[Settings]\nMaxDaysSinceLastContact=5\nDeleteAfterInactiveDays=30\nReadIntervalDays=100\nNextRunOnlyFor=\"late\"\n"))

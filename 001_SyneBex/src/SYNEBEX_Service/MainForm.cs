@@ -938,6 +938,7 @@ namespace SYNEBEX_Service
             {
                 SUSAdd(ref SUS, "CommandStatus", "in progress");
                 Logger.Write(string.Format("Starting {0} for device '{1}' on process #{2:D2}...", command2Start, cn, freeProcessNo), false);
+                AppState.LastActionTime = DateHelper.IntNow;
                 if (command2Start == "GetActiveCertificates")
                 {
                     cmdHandle = GetActiveCertificates(Utils.CheckNull(rs["Hostname"], ""), freeProcessNo, loginMethod);
@@ -2266,6 +2267,7 @@ namespace SYNEBEX_Service
             AppState.OnboardingFolder = IniHelper.GetMyINISetting("AutoOnboarding", "OnboardingFolder", Path.Combine(Application.StartupPath, "NewDevices"));
             AppState.OnboardingCommandFile = IniHelper.GetMyINISetting("AutoOnboarding", "OnboardingCommandFile", "");
             AppState.CloseAfterInactiveMinutes = int.Parse(IniHelper.GetMyINISetting("Settings", "CloseAfterInactiveMinutes", "10"));
+            AppState.LastActionTime = DateHelper.IntNow;
             AppState.OpenServiceWindow = IniHelper.GetMyINISetting("Settings", "OpenServiceWindow", "Hidden");
             AppState.SysLogServer = IniHelper.GetMyINISetting("SysLog", "SysLogServer", "");
             AppState.SysLogPort = IniHelper.GetMyINISetting("SysLog", "SysLogPort", "514");
