@@ -24,6 +24,10 @@ PORT, PASSWORD, STATE = int(sys.argv[1]), sys.argv[2], sys.argv[3]
 BASIC = "Basic " + base64.b64encode(sys.argv[4].encode()).decode() if len(sys.argv) > 4 else None
 MODEL, SERIAL = "LBP352", "XYZ01234"
 SESSIONS = set()
+# The key and signature choices of the CSR form, as the Remote UI numbers them (KeyLength, SignatureAlgorithm).
+KEYS = {"0": ["rsa:512"], "1": ["rsa:1024"], "2": ["rsa:2048"], "3": ["rsa:4096"], "4": ["ec", "-pkeyopt", "ec_paramgen_curve:P-256"],
+        "5": ["ec", "-pkeyopt", "ec_paramgen_curve:P-384"], "6": ["ec", "-pkeyopt", "ec_paramgen_curve:P-521"]}
+DIGESTS = {"1": "-sha256", "2": "-sha384", "3": "-sha512"}
 
 
 def openssl(*args):
@@ -49,9 +53,9 @@ def save_keys(keys):
 
 
 def certificate(key_id):
-    """Serial, validity and issuer of a key's certificate (empty for a key whose CSR waits)."""
+    """Serial, validity, issuer, signature algorithm and public key of a key's certificate (empty for a key whose CSR waits)."""
     if not os.path.exists(os.path.join(STATE, str(key_id), "cert.pem")):
-        return "", "", "", ""
+        return "", "", "", "", "", ""
     text = openssl("x509", "-in", os.path.join(STATE, str(key_id), "cert.pem"), "-noout", "-serial", "-startdate",
                    "-enddate", "-issuer", "-nameopt", "multiline")
     lines = text.splitlines()
@@ -63,7 +67,10 @@ def certificate(key_id):
         months = ["Jan", "Feb", "Mar", "Apr", "May", "Jun", "Jul", "Aug", "Sep", "Oct", "Nov", "Dec"]
         return "%d/%d/%s" % (months.index(month) + 1, int(day), year)
 
-    return fields["serial"], date(fields["notBefore"]), date(fields["notAfter"]), issuer_cn
+    details = openssl("x509", "-in", os.path.join(STATE, str(key_id), "cert.pem"), "-noout", "-text")
+    signature = details.split("Signature Algorithm:")[1].split()[0]
+    key = ("RSA " if "rsaEncryption" in details else "ECDSA ") + details.split("Public-Key: (")[1].split(")")[0]
+    return fields["serial"], date(fields["notBefore"]), date(fields["notAfter"]), issuer_cn, signature, key
 
 
 def page(title, body, script=""):
@@ -110,7 +117,7 @@ class Handler(BaseHTTPRequestHandler):
         return self.reply(page("Key and Certificate Settings", "<table>%s</table>" % rows, script))
 
     def new_key(self, query):
-        """Makes a key and its CSR; the key waits (usage 128) for the certificate signed for it."""
+        """Makes a key of the asked kind and its CSR; the key waits (usage 128) for the certificate signed for it."""
         keys = load_keys()
         key_id = max(k["id"] for k in keys) + 1
         folder = os.path.join(STATE, str(key_id))
@@ -119,7 +126,8 @@ class Handler(BaseHTTPRequestHandler):
         subject = "".join("/%s=%s" % (name, query[field]) for name, field in
                           [("C", "CertCountry"), ("ST", "CertState"), ("L", "CertLocation"), ("O", "CertOrg"),
                            ("OU", "CertOrgUnit"), ("CN", "CertShareName")] if query.get(field))
-        openssl("req", "-new", "-newkey", "rsa:2048", "-nodes", "-subj", subject or "/CN=" + MODEL,
+        openssl("req", "-new", "-newkey", *KEYS.get(query.get("KeyLength"), KEYS["2"]), DIGESTS.get(query.get("SignatureAlgorithm"), "-sha256"),
+                "-nodes", "-subj", subject or "/CN=" + MODEL,
                 "-keyout", os.path.join(folder, "key.pem"), "-out", os.path.join(folder, "csr.pem"))
         keys.append({"id": key_id, "name": query.get("KeyName", "Key%d" % key_id), "usage": 128})
         save_keys(keys)
@@ -139,15 +147,15 @@ class Handler(BaseHTTPRequestHandler):
         folder = os.path.join(STATE, str(key_id))
         with open(os.path.join(folder, "upload.pem"), "wb") as f:
             f.write(fields["CsrFile"])
-        key_modulus = openssl("rsa", "-in", os.path.join(folder, "key.pem"), "-noout", "-modulus")
+        key_public = openssl("pkey", "-in", os.path.join(folder, "key.pem"), "-pubout")
         upload = os.path.join(folder, "upload.pem")
         try:
-            cert_modulus = openssl("x509", "-in", upload, "-noout", "-modulus")
+            cert_public = openssl("x509", "-in", upload, "-noout", "-pubkey")
         except subprocess.CalledProcessError:  # a DER certificate
             openssl("x509", "-inform", "der", "-in", upload, "-out", upload)
-            cert_modulus = openssl("x509", "-in", upload, "-noout", "-modulus")
+            cert_public = openssl("x509", "-in", upload, "-noout", "-pubkey")
         keys = load_keys()
-        if key_modulus == cert_modulus:
+        if key_public == cert_public:
             os.replace(os.path.join(folder, "upload.pem"), os.path.join(folder, "cert.pem"))
             for key in keys:
                 if key["id"] == key_id:
@@ -294,8 +302,8 @@ class Handler(BaseHTTPRequestHandler):
                 f.write("restart\n")
             return self.reply(page("Device Control", "<p class='mainmessage'>The device is restarting.</p>"))
         if path == "keydetail.cgi":
-            serial, start, end, issuer = certificate(int(query.get("KeyID", "0")))
-            cells = ["<br>V3", "<br>" + serial, "<br>sha256WithRSAEncryption", "<br>RSA", "<br>" + start, "<br>" + end, issuer]
+            serial, start, end, issuer, signature, key = certificate(int(query.get("KeyID", "0")))
+            cells = ["<br>V3", "<br>" + serial, "<br>" + signature, "<br>" + key, "<br>" + start, "<br>" + end, issuer]
             return self.reply(page("Certificate Details", "<table id='PropertyListComponent'>%s</table>"
                                    % "".join("<tr><td>%s</td></tr>" % c for c in cells)))
         return self.reply(page("Error", "<p>Not found.</p>"), 404)

@@ -148,27 +148,32 @@ namespace WS2.Tests
         }
 
         [Fact]
-        public void RequestCsr_InstallCertificateFromCsr_ActivateSslCertificate()
+        public void RequestCsr_InstallCertificateFromCsr_ActivateSslCertificate_ForACapitalisedName()
         {
             using (var ws2 = new Ws2Installation())
             {
                 ws2.Credentials("devpass");
+                File.AppendAllText(Path.Combine(ws2.Folder, "WS2.ini"), "[CertificateRequests]\nKeyAlg=RSA4096\nSigAlg=SHA384\n");
                 string certs = Path.Combine(ws2.Folder, "LCMCertificates");
-                Assert.Equal("Successfully requested CSR.", ws2.Run("01;0;RequestCSR;127.0.0.1;prn1.csr;prn1.example.local#DE#BY#Town#Example#IT"));
+                Assert.Equal("Successfully requested CSR.", ws2.Run("01;0;RequestCSR;127.0.0.1;PRN1.csr;PRN1.example.local#DE#BY#Town#Example#IT"));
                 // A second request replaces the pending one.
-                Assert.Equal("Successfully requested CSR.", ws2.Run("01;0;RequestCSR;127.0.0.1;prn1.csr;prn1.example.local#DE#BY#Town#Example#IT"));
+                Assert.Equal("Successfully requested CSR.", ws2.Run("01;0;RequestCSR;127.0.0.1;PRN1.csr;PRN1.example.local#DE#BY#Town#Example#IT"));
                 Assert.Single(ws2.Keys.Split(new[] { "\"usage\": 128" }, StringSplitOptions.None).Skip(1));
-                Assert.Contains("subject=C = DE, ST = BY, L = Town, O = Example, OU = IT, CN = prn1.example.local", OpenSsl(certs, "req -in prn1.csr -noout -subject"));
+                string request = OpenSsl(certs, "req -in PRN1.csr -noout -subject -text");
+                Assert.Contains("subject=C = DE, ST = BY, L = Town, O = Example, OU = IT, CN = PRN1.example.local", request);
+                Assert.Contains("Public-Key: (4096 bit)", request);
+                Assert.Contains("Signature Algorithm: sha384WithRSAEncryption", request);
 
-                SignWithTestCa(certs, "prn1", "der");
-                Assert.Equal("Successfully installed certificate from CSR.", ws2.Run("01;0;InstallCertificateFromCSR;127.0.0.1;prn1.cer"));
+                SignWithTestCa(certs, "PRN1", "der");
+                Assert.Equal("Successfully installed certificate from CSR.", ws2.Run("01;0;InstallCertificateFromCSR;127.0.0.1;PRN1.cer"));
                 Assert.DoesNotContain("\"usage\": 128", ws2.Keys);
 
-                string name = "prn1_" + DateTime.Now.ToString("yyMMdd");
-                Assert.Equal("Successfully activated SSL certficate.", ws2.Run("01;0;ActivateSSLCertificate;127.0.0.1;prn1.cer"));
+                string name = "PRN1_" + DateTime.Now.ToString("yyMMdd");
+                Assert.Equal("Successfully activated SSL certficate.", ws2.Run("01;0;ActivateSSLCertificate;127.0.0.1;PRN1.cer"));
                 Assert.Contains("{\"id\": 1, \"name\": \"Default Key\", \"usage\": 0}", ws2.Keys);
                 Assert.Contains("\"name\": \"" + name + "\", \"usage\": 1}", ws2.Keys);
-                Assert.StartsWith("Success,TLS:" + name + "#", ws2.Run("01;0;GetActiveCertificates;127.0.0.1"));
+                // The pages are read lower-cased.
+                Assert.StartsWith("Success,TLS:" + name.ToLowerInvariant() + "#", ws2.Run("01;0;GetActiveCertificates;127.0.0.1"));
                 Assert.StartsWith("Error", ws2.Run("01;0;ActivateExistingSSLCertificate;127.0.0.1;nokey_010101"));
             }
         }
@@ -194,7 +199,7 @@ namespace WS2.Tests
 
                 Assert.StartsWith("Success", ws2.Run("01;0;ActivateSSLAnd8021XCertificate;127.0.0.1;dot1x.cer;host/dot1x;radius.example.local"));
                 Assert.Contains("\"name\": \"" + name + "\", \"usage\": 17}", ws2.Keys);
-                Assert.StartsWith("Success", ws2.Run("01;0;ActivateExistingSSLCertificate;127.0.0.1;default key"));
+                Assert.StartsWith("Success", ws2.Run("01;0;ActivateExistingSSLCertificate;127.0.0.1;Default Key"));
                 Assert.Contains("{\"id\": 1, \"name\": \"Default Key\", \"usage\": 1}", ws2.Keys);
             }
         }
@@ -208,14 +213,14 @@ namespace WS2.Tests
                 string certs = Path.Combine(ws2.Folder, "LCMCertificates");
                 OpenSsl(certs, "req -x509 -newkey rsa:2048 -nodes -days 30 -subj /CN=TestCA -keyout ca.key -out RootCA.cer");
                 OpenSsl(certs, "req -x509 -newkey rsa:2048 -nodes -days 30 -subj /CN=pfx.example.local -keyout p.key -out p.pem");
-                OpenSsl(certs, "pkcs12 -export -in p.pem -inkey p.key -out pfx1.pfx -passout pass:secret -certpbe PBE-SHA1-3DES -keypbe PBE-SHA1-3DES -macalg sha1");
+                OpenSsl(certs, "pkcs12 -export -in p.pem -inkey p.key -out Pfx1.pfx -passout pass:secret -certpbe PBE-SHA1-3DES -keypbe PBE-SHA1-3DES -macalg sha1");
 
                 Assert.Equal("Successfully installed CA certificate.", ws2.Run("01;0;InstallCACertificate;127.0.0.1;RootCA.cer"));
                 Assert.Equal(File.ReadAllText(Path.Combine(certs, "RootCA.cer")), File.ReadAllText(Path.Combine(ws2.DeviceState, "ca", "RootCA.cer")));
                 Assert.Empty(Directory.GetFiles(Path.Combine(ws2.DeviceState, "ca_temp")));
 
-                Assert.Equal("Successfully installed PKCS12 certificate.", ws2.Run("01;0;InstallPKCS12Certificate;127.0.0.1;pfx1.pfx;secret"));
-                Assert.Contains("\"name\": \"pfx1_" + DateTime.Now.ToString("yyMMdd") + "\", \"usage\": 0}", ws2.Keys);
+                Assert.Equal("Successfully installed PKCS12 certificate.", ws2.Run("01;0;InstallPKCS12Certificate;127.0.0.1;Pfx1.pfx;secret"));
+                Assert.Contains("\"name\": \"Pfx1_" + DateTime.Now.ToString("yyMMdd") + "\", \"usage\": 0}", ws2.Keys);
                 Assert.Contains("CN = pfx.example.local", OpenSsl(Path.Combine(ws2.DeviceState, "2"), "x509 -in cert.pem -noout -subject"));
             }
         }

@@ -539,13 +539,13 @@ namespace WS2
 
                 // In keymanage.cgi a usage value of 1 directly after the quoted name means the
                 // certificate is already used for SSL.
-                if (htm.Contains("'" + certName + "',1"))
+                if (htm.IndexOf("'" + certName + "',1", StringComparison.OrdinalIgnoreCase) >= 0)
                 {
                     return true;
                 }
 
                 //Select Certificate
-                int pos = htm.IndexOf("'" + certName + "',");
+                int pos = htm.IndexOf("'" + certName + "',", StringComparison.OrdinalIgnoreCase);
                 if (pos > 0)
                 {
                     iPos = htm.LastIndexOf("disp_KeyInfo", pos, StringComparison.OrdinalIgnoreCase);
@@ -559,7 +559,7 @@ namespace WS2
                         await FH.WaitForTextInInnerHtmlAsync(page, "disp_KeyInfo(");
 
                         htm = await FH.GetInnerHTMLAsync(page);
-                        if (htm.Contains(certName))
+                        if (htm.IndexOf(certName, StringComparison.OrdinalIgnoreCase) >= 0)
                         {
                             return true;
                         }
@@ -678,13 +678,13 @@ namespace WS2
                 htm = await FH.GetInnerHTMLAsync(page);
 
                 // A usage value of 16 after the name means the certificate already serves 802.1X.
-                if (htm.Contains("'" + certName + "',16"))
+                if (htm.IndexOf("'" + certName + "',16", StringComparison.OrdinalIgnoreCase) >= 0)
                 {
                     return true;
                 }
 
                 //Select Certificate
-                int pos = htm.IndexOf("'" + certName + "',");
+                int pos = htm.IndexOf("'" + certName + "',", StringComparison.OrdinalIgnoreCase);
                 if (pos > 0)
                 {
                     iPos = htm.LastIndexOf("disp_KeyInfo", pos, StringComparison.OrdinalIgnoreCase);
@@ -696,7 +696,7 @@ namespace WS2
                         await FH.WaitForTextInInnerHtmlAsync(page, "disp_KeyInfo(");
 
                         htm = await FH.GetInnerHTMLAsync(page);
-                        if (htm.Contains(certName))
+                        if (htm.IndexOf(certName, StringComparison.OrdinalIgnoreCase) >= 0)
                         {
                             return true;
                         }
@@ -1137,19 +1137,19 @@ namespace WS2
             // Certificate names show up either as cell text (">name<") or as a quoted script
             // argument (",'name',"), depending on the device type. Both forms are checked so one
             // search works across the three page layouts.
-            if (responseHtml.Contains(">" + certName + "<") || responseHtml.Contains(",'" + certName + "',"))
+            if (responseHtml.IndexOf(">" + certName + "<", StringComparison.OrdinalIgnoreCase) >= 0 || responseHtml.IndexOf(",'" + certName + "',", StringComparison.OrdinalIgnoreCase) >= 0)
             {
                 return certName;
             }
             // CalcCertName returns "" for a name it cannot parse. In that case the search below
             // would be for "><" or ",'',", which can match unrelated markup.
             certName1 = CalcCertName(certName, 1);
-            if (responseHtml.Contains(">" + certName1 + "<") || responseHtml.Contains(",'" + certName1 + "',"))
+            if (responseHtml.IndexOf(">" + certName1 + "<", StringComparison.OrdinalIgnoreCase) >= 0 || responseHtml.IndexOf(",'" + certName1 + "',", StringComparison.OrdinalIgnoreCase) >= 0)
             {
                 return certName1;
             }
             certName2 = CalcCertName(certName, 2);
-            if (responseHtml.Contains(">" + certName2 + "<") || responseHtml.Contains(",'" + certName2 + "',"))
+            if (responseHtml.IndexOf(">" + certName2 + "<", StringComparison.OrdinalIgnoreCase) >= 0 || responseHtml.IndexOf(",'" + certName2 + "',", StringComparison.OrdinalIgnoreCase) >= 0)
             {
                 return certName2;
             }
