@@ -31,33 +31,21 @@ namespace Snmp.Tests
             File.Copy(Path.Combine(repo, "install", "SYNEBEX.db"), Db);
         }
 
-        // Encrypted as NorsaFen's DecryptS reads it: RC4 (whose XOR keeps equal values) and hex dumps.
-        static string Encrypt(string text)
+        // Encrypted as NorsaFen's DecryptS reads it, with NorsaFen's RC4 and hex dump; they run in Mono's C# shell, as
+        // Service1's static fields need an entry assembly, which the test host has not.
+        string Encrypt(string text)
         {
             const string salt = "414243444546";
-            return Hex(Rc4(salt + Hex(Rc4(text, salt)), "DECRYPTION_KEY_PLACEHOLDER"));
-        }
-
-        static string Hex(string text) { return string.Concat(text.Select(c => ((int)c).ToString("X2"))); }
-
-        static string Rc4(string input, string key)
-        {
-            int[] box = Enumerable.Range(0, 256).ToArray();
-            for (int i = 0, j = 0; i < 256; i++)
+            var start = new ProcessStartInfo("csharp", "-r:" + Path.Combine(_folder, "COS", "NorsaFen.exe")) { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true };
+            using (Process shell = Process.Start(start))
             {
-                j = (key[i % key.Length] + box[i] + j) % 256;
-                int t = box[i]; box[i] = box[j]; box[j] = t;
+                shell.StandardInput.WriteLine("using NorsaFen;\nSystem.Console.Write(Service1.ToHexDump(Service1.RC4(\"" + salt + "\" + Service1.ToHexDump(Service1.RC4(\""
+                    + text + "\", \"" + salt + "\")), \"DECRYPTION_KEY_PLACEHOLDER\")));");
+                shell.StandardInput.Close();
+                string encrypted = shell.StandardOutput.ReadToEnd();
+                shell.WaitForExit();
+                return encrypted;
             }
-            var output = new char[input.Length];
-            for (int n = 0, x = 0, y = 0; n < input.Length; n++)
-            {
-                x = (x + 1) % 256;
-                y = (box[x] + y) % 256;
-                int t = box[x]; box[x] = box[y]; box[y] = t;
-                int k = box[(box[x] + box[y]) % 256];
-                output[n] = (char)(input[n] == k ? k : input[n] ^ k);
-            }
-            return new string(output);
         }
 
         void Start(string settings, string serviceIni = "UseAutoOnboarding=1\nOnboardingCommandFile=Onboarding\n", string tasks = "")
