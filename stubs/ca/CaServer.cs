@@ -180,11 +180,7 @@ class CaServer
         var contentType = new AsnWriter(AsnEncodingRules.DER);
         contentType.WriteObjectIdentifier(Data);
         var digest = new AsnWriter(AsnEncodingRules.DER);
-        using (var hasher = IncrementalHash.CreateHash(hash))
-        {
-            hasher.AppendData(content ?? Array.Empty<byte>());
-            digest.WriteOctetString(hasher.GetHashAndReset());
-        }
+        digest.WriteOctetString(CryptographicOperations.HashData(hash, content ?? Array.Empty<byte>()));
         attributes.Add(("1.2.840.113549.1.9.3", contentType.Encode()));
         attributes.Add(("1.2.840.113549.1.9.4", digest.Encode()));
         var set = new AsnWriter(AsnEncodingRules.DER);

@@ -57,7 +57,7 @@ def certificate(key_id):
     if not os.path.exists(os.path.join(STATE, str(key_id), "cert.pem")):
         return "", "", "", "", "", ""
     text = openssl("x509", "-in", os.path.join(STATE, str(key_id), "cert.pem"), "-noout", "-serial", "-startdate",
-                   "-enddate", "-issuer", "-nameopt", "multiline")
+                   "-enddate", "-issuer", "-nameopt", "multiline", "-text")
     lines = text.splitlines()
     fields = dict(line.split("=", 1) for line in lines if "=" in line and not line.startswith(" "))
     issuer_cn = next((line.split("=", 1)[1].strip() for line in lines if line.strip().startswith("commonName")), "")
@@ -67,9 +67,8 @@ def certificate(key_id):
         months = ["Jan", "Feb", "Mar", "Apr", "May", "Jun", "Jul", "Aug", "Sep", "Oct", "Nov", "Dec"]
         return "%d/%d/%s" % (months.index(month) + 1, int(day), year)
 
-    details = openssl("x509", "-in", os.path.join(STATE, str(key_id), "cert.pem"), "-noout", "-text")
-    signature = details.split("Signature Algorithm:")[1].split()[0]
-    key = ("RSA " if "rsaEncryption" in details else "ECDSA ") + details.split("Public-Key: (")[1].split(")")[0]
+    signature = text.split("Signature Algorithm:")[1].split()[0]
+    key = ("RSA " if "rsaEncryption" in text else "ECDSA ") + text.split("Public-Key: (")[1].split(")")[0]
     return fields["serial"], date(fields["notBefore"]), date(fields["notAfter"]), issuer_cn, signature, key
 
 

@@ -14,6 +14,7 @@ NETWORK.json maps the addresses discovery can reach to the host name the device 
 example {"127.0.0.1": "printer-old"}; a name that maps nowhere is not found.
 """
 import base64
+import itertools
 import json
 import sys
 import threading
@@ -22,7 +23,7 @@ from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 PORT, USER, PASSWORD = int(sys.argv[1]), sys.argv[2], sys.argv[3]
 NETWORK = json.load(open(sys.argv[4])) if len(sys.argv) > 4 else {}
 DEVICES = []
-TASKS = [0]
+TASK_IDS = itertools.count(1)
 LOCK = threading.Lock()
 DISCOVERY_SECONDS = 2
 
@@ -76,9 +77,7 @@ class Handler(BaseHTTPRequestHandler):
             return
         if self.path.strip("/") == "api/v1/plugin/printers/discover":
             threading.Timer(DISCOVERY_SECONDS, discover, [self.body()]).start()
-            with LOCK:
-                TASKS[0] += 1
-                return self.reply(200, str(TASKS[0]))
+            return self.reply(200, str(next(TASK_IDS)))
         device = self.device()
         if not device:
             return self.reply(404, "Not found")
