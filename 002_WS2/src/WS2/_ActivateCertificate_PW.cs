@@ -353,7 +353,7 @@ namespace WS2
 
 				// Did it work?
 				htm = await FH.GetInnerHTMLAsync(page);
-                if (Globals.GetLexmarkSelectedOption(htm, "setting_CERT_IP_HTTPS_SELDEVCERT") == certName)
+                if (string.Equals(Globals.GetLexmarkSelectedOption(htm, "setting_CERT_IP_HTTPS_SELDEVCERT"), certName, StringComparison.OrdinalIgnoreCase))
                 {
                     return true;
                 }
@@ -372,7 +372,7 @@ namespace WS2
 
 					// The search result is clamped to 0, so "not found" and "found at index 0"
 					// look the same. Every branch below treats pos 0 as missing.
-					int pos = Math.Max(htm.IndexOf(">" + certName + "<", StringComparison.Ordinal), 0);
+					int pos = Math.Max(htm.IndexOf(">" + certName + "<", StringComparison.OrdinalIgnoreCase), 0);
 					// The script text holds escaped quotes (\'). The number after the last ",\'"
 					// before the name is a usage bitmask. Adding 3 skips the ",\'" itself. If
 					// nothing is found, -1 becomes 2 and fails the ">= 3" check.
@@ -385,9 +385,9 @@ namespace WS2
 
 					// The name must directly follow a script call whose last argument ends in 0 or
 					// 16, so the match is tied to the entry that can still be made default.
-					pos = Math.Max(htm.IndexOf("0\\');\">" + certName + "<", StringComparison.Ordinal), 0);
+					pos = Math.Max(htm.IndexOf("0\\');\">" + certName + "<", StringComparison.OrdinalIgnoreCase), 0);
 					if (pos == 0)
-						pos = Math.Max(htm.IndexOf("16\\');\">" + certName + "<", StringComparison.Ordinal), 0);
+						pos = Math.Max(htm.IndexOf("16\\');\">" + certName + "<", StringComparison.OrdinalIgnoreCase), 0);
 					if (pos > 0)
 					{
 						// The key ID sits after the "\'1\',\'" argument. Adding 8 steps past that
@@ -413,9 +413,9 @@ namespace WS2
 							// After selection the entry should end in 1 or 17, which is the
 							// earlier flag plus the SSL bit. The 3 characters after ",\'" are then
 							// tested for bit 0x1.
-							pos = Math.Max(htm.IndexOf("1\\');\">" + certName + "<", StringComparison.Ordinal), 0);
+							pos = Math.Max(htm.IndexOf("1\\');\">" + certName + "<", StringComparison.OrdinalIgnoreCase), 0);
 							if (pos == 0)
-								pos = Math.Max(htm.IndexOf("17\\');\">" + certName + "<", StringComparison.Ordinal), 0);
+								pos = Math.Max(htm.IndexOf("17\\');\">" + certName + "<", StringComparison.OrdinalIgnoreCase), 0);
 							iPos = pos > 0 ? htm.LastIndexOf(",\\'", pos, StringComparison.Ordinal) : -1;
 							iPos += 3;
 							if (pos > 0 && iPos >= 3 && (Globals.ValInt(htm.Substring(iPos, 3)) & 0x1) == 0x1)
@@ -432,7 +432,7 @@ namespace WS2
 
                     htm = await FH.GetInnerHTMLAsync(page);
 
-                    int pos = Math.Max(htm.IndexOf(">" + certName + "<", StringComparison.Ordinal), 0);
+                    int pos = Math.Max(htm.IndexOf(">" + certName + "<", StringComparison.OrdinalIgnoreCase), 0);
                     iPos = pos > 0 ? htm.LastIndexOf(",\\'", pos, StringComparison.Ordinal) : -1;
                     iPos += 3;
                     if (pos > 0 && iPos >= 3 && (Globals.ValInt(htm.Substring(iPos, pos - iPos)) & 0x1) == 0x1)
@@ -441,7 +441,7 @@ namespace WS2
                     // This runs only when the certificate is not yet the SSL default. If the name
                     // is missing, pos is 0 and iPos is left from the check above, so Substring
                     // gets an invalid range.
-                    pos = Math.Max(htm.IndexOf(">" + certName + "<", StringComparison.Ordinal), 0);
+                    pos = Math.Max(htm.IndexOf(">" + certName + "<", StringComparison.OrdinalIgnoreCase), 0);
                     if (pos > 0)
                     {
                         iPos = htm.LastIndexOf("\\'1\\',\\'", pos, StringComparison.Ordinal);
@@ -459,7 +459,7 @@ namespace WS2
 
                     htm = await FH.GetInnerHTMLAsync(page);
 
-                    pos = Math.Max(htm.IndexOf(">" + certName + "<", StringComparison.Ordinal), 0);
+                    pos = Math.Max(htm.IndexOf(">" + certName + "<", StringComparison.OrdinalIgnoreCase), 0);
                     iPos = pos > 0 ? htm.LastIndexOf(",\\'", pos, StringComparison.Ordinal) : -1;
                     iPos += 3;
                     if (pos > 0 && iPos >= 3 && (Globals.ValInt(htm.Substring(iPos, pos - iPos)) & 0x1) == 0x1)
@@ -478,7 +478,7 @@ namespace WS2
 
                 // The LBP page lists keys in a fixed order. The single character after
                 // "keyRegist(" is taken as the key index, so this reads at most one digit.
-                iPos = htm.IndexOf(">" + certName + "<");
+                iPos = htm.IndexOf(">" + certName + "<", StringComparison.OrdinalIgnoreCase);
                 if (iPos > 0)
                 {
                     iPos = htm.IndexOf("keyRegist(", iPos);
@@ -491,7 +491,7 @@ namespace WS2
                 }
                 else
                 {
-                    iPos = htm.IndexOf(">" + certName + "<");
+                    iPos = htm.IndexOf(">" + certName + "<", StringComparison.OrdinalIgnoreCase);
                     if (iPos > 0)
                     {
                         iPos = htm.IndexOf("viewProp(", iPos);
@@ -516,7 +516,7 @@ namespace WS2
 
                 htm = await FH.GetInnerHTMLAsync(page);
 
-                iPos = htm.IndexOf(">" + certName + "<");
+                iPos = htm.IndexOf(">" + certName + "<", StringComparison.OrdinalIgnoreCase);
                 if (iPos > 0)
                 {
                     // The key that is in use carries a bracketed tag such as "[SSL]" or "[TLS]"
@@ -591,7 +591,7 @@ namespace WS2
                 string postData = await FH.GetFormFieldValueAsync(page, "SUBMIT_FORM", "Token");
                 postData = string.IsNullOrEmpty(postData) ? "" : "&Token=" + postData;
 
-                int pos = Math.Max(htm.IndexOf(">" + certName + "<", StringComparison.Ordinal), 0);
+                int pos = Math.Max(htm.IndexOf(">" + certName + "<", StringComparison.OrdinalIgnoreCase), 0);
                 iPos = pos > 0 ? htm.LastIndexOf(",\\'", pos, StringComparison.Ordinal) : -1;
                 iPos += 3;
                 // Bit 0x10 marks 802.1X use. This mirrors the 0x1 SSL check, and DefaultId=16 in
@@ -599,7 +599,7 @@ namespace WS2
                 if (pos > 0 && iPos >= 3 && (Globals.ValInt(htm.Substring(iPos, pos - iPos)) & 0x10) == 0x10)
                     return true;
 
-                pos = Math.Max(htm.IndexOf(">" + certName + "<", StringComparison.Ordinal), 0);
+                pos = Math.Max(htm.IndexOf(">" + certName + "<", StringComparison.OrdinalIgnoreCase), 0);
                 if (pos > 0)
                 {
                     iPos = htm.LastIndexOf("\\'1\\',\\'", pos, StringComparison.Ordinal);
@@ -618,7 +618,7 @@ namespace WS2
 
                 htm = await FH.GetInnerHTMLAsync(page);
 
-                pos = Math.Max(htm.IndexOf(">" + certName + "<", StringComparison.Ordinal), 0);
+                pos = Math.Max(htm.IndexOf(">" + certName + "<", StringComparison.OrdinalIgnoreCase), 0);
                 iPos = pos > 0 ? htm.LastIndexOf(",\\'", pos, StringComparison.Ordinal) : -1;
                 iPos += 3;
                 if (pos > 0 && iPos >= 3 && (Globals.ValInt(htm.Substring(iPos, pos - iPos)) & 0x10) == 0x10)
@@ -632,7 +632,7 @@ namespace WS2
 
                 htm = await FH.GetInnerHTMLAsync(page);
 
-                iPos = htm.IndexOf(">" + certName + "<");
+                iPos = htm.IndexOf(">" + certName + "<", StringComparison.OrdinalIgnoreCase);
                 if (iPos > 0)
                 {
                     iPos = htm.IndexOf("keyRegist(", iPos);
@@ -645,7 +645,7 @@ namespace WS2
                 }
                 else
                 {
-                    iPos = htm.IndexOf(">" + certName + "<");
+                    iPos = htm.IndexOf(">" + certName + "<", StringComparison.OrdinalIgnoreCase);
                     if (iPos > 0)
                     {
                         iPos = htm.IndexOf("viewProp(", iPos);
@@ -664,7 +664,7 @@ namespace WS2
 
                 htm = await FH.GetInnerHTMLAsync(page);
 
-                if (htm.Contains(certName))
+                if (htm.IndexOf(certName, StringComparison.OrdinalIgnoreCase) >= 0)
                 {
                     return true;
                 }
@@ -813,7 +813,7 @@ namespace WS2
                 string certName802 = Globals.GetLexmarkSelectedOption(htm, "setting_SEC_8021X_SELECTED_DEVCERT");
                 bool bEnabled = await FH.GetCheckboxValueAsync(page, "#setting_25384");
 
-                if (certName802 == certName && bEnabled == enable)
+                if (string.Equals(certName802, certName, StringComparison.OrdinalIgnoreCase) && bEnabled == enable)
                 {
                     return true;
                 }
