@@ -111,6 +111,11 @@ namespace WS2.Tests
                 Assert.Null(ws2.Run("01;0;Debug;127.0.0.1"));
                 Assert.Contains("Login successful.", ws2.Log);
 
+                // A model that WS2.ini adds only to an NCA sub-platform is an NCA device.
+                File.AppendAllText(Path.Combine(ws2.Folder, "WS2.ini"), "[Platforms]\nAdditional_NCA33_platforms=LBP352\n");
+                ws2.Run("01;0;GetActiveCertificates;127.0.0.1");
+                Assert.Contains("Device platform is NCAx.", ws2.Log);
+
                 ws2.Credentials("wrong");
                 Assert.Equal("Error. Login failure.", ws2.Run("01;0;GetActiveCertificates;127.0.0.1"));
                 Assert.Equal("Error. Offline.", ws2.Run("01;0;GetActiveCertificates;127.0.0.2"));

@@ -181,7 +181,7 @@ namespace WS2
                 ",imageFORCE 1440,imageFORCE C1333";
 
             // Lookup: NCA
-            bool NCA = ContainsAnyToken(html, systemFwVersions, _addNca);
+            bool NCA = ContainsAnyToken(html, systemFwVersions, _addNca, _addNca33, _addNca34, _addNca40);
 
             // NCA 3.3
             string systemFwVersionsNCA33 =
