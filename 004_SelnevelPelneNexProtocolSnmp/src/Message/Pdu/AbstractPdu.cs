@@ -43,15 +43,16 @@ namespace Selnevel.PelneNex.Protocol.Snmp.Message.Pdu
             get { return m_errorIndex; }
         }
 
+        private static readonly Random s_rnd = new Random();
+
         /// <summary>
         /// コンストラクタ(リクエストIDに任意の乱数が設定されます)
         /// </summary>
         public AbstractPdu()
         {
-            // A new Random per instance is seeded from the clock, so PDUs created in quick
-            // succession can get the same request ID.
-            Random rnd = new Random();
-            this.m_requestId = rnd.Next();
+            // A single shared Random is used so PDUs created in quick succession get
+            // distinct request IDs.
+            lock (s_rnd) { this.m_requestId = s_rnd.Next(); }
         }
 
         /// <summary>
