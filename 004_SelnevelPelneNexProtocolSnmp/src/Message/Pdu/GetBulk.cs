@@ -11,6 +11,8 @@ namespace Selnevel.PelneNex.Protocol.Snmp.Message.Pdu
     /// </summary>
     public class GetBulk : AbstractPdus
     {
+        private static readonly Random s_random = new Random();
+
         private Int32 m_requestId;
         /// <summary>
         /// Get-Bulk PDUのリクエストIDプロパティ
@@ -48,10 +50,12 @@ namespace Selnevel.PelneNex.Protocol.Snmp.Message.Pdu
         /// <param name="i_maxRepititions">Get-Bulk PDUの最大リピート数</param>
         public GetBulk(Int32 i_nonRepeaters, Int32 i_maxRepititions)
         {
-            // The request ID comes from a fresh clock-seeded Random, so instances created close
-            // together may get the same ID.
-            Random rnd = new Random();
-            this.m_requestId = rnd.Next();
+            // The request ID comes from one shared Random, so instances created close
+            // together still get distinct values.
+            lock (s_random)
+            {
+                this.m_requestId = s_random.Next();
+            }
             this.m_nonRepeaters = i_nonRepeaters;
             this.m_maxRepititions = i_maxRepititions;
         }
