@@ -46,7 +46,7 @@ namespace WS2.Tests
         /// <summary>
         /// Runs WS2.exe with the service's argument; returns WS2Result.ini [host] command, or null.
         /// A run that wrote no result at all is tried once more: under load a WS2 start now and then
-        /// ends without one (noted on the WS2 issue).
+        /// ends without one.
         /// </summary>
         public string Run(string argument)
         {
