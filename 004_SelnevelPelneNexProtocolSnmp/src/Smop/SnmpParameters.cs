@@ -34,8 +34,8 @@ namespace Selnevel.PelneNex.Protocol.Snmp.Smop
         {
             // Defaults of 3000 ms and 3 retries; a value of 0 turns off the timeout or the
             // retries, as the property comments say.
-            this.Timeout = 3000;
-            this.Retries = 3;
+            this.Timeout = Constants.DEFAULT_TIMEOUT_MILLISEC_UNICAST;
+            this.Retries = Constants.DEFAULT_RETRY_COUNT_UNICAST;
         }
     }
 

@@ -157,7 +157,7 @@ namespace Selnevel.PelneNex.Protocol.Snmp.Smop
             try
             {
                 // Sends to UDP port 161, the standard SNMP agent port.
-                byte[] recdata = new Unicast().SendMessage(0, 161, i_target, i_message.ToByteArray(), m_snmpParameters.Timeout, 0);
+                byte[] recdata = new Unicast().SendMessage(Constants.DEFAULT_SOURCE_PORT, Constants.SNMP_PORT, i_target, i_message.ToByteArray(), m_snmpParameters.Timeout, 0);
 
                 // A null or empty reply leaves received null, which callers read as no answer.
                 if (recdata != null)
@@ -187,7 +187,7 @@ namespace Selnevel.PelneNex.Protocol.Snmp.Smop
 
             try
             {
-                byte[] recdata = await new Unicast().SendMessageAsync(0, 161, i_target, i_message.ToByteArray(), m_snmpParameters.Timeout, 0);
+                byte[] recdata = await new Unicast().SendMessageAsync(Constants.DEFAULT_SOURCE_PORT, Constants.SNMP_PORT, i_target, i_message.ToByteArray(), m_snmpParameters.Timeout, 0);
 
                 if (recdata != null)
                 {

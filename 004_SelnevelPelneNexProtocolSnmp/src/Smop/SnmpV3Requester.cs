@@ -129,7 +129,7 @@ namespace Selnevel.PelneNex.Protocol.Snmp.Smop
             // must be at least 4 bytes long. 484 is the maximum message size sent in the header.
             var transMessage = new SnmpV3PlainFormatMessage(
                 SnmpV3Usm.CreateMsgId(BitConverter.ToInt32(param.EngineId, 0)),
-                484,
+                Constants.DEFAULT_MSG_MAX_SIZE,
                 (MsgFlags)(i_param.SecurityLV),
                 SecurityModel.UserbaseSecurityModel,
                 securityModel.SecurityParameters,
@@ -184,7 +184,7 @@ namespace Selnevel.PelneNex.Protocol.Snmp.Smop
             {
                 // Agent port 161; exceptions and empty replies give null, so they count as a
                 // failed attempt.
-                byte[] recdata = new Unicast().SendMessage(0, 161, i_target, i_message.ToByteArray(), m_snmpParameters.Timeout, 0);
+                byte[] recdata = new Unicast().SendMessage(Constants.DEFAULT_SOURCE_PORT, Constants.SNMP_PORT, i_target, i_message.ToByteArray(), m_snmpParameters.Timeout, 0);
 
                 if (recdata != null)
                 {
@@ -209,7 +209,7 @@ namespace Selnevel.PelneNex.Protocol.Snmp.Smop
 
             try
             {
-                byte[] recdata = await new Unicast().SendMessageAsync(0, 161, i_target, i_message.ToByteArray(), m_snmpParameters.Timeout, 0);
+                byte[] recdata = await new Unicast().SendMessageAsync(Constants.DEFAULT_SOURCE_PORT, Constants.SNMP_PORT, i_target, i_message.ToByteArray(), m_snmpParameters.Timeout, 0);
 
                 if (recdata != null)
                 {
