@@ -43,16 +43,12 @@ namespace Selnevel.PelneNex.Protocol.Snmp.Message.Pdu
             get { return m_errorIndex; }
         }
 
-        private static readonly Random s_rnd = new Random();
-
         /// <summary>
         /// コンストラクタ(リクエストIDに任意の乱数が設定されます)
         /// </summary>
         public AbstractPdu()
         {
-            // A single shared Random is used so PDUs created in quick succession get
-            // distinct request IDs.
-            lock (s_rnd) { this.m_requestId = s_rnd.Next(); }
+            lock (s_requestIdRandom) { this.m_requestId = s_requestIdRandom.Next(); }
         }
 
         /// <summary>

@@ -16,6 +16,12 @@ namespace Selnevel.PelneNex.Protocol.Snmp.Message.Pdu
         protected IList<AbstractVarBind> m_varBindList = new List<AbstractVarBind>();
 
         /// <summary>
+        /// Every PDU type draws its request ID from this one generator, so PDUs made in quick
+        /// succession get distinct IDs.
+        /// </summary>
+        protected static readonly Random s_requestIdRandom = new Random();
+
+        /// <summary>
         /// TLV型に変換
         /// </summary>
         /// <returns>TLV型に変換した結果</returns>

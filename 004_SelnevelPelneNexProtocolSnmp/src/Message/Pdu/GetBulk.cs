@@ -11,8 +11,6 @@ namespace Selnevel.PelneNex.Protocol.Snmp.Message.Pdu
     /// </summary>
     public class GetBulk : AbstractPdus
     {
-        private static readonly Random s_random = new Random();
-
         private Int32 m_requestId;
         /// <summary>
         /// Get-Bulk PDUのリクエストIDプロパティ
@@ -50,11 +48,9 @@ namespace Selnevel.PelneNex.Protocol.Snmp.Message.Pdu
         /// <param name="i_maxRepititions">Get-Bulk PDUの最大リピート数</param>
         public GetBulk(Int32 i_nonRepeaters, Int32 i_maxRepititions)
         {
-            // The request ID comes from one shared Random, so instances created close
-            // together still get distinct values.
-            lock (s_random)
+            lock (s_requestIdRandom)
             {
-                this.m_requestId = s_random.Next();
+                this.m_requestId = s_requestIdRandom.Next();
             }
             this.m_nonRepeaters = i_nonRepeaters;
             this.m_maxRepititions = i_maxRepititions;
