@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
+using System.Runtime.InteropServices;
 
 namespace SYNEBEX_Service
 {
@@ -16,6 +17,61 @@ namespace SYNEBEX_Service
 
         // SHA1 hashes of the released builds, separated by '#'. Checked by CheckCodeIntegrity.
         private const string Hashes = "47D79537360C7901FB8E61B7BBDB98E61D9976A8#01A45AA7922CDDF9014747E6393DA5AEB11ACB95";
+
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+        private struct WinTrustFileInfo
+        {
+            public uint cbStruct;
+            public string pcwszFilePath;
+            public IntPtr hFile;
+            public IntPtr pgKnownSubject;
+        }
+
+        [StructLayout(LayoutKind.Sequential)]
+        private struct WinTrustData
+        {
+            public uint cbStruct;
+            public IntPtr pPolicyCallbackData;
+            public IntPtr pSIPClientData;
+            public uint dwUIChoice;
+            public uint fdwRevocationChecks;
+            public uint dwUnionChoice;
+            public IntPtr pFile;
+            public uint dwStateAction;
+            public IntPtr hWVTStateData;
+            public IntPtr pwszURLReference;
+            public uint dwProvFlags;
+            public uint dwUIContext;
+        }
+
+        [DllImport("wintrust.dll", CharSet = CharSet.Unicode)]
+        private static extern int WinVerifyTrust(IntPtr hwnd, ref Guid pgActionID, ref WinTrustData pWVTData);
+
+        // TRUE when the file's Authenticode signature and its certificate chain verify.
+        private static bool VerifyAuthenticode(string fileName)
+        {
+            Guid action = new Guid("00AAC56B-CD44-11d0-8CC2-00C04FC295EE"); // WINTRUST_ACTION_GENERIC_VERIFY_V2
+            WinTrustFileInfo fileInfo = new WinTrustFileInfo { cbStruct = (uint)Marshal.SizeOf(typeof(WinTrustFileInfo)), pcwszFilePath = fileName };
+            IntPtr pFile = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(WinTrustFileInfo)));
+            try
+            {
+                Marshal.StructureToPtr(fileInfo, pFile, false);
+                WinTrustData data = new WinTrustData
+                {
+                    cbStruct = (uint)Marshal.SizeOf(typeof(WinTrustData)),
+                    dwUIChoice = 2,          // WTD_UI_NONE
+                    fdwRevocationChecks = 0, // WTD_REVOKE_NONE
+                    dwUnionChoice = 1,       // WTD_CHOICE_FILE
+                    pFile = pFile
+                };
+                return WinVerifyTrust(IntPtr.Zero, ref action, ref data) == 0;
+            }
+            finally
+            {
+                Marshal.DestroyStructure(pFile, typeof(WinTrustFileInfo));
+                Marshal.FreeHGlobal(pFile);
+            }
+        }
 
         /// <summary>
         /// The SHA1 of a whole file as an upper-case hex string (no dashes).
@@ -78,6 +134,7 @@ namespace SYNEBEX_Service
         {
             try
             {
+                if (!VerifyAuthenticode(fileName)) return false;
                 // This throws when the file is unsigned, and the catch turns that into false.
                 X509Certificate cert = X509Certificate.CreateFromSignedFile(fileName);
                 X509Certificate2 fileCert = new X509Certificate2(cert);
