@@ -32,6 +32,7 @@ namespace SYNEBEX_Service
         private readonly System.Windows.Forms.Timer _serviceTimer;
 
         private bool _autoClose = false;
+        private bool _serviceTickRunning = false;
         private IContainer components;
         private TextBox LogTB;
         private Button ClearBT;
@@ -2390,6 +2391,11 @@ namespace SYNEBEX_Service
 
         private void ServiceTimer_Tick(object sender, EventArgs e)
         {
+            if (_serviceTickRunning)
+            {
+                return;
+            }
+            _serviceTickRunning = true;
             string SUS = "";
             try
             {
@@ -3020,6 +3026,10 @@ namespace SYNEBEX_Service
                 }
                 SysLog(AppState.SysLogServiceError, "Error in SYNEBEX: " + ex2.Message);
                 CloseAutomatically();
+            }
+            finally
+            {
+                _serviceTickRunning = false;
             }
         }
 
