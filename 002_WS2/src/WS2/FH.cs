@@ -370,7 +370,7 @@ namespace WS2
 
                 // Order inside the script matters: fields are enabled first, since disabled
                 // controls are left out of a submitted form, then checkboxes and values are set,
-                // then window.login is preferred over the named button, and form.submit() is the
+                // then window.login, when jsLogin is set, is preferred over the named button, and form.submit() is the
                 // last resort.
                 await page.EvaluateAsync(@"([formName, fields, checkedEls, enableEls, jsLogin, submitButtonName]) => {
                         const form = document.forms[formName];
@@ -378,7 +378,7 @@ namespace WS2
                         if (enableEls) for (const n of enableEls) if (form.elements[n]) form.elements[n].disabled = false;
                         if (checkedEls) for (const k in checkedEls) if (form.elements[k]) form.elements[k].checked = !!checkedEls[k];
                         if (fields) for (const k in fields) if (form.elements[k]) form.elements[k].value = fields[k];
-                        if (typeof window.login === 'function') { window.login(); return; }
+                        if (jsLogin && typeof window.login === 'function') { window.login(); return; }
                         if (submitButtonName && form.elements[submitButtonName]) { form.elements[submitButtonName].click(); return; }
                         form.submit();
                     }",
