@@ -395,7 +395,7 @@ namespace WS2
 				newPos = position;
 				if (oldPos < 0)
 				{
-					if (count > x)
+					if (count >= x)
 					{
 						return newPos;
 					}
