@@ -31,7 +31,7 @@ namespace WS2
                 // The lock serialises file access between threads in this process.
                 lock (_lock)
                 {
-                    Directory.CreateDirectory(LogDir);
+                    try { Directory.CreateDirectory(LogDir); } catch { }
 
                     // While KeepLogs is false, the first write truncates the file and then sets
                     // KeepLogs. After that, lines are appended. If the first write fails,
