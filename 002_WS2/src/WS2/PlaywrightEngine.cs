@@ -589,8 +589,25 @@ namespace WS2
 
             {
                 try { await Page.UnrouteAsync("**/*"); } catch { }
+                // Credentials are only sent to the host of the first top-level navigation.
+                string authHost = null;
                 await Page.RouteAsync("**/*", async route =>
                 {
+                    string host = null;
+                    try
+                    {
+                        host = new Uri(route.Request.Url).Host;
+                        if (authHost == null && route.Request.IsNavigationRequest && route.Request.Frame == Page.MainFrame)
+                            authHost = host;
+                    }
+                    catch { }
+
+                    if (string.IsNullOrEmpty(host) || !string.Equals(host, authHost, StringComparison.OrdinalIgnoreCase))
+                    {
+                        await route.ContinueAsync();
+                        return;
+                    }
+
                     var headers = new Dictionary<string, string>(route.Request.Headers)
                     {
                         ["Authorization"] = "Basic " + encoded
