@@ -127,11 +127,12 @@ namespace WS2
                 while (CertCounter >= 0)
                 {
                     int Pos2 = html.IndexOf("viewProp(", CertCounter + 1, StringComparison.OrdinalIgnoreCase);
-                    // The last entry has no following marker, so i and CertTypeString keep the
-                    // values from the previous entry.
-                    if (Pos2 > CertCounter)
+                    // The last entry has no following marker, so its row runs to the end of the
+                    // page.
+                    int RowEnd = Pos2 > CertCounter ? Pos2 : html.Length;
+                    if (RowEnd > CertCounter)
                     {
-                        string row = html.Substring(CertCounter, Pos2 - CertCounter);
+                        string row = html.Substring(CertCounter, RowEnd - CertCounter);
                         row = row.Replace("<br>", "").Replace("<BR>", "");
 
                         i = 0;
@@ -202,7 +203,7 @@ namespace WS2
                     // uses the html captured before the loop, not the current page.
                     await GoBackIfPossibleAsync(page);
 
-                    CertCounter = Pos2 >= 0 ? html.IndexOf("viewProp(", Pos2 + 1, StringComparison.OrdinalIgnoreCase) : -1;
+                    CertCounter = Pos2 >= 0 ? Pos2 : -1;
                 }
             }
             else if (Globals.iRType == "iR-ADV")
@@ -244,10 +245,10 @@ namespace WS2
 
                         if ((certType & 1) == 1 || (certType & 16) == 16)
                         {
-                            i = CertTypeString.IndexOf(certAttribute1, certNameStart, StringComparison.OrdinalIgnoreCase);
-                            if (i > 0)
+                            int namePos = CertTypeString.IndexOf(certAttribute1, certNameStart, StringComparison.OrdinalIgnoreCase);
+                            if (namePos > 0)
                             {
-                                i = CertTypeString.IndexOf(">", i, StringComparison.OrdinalIgnoreCase);
+                                i = CertTypeString.IndexOf(">", namePos, StringComparison.OrdinalIgnoreCase);
                                 if (i > 0)
                                 {
                                     certNameStart = CertTypeString.IndexOf("<", i, StringComparison.OrdinalIgnoreCase);
@@ -639,7 +640,7 @@ namespace WS2
             int month;
             int year;
 
-            // Handles format: day/month year
+            // Handles format: month/day year
             var compactDayMonthYear = System.Text.RegularExpressions.Regex.Match(
                 raw,
                 @"^(\d{1,2})\s*/\s*(\d{1,2})\s+(\d{4})$"
@@ -647,8 +648,8 @@ namespace WS2
 
             if (compactDayMonthYear.Success)
             {
-                day = int.Parse(compactDayMonthYear.Groups[1].Value);
-                month = int.Parse(compactDayMonthYear.Groups[2].Value);
+                month = int.Parse(compactDayMonthYear.Groups[1].Value);
+                day = int.Parse(compactDayMonthYear.Groups[2].Value);
                 year = int.Parse(compactDayMonthYear.Groups[3].Value);
             }
             else
