@@ -223,6 +223,10 @@ namespace WS2.Tests
                 Assert.Equal("Successfully installed CA certificate.", ws2.Run("01;0;InstallCACertificate;127.0.0.1;RootCA.cer"));
                 Assert.Equal(File.ReadAllText(Path.Combine(certs, "RootCA.cer")), File.ReadAllText(Path.Combine(ws2.DeviceState, "ca", "RootCA.cer")));
                 Assert.Empty(Directory.GetFiles(Path.Combine(ws2.DeviceState, "ca_temp")));
+                // A name with several dots is uploaded, and so registered, under its short name.
+                File.Copy(Path.Combine(certs, "RootCA.cer"), Path.Combine(certs, "Root.2026.cer"));
+                Assert.Equal("Successfully installed CA certificate.", ws2.Run("01;0;InstallCACertificate;127.0.0.1;Root.2026.cer"));
+                Assert.True(File.Exists(Path.Combine(ws2.DeviceState, "ca", "Root.cer")));
 
                 Assert.Equal("Successfully installed PKCS12 certificate.", ws2.Run("01;0;InstallPKCS12Certificate;127.0.0.1;Pfx1.pfx;secret"));
                 Assert.Contains("\"name\": \"Pfx1_" + DateTime.Now.ToString("yyMMdd") + "\", \"usage\": 0}", ws2.Keys);

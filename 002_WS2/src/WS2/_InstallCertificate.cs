@@ -23,7 +23,7 @@ namespace WS2
             string sessionKeyCookie = "";
 
             // certFile is relative to Globals.CertificateBasePath(). The full path is used only
-            // for the file check and upload; registration uses certFile as given.
+            // for the file check and upload; registration uses the shortened name of certFile.
             string fullCertPath = Path.Combine(Globals.CertificateBasePath(), certFile);
             if (!File.Exists(fullCertPath))
             {
@@ -133,15 +133,15 @@ namespace WS2
 
                     if (Globals.iRType == "iR-ADV")
                     {
-                        result = await RegisterCACertADV(page, certFile);
+                        result = await RegisterCACertADV(page, ToShortFileName(certFile));
                     }
                     else if (Globals.iRType == "LBP253")
                     {
-                        result = await RegisterCACertLBP253(page, certFile);
+                        result = await RegisterCACertLBP253(page, ToShortFileName(certFile));
                     }
                     else
                     {
-                        result = await RegisterCACertLBP(page, certFile);
+                        result = await RegisterCACertLBP(page, ToShortFileName(certFile));
                     }
 
                     // After a successful registration the temp store is cleared again, and the
@@ -242,15 +242,15 @@ namespace WS2
 
                         if (Globals.iRType == "iR-ADV")
                         {
-                            result = await RegisterPKCS12CertADV(page, certFile, myCertName, certPass);
+                            result = await RegisterPKCS12CertADV(page, ToShortFileName(certFile), myCertName, certPass);
                         }
                         else if (Globals.iRType == "LBP253")
                         {
-                            result = await RegisterCertLBP253(page, certFile, myCertName, certPass);
+                            result = await RegisterCertLBP253(page, ToShortFileName(certFile), myCertName, certPass);
                         }
                         else
                         {
-                            result = await RegisterCertLBP(page, certFile, myCertName, certPass);
+                            result = await RegisterCertLBP(page, ToShortFileName(certFile), myCertName, certPass);
                         }
 
                         // Registration alone is not trusted. The certificate must show up under
@@ -343,6 +343,7 @@ namespace WS2
             // Each 'file' will have a radio button with the filename in double quotes
             int iPos = htmTest.IndexOf("draw_radio(\"", System.StringComparison.OrdinalIgnoreCase);
             int iPos2 = -1;
+            string lastCert = null;
 
             // Logged only once, before the first deletion.
             if (iPos > -1)
@@ -358,6 +359,11 @@ namespace WS2
                 if (iPos2 > iPos)
                 {
                     string myCert = htmTest.Substring(iPos, iPos2 - iPos);
+                    if (myCert == lastCert)
+                    {
+                        break;
+                    }
+                    lastCert = myCert;
                     if (!string.IsNullOrEmpty(myCert))
                     {
                         // The token is read again for every deletion because each delete reloads
@@ -376,8 +382,12 @@ namespace WS2
 
                     }
                 }
-                // Each pass rereads the refreshed list. The loop ends only when no draw_radio("
-                // entry remains on the page.
+                else
+                {
+                    break;
+                }
+                // Each pass rereads the refreshed list. The loop ends when no draw_radio("
+                // entry remains on the page, or when an entry cannot be removed.
                 htmTest = await FH.GetInnerHTMLAsync(page, 2000, false);
                 iPos = htmTest.IndexOf("draw_radio(\"", System.StringComparison.OrdinalIgnoreCase);
 
@@ -400,6 +410,7 @@ namespace WS2
 
             int iPos = htmTest.ToLower().IndexOf("draw_radio(\"");
             int iPos2 = -1;
+            string lastCert = null;
             if (iPos > -1)
             {
                 Logger.Log("cleaning certificates from temp store...");
@@ -414,6 +425,11 @@ namespace WS2
                 if (iPos2 > iPos)
                 {
                     string myCert = htmTest.Substring(iPos, iPos2 - iPos);
+                    if (myCert == lastCert)
+                    {
+                        break;
+                    }
+                    lastCert = myCert;
                     if (!string.IsNullOrEmpty(myCert))
                     {
                         string myToken = await FH.GetFormFieldValueAsync(page, "SUBMIT_FORM", "Token", false);
@@ -424,6 +440,10 @@ namespace WS2
                         await FH.NavigateAndWaitAsync(page, Globals.HTTPCall + "/cdkeycert.cgi?" + urlParam);
                         await FH.WaitForPageReadyAsync(page, 15000);
                     }
+                }
+                else
+                {
+                    break;
                 }
                 // we don't need to go back to GoRegistryPage(), because the form submission does a GoRegistryPage()
                 htmTest = await FH.GetInnerHTMLAsync(page, 2000, true);
@@ -575,6 +595,7 @@ namespace WS2
             int iPos = -1;
             int iPos2 = -1;
             string htm;
+            string lastCert = null;
 
             await FH.NavigateAndWaitAsync(page, Globals.HTTPCall + "/camanage.cgi?Action=GET_KEYREG");
             await FH.WaitForPageReadyAsync(page, 15000);
@@ -595,6 +616,11 @@ namespace WS2
                 {
                     Logger.Log("cleaning certificates from temp store...");
                     string myCert = htm.Substring(iPos, iPos2 - iPos).Replace("'", "");
+                    if (myCert == lastCert)
+                    {
+                        break;
+                    }
+                    lastCert = myCert;
                     await FH.NavigateAndWaitAsync(page, Globals.HTTPCall + "/camanage.cgi?Action=GO_CA_INSTKEYDEL&FileName=" + myCert);
                     await FH.WaitForPageReadyAsync(page, 15000);
                     // The device has finished the delete once the URL no longer contains the file
@@ -621,6 +647,7 @@ namespace WS2
             int iPos = -1;
             int iPos2 = -1;
             string htm;
+            string lastCert = null;
 
             await FH.NavigateAndWaitAsync(page, Globals.HTTPCall + "/keymanage.cgi?Action=GET_KEYREG");
             await FH.WaitForPageReadyAsync(page, 15000);
@@ -636,6 +663,11 @@ namespace WS2
                 {
                     Logger.Log("cleaning certificates from temp store...");
                     string myCert = htm.Substring(iPos, iPos2 - iPos).Replace("'", "");
+                    if (myCert == lastCert)
+                    {
+                        break;
+                    }
+                    lastCert = myCert;
                     await FH.NavigateAndWaitAsync(page, Globals.HTTPCall + "/keymanage.cgi?Action=GO_KEY_INSTKEYDEL&FileName=" + myCert);
 
                     await FH.WaitForPageReadyAsync(page, 15000);
