@@ -172,6 +172,8 @@ namespace WS2.Tests
                 SignWithTestCa(certs, "PRN1", "der");
                 Assert.Equal("Successfully installed certificate from CSR.", ws2.Run("01;0;InstallCertificateFromCSR;127.0.0.1;PRN1.cer"));
                 Assert.DoesNotContain("\"usage\": 128", ws2.Keys);
+                // With no CSR left on the device nothing is installed.
+                Assert.Equal("Error installing certificate from CSR.", ws2.Run("01;0;InstallCertificateFromCSR;127.0.0.1;PRN1.cer"));
 
                 string name = "PRN1_" + DateTime.Now.ToString("yyMMdd");
                 Assert.Equal("Successfully activated SSL certficate.", ws2.Run("01;0;ActivateSSLCertificate;127.0.0.1;PRN1.cer"));

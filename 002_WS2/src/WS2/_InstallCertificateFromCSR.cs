@@ -300,7 +300,7 @@ namespace WS2
                 // Check if the key with keytype 128 exists
                 int searchPos = InnerHTML.IndexOf(",128,", StringComparison.OrdinalIgnoreCase);
                 // "> 0" treats a match at position 0 as not found, and a missing ",128," skips the
-                // upload but still runs the common CSR check below.
+                // upload and counts as failure.
                 if (searchPos > 0)
                 {
                     // Find the first occurrence >before< searchPos toward position 0.
@@ -343,8 +343,20 @@ namespace WS2
                         specIrStd.Fields.Add(("KeyID", keyId));
 
                         await PlaywrightMultipartUploader.UploadMultipartAsync(page, specIrStd);
+
+                        // Reload the key list; the install took if no key of type 128 is listed anymore
+                        await FH.NavigateAndWaitAsync(
+                            page,
+                            Globals.HTTPCall + "/keymanage.cgi",
+                            timeoutMs: 30000);
+                        await FH.StabilizePageAsync(page, 10000, true);
+                        InnerHTML = await FH.GetInnerHTMLAsync(page, requireEntireDocument: false);
+                        return !Globals.JSAlert && !string.IsNullOrEmpty(InnerHTML)
+                            && InnerHTML.IndexOf(",128,", StringComparison.OrdinalIgnoreCase) < 0;
                     }
                 }
+                // No key of type 128 was found, so no upload was attempted
+                return false;
             }
 
             // until now, we expect a "javascript:viewPropCsr", i.e. a CSR exists. After the certificate from CSR was installed,
