@@ -94,8 +94,8 @@ namespace WS2
 
                     if (pos2 < 0)
                     {
-                        // This fallback searches from the start and ignores searchFrom.
-                        pos2 = c.IndexOf(@"\'128\')", System.StringComparison.Ordinal);
+                        // This fallback also searches from searchFrom.
+                        pos2 = c.IndexOf(@"\'128\')", searchFrom, System.StringComparison.Ordinal);
                     }
                     if (pos2 > -1)
                     {
@@ -205,8 +205,9 @@ namespace WS2
                         pos = c.IndexOf("(", pos, System.StringComparison.Ordinal);
                         if (pos > -1)
                         { 
-                            // Only the single character after "(" is sent, e.g. "3" from "(3,".
-                            string keyUsed = c.Substring(pos + 1, 1);
+                            // The characters after "(" up to the next "," or ")" are sent, e.g. "3" from "(3,".
+                            int keyEnd = c.IndexOfAny(new[] { ',', ')' }, pos + 1);
+                            string keyUsed = keyEnd > pos ? c.Substring(pos + 1, keyEnd - pos - 1).Trim() : c.Substring(pos + 1, 1);
                             await FH.SetFormFieldValueAsync(page, "mSecurityKeyKeyDelete", "i0002", keyUsed);
                             await FH.SubmitFormAndWaitAsync(page, "mSecurityKeyKeyDelete", 15000);
                             await FH.WaitForPageReadyAsync(page, 15000);
@@ -228,12 +229,12 @@ namespace WS2
             {
                 c = await FH.GetInnerHTMLAsync(page, 2000);
 
-                // The fallback to ",128,1)" starts at the beginning and ignores searchFrom.
+                // The fallback to ",128,1)" also starts at searchFrom.
                 pos2 = c.IndexOf(",0,1)", searchFrom, System.StringComparison.Ordinal);
 
                 if (pos2 < 0)
                 {
-                    pos2 = c.IndexOf(",128,1)", System.StringComparison.Ordinal);
+                    pos2 = c.IndexOf(",128,1)", searchFrom, System.StringComparison.Ordinal);
                 }
 
                 if (pos2 > -1)
