@@ -70,9 +70,9 @@ namespace WS2
                 var content = await FH.GetInnerHTMLAsync(page);
                 // The loop repeats until no "'128'" remains in the key list, so several old
                 // requests are removed one after another. If no "CertificateClick" comes before a
-                // match, nothing is deleted and the same match is found again, so the loop does
-                // not end.
+                // match, or the same key id is found again, the loop stops.
                 var pos1 = content.IndexOf("'128'", StringComparison.OrdinalIgnoreCase);
+                var deletedIds = new HashSet<string>();
 
                 while (pos1 > 0)
                 {
@@ -89,6 +89,10 @@ namespace WS2
                         var fields = temp.Split(new char[] { ',' });
                         konidPrefix = fields.Length > 1 ? fields[1].Replace("'", "") : "";
                         konidPrefix = konidPrefix.Replace("\\", ""); // for security reasons and file deletion function
+                        if (!deletedIds.Add(konidPrefix))
+                        {
+                            break;
+                        }
                         // The token is read again on every pass because each delete request
                         // navigates to a new page.
                         token = await FH.GetFormFieldValueAsync(page, "SUBMIT_FORM", "Token");
@@ -103,6 +107,10 @@ namespace WS2
                         await FH.NavigateAndWaitAsync(page, Globals.HTTPCall + "/cdkeycert.cgi?" + command);
                         await FH.StabilizePageAsync(page);
                         konidPrefix = null;
+                    }
+                    else
+                    {
+                        break;
                     }
                     content = await FH.GetInnerHTMLAsync(page);
                     pos1 = content.IndexOf("'128'", StringComparison.OrdinalIgnoreCase);
@@ -289,9 +297,9 @@ namespace WS2
                     pos1 = content.IndexOf("(", pos1);
                     if (pos1 > 0)
                     {
-                        // Only one character after the "(" is taken as the key id, so ids of more
-                        // than one digit are cut short.
-                        konidPrefix = content.Substring(pos1 + 1, 1);
+                        // The characters after "(" up to the next "," or ")" are the key id.
+                        int keyEnd = content.IndexOfAny(new[] { ',', ')' }, pos1 + 1);
+                        konidPrefix = keyEnd > pos1 ? content.Substring(pos1 + 1, keyEnd - pos1 - 1).Trim() : content.Substring(pos1 + 1, 1);
 
                         // The delete form is chosen by its position, so this depends on the page's
                         // form order staying the same.
