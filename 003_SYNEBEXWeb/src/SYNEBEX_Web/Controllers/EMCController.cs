@@ -181,6 +181,17 @@ namespace SYNEBEX_Web.Controllers
                     return new JsonResult(res);
                 }
 
+                TaskState taskState = GetTaskState(taskName);
+                // The service has to be idle before the device list is rewritten, so a running job
+                // never sees its table change underneath it.
+                if (taskState != TaskState.Ready)
+                {
+                    string stMsg = taskState == TaskState.Running ? "Error. SYNEBEX service is still running." :
+                                   taskState == TaskState.Disabled ? "Error. The SYNEBEX service is disabled." :
+                                   "Error. The SYNEBEX service is not installed as a scheduled task.";
+                    return ResultWithLastRuntime(stMsg, lastRun);
+                }
+
                 // A new task starts from a copy of the empty template database. Either way the
                 // service .ini is pointed at this task's database.
                 if (!System.IO.File.Exists(dbName))
@@ -201,17 +212,6 @@ namespace SYNEBEX_Web.Controllers
                 else
                 {
                     miniWS.IniWriteValue("Settings", "DatabaseName", taskID + ".db");
-                }
-
-                TaskState taskState = GetTaskState(taskName);
-                // The service has to be idle before the device list is rewritten, so a running job
-                // never sees its table change underneath it.
-                if (taskState != TaskState.Ready)
-                {
-                    string stMsg = taskState == TaskState.Running ? "Error. SYNEBEX service is still running." :
-                                   taskState == TaskState.Disabled ? "Error. The SYNEBEX service is disabled." :
-                                   "Error. The SYNEBEX service is not installed as a scheduled task.";
-                    return ResultWithLastRuntime(stMsg, lastRun);
                 }
 
                 // Credentials are optional. Only the first Authentication entry is used, and only
@@ -269,7 +269,7 @@ namespace SYNEBEX_Web.Controllers
 
                             // Schritt 2: CommonNames aus dem Request
                             HashSet<string> requestCommonNames = new HashSet<string>(
-                                request.Devices.Select(d => d.CommonName));
+                                request.Devices.Select(d => CleanUp(d.CommonName)));
 
                             // Schritt 3: Lösche CommonName-Einträge die nicht im Request sind
                             foreach (string dbCommonName in dbCommonNames)
@@ -290,7 +290,7 @@ namespace SYNEBEX_Web.Controllers
                             foreach (var device in request.Devices)
                             {
                                 // Prüfen, ob der CommonName bereits existiert
-                                if (dbCommonNames.Contains(device.CommonName))
+                                if (dbCommonNames.Contains(CleanUp(device.CommonName)))
                                 {
                                     // Wenn der CommonName existiert, führe ein UPDATE durch
                                     string updateQuery = $@"
