@@ -27,6 +27,9 @@ namespace Selnevel.PelneNex.Protocol.Snmp.Message.Security.Cryptography
         /// <summary>Scattered value.</summary>
         private static uint m_salt = 0u;
 
+        /// <summary>Upper four octets of the salt.</summary>
+        private static byte[] m_upper4Octets = new byte[4];
+
         /// <inheritdoc/>
         public int SaltLength { get { return SALT_LENGTH; } }
 
@@ -42,11 +45,12 @@ namespace Selnevel.PelneNex.Protocol.Snmp.Message.Security.Cryptography
                     byte[] randomSourceForUpper4Octets = new byte[4];
                     RandomNumberGenerator.Create().GetBytes(randomSourceForUpper4Octets);
                     m_salt = BitConverter.ToUInt32(randomSourceForUpper4Octets, 0);
-                    Buffer.BlockCopy(randomSourceForUpper4Octets, 0, salt, salt.Length - randomSourceForUpper4Octets.Length, randomSourceForUpper4Octets.Length);
+                    RandomNumberGenerator.Create().GetBytes(m_upper4Octets);
                 }
                 //Reference: https://tools.ietf.org/html/rfc3414#section-8.1.1.2 
                 else if (uint.MaxValue <= m_salt) { m_salt = 1; }
                 else { m_salt++; }
+                Buffer.BlockCopy(m_upper4Octets, 0, salt, 0, m_upper4Octets.Length);
                 byte[] lower4Octets = BitConverter.GetBytes(m_salt);
                 Buffer.BlockCopy(lower4Octets, 0, salt, salt.Length - lower4Octets.Length, lower4Octets.Length);
             }
