@@ -268,10 +268,12 @@ namespace Selnevel.PelneNex.Protocol.Snmp.Message.Security
                 byte[] generatedMsgAuthenticationParameters = this.m_authenticationDigest.HmacDigest(this.m_localAuthenticationPassword, validityCheckSourceMessage);
                 // The authentication value is checked.
                 if (this.m_msgAuthenticationParameters.Length != generatedMsgAuthenticationParameters.Length) { throw new InvalidDataException(); }
+                int difference = 0;
                 for (int i = 0; i < this.m_msgAuthenticationParameters.Length; ++i)
                 {
-                    if (this.m_msgAuthenticationParameters[i] != generatedMsgAuthenticationParameters[i]) { throw new InvalidDataException(); }
+                    difference |= this.m_msgAuthenticationParameters[i] ^ generatedMsgAuthenticationParameters[i];
                 }
+                if (0 != difference) { throw new InvalidDataException(); }
             }
 
             // Since it is the process of receiving data, the communication format data is referred to.
