@@ -123,7 +123,7 @@ namespace NorsaFen
                     result = null;
                 }
                 target.Close();
-                return false;
+                return result != null && result.ScopedPdu.Type == PduType.Response && result.ScopedPdu.ErrorStatus == 0;
             }
             catch (Exception)
             {
@@ -181,12 +181,11 @@ namespace NorsaFen
                     //     Authenticated bit; set to 1 for authentication
                     if (!result.MsgFlags.Authentication)
                     {
-                        // This can still be overwritten below if the reply is a non-report PDU
-                        // with error status 0.
+                        // An unauthenticated reply is not read any further.
                         MyValue = "auth-error";
                     }
                     // A Report PDU carries no requested data, so it is skipped.
-                    if (result.ScopedPdu.Type != PduType.Report)
+                    else if (result.ScopedPdu.Type != PduType.Report)
                     {
                         // Check for varbind error.
                         if (result.ScopedPdu.ErrorStatus == 0)
@@ -195,6 +194,10 @@ namespace NorsaFen
                             {
                                 MyValue = v.Value.ToString();
                             }
+                        }
+                        else
+                        {
+                            MyValue = "error";
                         }
                     }
                 }
