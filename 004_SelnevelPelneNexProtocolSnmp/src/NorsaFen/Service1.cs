@@ -205,7 +205,7 @@ namespace NorsaFen
 				}
 				catch (Exception e)
 				{
-					WriteLog("Error appending logfile: " + e.Message);
+					Debug.WriteLine("Error appending logfile: " + e.Message);
 				}
 			}
 		}
@@ -612,7 +612,8 @@ namespace NorsaFen
 									TryLiveOnboarding();
 								}
 								// Alter Device anhand SN löschen, falls Hostnamen-Änderung
-								if (myIniFile.IniReadValue(Path.Combine(parentDir, "SYNEBEX_Service.ini"), "AutoOnboarding", "DeleteAfterHostnameChange", "0") == "1")
+								if (myIniFile.IniReadValue(Path.Combine(parentDir, "SYNEBEX_Service.ini"), "AutoOnboarding", "DeleteAfterHostnameChange", "0") == "1"
+									&& !string.IsNullOrWhiteSpace(SN) && SN.IndexOf("error", StringComparison.OrdinalIgnoreCase) == -1)
 								{
 									WriteLog("Checking hostname change for SN '" + SN + "' ...");
 									SQL = "DELETE FROM LCMDevices WHERE SerialNumber = @SerialNumber and CommonName <> @CommonName;";
