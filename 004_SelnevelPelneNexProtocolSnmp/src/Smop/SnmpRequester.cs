@@ -402,9 +402,9 @@ namespace Selnevel.PelneNex.Protocol.Snmp.Smop
             }
             AbstractVarBind[] resv = res.GetVarBindList();
             var validResp = this.getValidRootAndVarBinds(uOids, resv);
-            // The first request is awaited, but the rest of the walk runs synchronously through
-            // walk.
-            return this.walk(i_target, validResp.Key, validResp.Value);
+            // The first request is awaited, and the rest of the walk is awaited through
+            // walkAsync.
+            return await this.walkAsync(i_target, validResp.Key, validResp.Value);
         }
 
         public AbstractVarBind[] GetNext(IPAddress i_target, string[] i_oids)
