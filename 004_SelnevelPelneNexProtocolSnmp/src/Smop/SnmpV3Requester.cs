@@ -134,7 +134,7 @@ namespace Selnevel.PelneNex.Protocol.Snmp.Smop
                 SecurityModel.UserbaseSecurityModel,
                 securityModel.SecurityParameters,
                 param.EngineId,
-                Encoding.UTF8.GetBytes(i_param.ContextName));
+                Encoding.UTF8.GetBytes(i_param.ContextName ?? ""));
 
             transMessage.RegisterPdu(i_request);
 
@@ -165,7 +165,7 @@ namespace Selnevel.PelneNex.Protocol.Snmp.Smop
                 Encoding.UTF8.GetBytes(i_param.AuthenticationPassword),
                 i_param.ToPrivacyAlgorithm(),
                 Encoding.UTF8.GetBytes(i_param.PrivacyPassword),
-                Encoding.UTF8.GetBytes(i_param.ContextName));
+                Encoding.UTF8.GetBytes(i_param.ContextName ?? ""));
 
             // Sync runs on every attempt, so engine boots and time are fresh for each message.
             if (!authparam.Synchronization_SetParam(i_target, m_snmpPreferences.EngineID, i_param.Timeout, 0, out param))
