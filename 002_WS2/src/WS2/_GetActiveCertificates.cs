@@ -641,45 +641,45 @@ namespace WS2
             int year;
 
             // Handles format: month/day year
-            var compactDayMonthYear = System.Text.RegularExpressions.Regex.Match(
+            var compactMonthDayYear = System.Text.RegularExpressions.Regex.Match(
                 raw,
                 @"^(\d{1,2})\s*/\s*(\d{1,2})\s+(\d{4})$"
             );
 
-            if (compactDayMonthYear.Success)
+            if (compactMonthDayYear.Success)
             {
-                month = int.Parse(compactDayMonthYear.Groups[1].Value);
-                day = int.Parse(compactDayMonthYear.Groups[2].Value);
-                year = int.Parse(compactDayMonthYear.Groups[3].Value);
+                month = int.Parse(compactMonthDayYear.Groups[1].Value);
+                day = int.Parse(compactMonthDayYear.Groups[2].Value);
+                year = int.Parse(compactMonthDayYear.Groups[3].Value);
             }
             else
             {
                 // Handles same-device variant: "2025 12/4"
-                var compactYearDayMonth = System.Text.RegularExpressions.Regex.Match(
+                var compactYearMonthDay = System.Text.RegularExpressions.Regex.Match(
                     raw,
                     @"^(\d{4})\s+(\d{1,2})\s*/\s*(\d{1,2})$"
                 );
 
-                if (compactYearDayMonth.Success)
+                if (compactYearMonthDay.Success)
                 {
-                    year = int.Parse(compactYearDayMonth.Groups[1].Value);
-                    month = int.Parse(compactYearDayMonth.Groups[2].Value);
-                    day = int.Parse(compactYearDayMonth.Groups[3].Value);
+                    year = int.Parse(compactYearMonthDay.Groups[1].Value);
+                    month = int.Parse(compactYearMonthDay.Groups[2].Value);
+                    day = int.Parse(compactYearMonthDay.Groups[3].Value);
                 }
                 else
                 {
                     // Handles format: "2/18/2028"
-                    var slashDayMonthYear = System.Text.RegularExpressions.Regex.Match(
+                    var slashMonthDayYear = System.Text.RegularExpressions.Regex.Match(
                         raw,
                         @"^(\d{1,2})\s*/\s*(\d{1,2})\s*/\s*(\d{4})$"
                     );
 
-                    if (!slashDayMonthYear.Success)
+                    if (!slashMonthDayYear.Success)
                         return string.Empty;
 
-                    month = int.Parse(slashDayMonthYear.Groups[1].Value);
-                    day = int.Parse(slashDayMonthYear.Groups[2].Value);
-                    year = int.Parse(slashDayMonthYear.Groups[3].Value);
+                    month = int.Parse(slashMonthDayYear.Groups[1].Value);
+                    day = int.Parse(slashMonthDayYear.Groups[2].Value);
+                    year = int.Parse(slashMonthDayYear.Groups[3].Value);
                 }
             }
 
