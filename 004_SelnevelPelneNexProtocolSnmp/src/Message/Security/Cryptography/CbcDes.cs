@@ -42,9 +42,9 @@ namespace Selnevel.PelneNex.Protocol.Snmp.Message.Security.Cryptography
             {
                 if (0 == m_salt)
                 {
-                    byte[] randomSourceForUpper4Octets = new byte[4];
-                    RandomNumberGenerator.Create().GetBytes(randomSourceForUpper4Octets);
-                    m_salt = BitConverter.ToUInt32(randomSourceForUpper4Octets, 0);
+                    byte[] randomSourceForLower4Octets = new byte[4];
+                    RandomNumberGenerator.Create().GetBytes(randomSourceForLower4Octets);
+                    m_salt = BitConverter.ToUInt32(randomSourceForLower4Octets, 0);
                     RandomNumberGenerator.Create().GetBytes(m_upper4Octets);
                 }
                 //Reference: https://tools.ietf.org/html/rfc3414#section-8.1.1.2 
