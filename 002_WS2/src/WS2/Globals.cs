@@ -72,6 +72,16 @@ namespace WS2
 		}
 		
 		/// <summary>
+		/// The key id after the "(" at openPos: the text up to the next "," or ")", e.g. "12" from
+		/// "(12,". With neither after it, the one character after the "(".
+		/// </summary>
+		public static string KeyIdAfter(string content, int openPos)
+		{
+			int keyEnd = content.IndexOfAny(new[] { ',', ')' }, openPos + 1);
+			return keyEnd > openPos ? content.Substring(openPos + 1, keyEnd - openPos - 1).Trim() : content.Substring(openPos + 1, 1);
+		}
+		
+		/// <summary>
 		/// The result is the part before the first dot, then "_yyMMdd". For example, "host.domain"
 		/// becomes "host_" plus six digits. Cutting at 24 characters can remove the date when the
 		/// part before the dot is longer than 17 characters.

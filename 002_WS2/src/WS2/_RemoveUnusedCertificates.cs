@@ -205,9 +205,7 @@ namespace WS2
                         pos = c.IndexOf("(", pos, System.StringComparison.Ordinal);
                         if (pos > -1)
                         { 
-                            // The characters after "(" up to the next "," or ")" are sent, e.g. "3" from "(3,".
-                            int keyEnd = c.IndexOfAny(new[] { ',', ')' }, pos + 1);
-                            string keyUsed = keyEnd > pos ? c.Substring(pos + 1, keyEnd - pos - 1).Trim() : c.Substring(pos + 1, 1);
+                            string keyUsed = Globals.KeyIdAfter(c, pos);
                             await FH.SetFormFieldValueAsync(page, "mSecurityKeyKeyDelete", "i0002", keyUsed);
                             await FH.SubmitFormAndWaitAsync(page, "mSecurityKeyKeyDelete", 15000);
                             await FH.WaitForPageReadyAsync(page, 15000);

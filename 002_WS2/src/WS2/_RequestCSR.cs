@@ -297,9 +297,7 @@ namespace WS2
                     pos1 = content.IndexOf("(", pos1);
                     if (pos1 > 0)
                     {
-                        // The characters after "(" up to the next "," or ")" are the key id.
-                        int keyEnd = content.IndexOfAny(new[] { ',', ')' }, pos1 + 1);
-                        konidPrefix = keyEnd > pos1 ? content.Substring(pos1 + 1, keyEnd - pos1 - 1).Trim() : content.Substring(pos1 + 1, 1);
+                        konidPrefix = Globals.KeyIdAfter(content, pos1);
 
                         // The delete form is chosen by its position, so this depends on the page's
                         // form order staying the same.
