@@ -439,14 +439,15 @@ namespace WS2
                         return true;
 
                     // This runs only when the certificate is not yet the SSL default. If the name
-                    // is missing, pos is 0 and iPos is left from the check above, so Substring
-                    // gets an invalid range.
+                    // is missing from the key list, there is no key to select.
                     pos = Math.Max(htm.IndexOf(">" + certName + "<", StringComparison.OrdinalIgnoreCase), 0);
                     if (pos > 0)
                     {
                         iPos = htm.LastIndexOf("\\'1\\',\\'", pos, StringComparison.Ordinal);
                         iPos += 8;
                     }
+                    else
+                        return false;
                     certID = htm.Substring(iPos, pos - iPos);
                     pos = Math.Max(certID.IndexOf("\\", StringComparison.Ordinal), 0);
                     certID = pos > 0 ? certID.Substring(0, pos) : certID;
@@ -605,6 +606,8 @@ namespace WS2
                     iPos = htm.LastIndexOf("\\'1\\',\\'", pos, StringComparison.Ordinal);
                     iPos += 8;
                 }
+                else
+                    return false;
                 certID = htm.Substring(iPos, pos - iPos);
                 pos = Math.Max(certID.IndexOf("\\", StringComparison.Ordinal), 0);
                 certID = pos > 0 ? certID.Substring(0, pos) : certID;
